@@ -1,0 +1,371 @@
+namespace FileQuickie
+{
+    public static partial class CoreState
+    {
+        internal sealed partial class ni : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Control.AsyncActivation<Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Control.AsyncReturn>
+        {
+            public override Microsoft.FSharp.Control.AsyncReturn Invoke(Microsoft.FSharp.Control.AsyncActivation<Microsoft.FSharp.Core.Unit> ctxt)
+            {
+                return Microsoft.FSharp.Control.AsyncPrimitives.TryWith<Microsoft.FSharp.Core.Unit>(ctxt, computation, CoreState.nh.azn);
+            }
+        }
+
+        internal sealed class nj : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>
+        {
+            public global::WebRTC.RTCDataChannelBase dataChannel;
+            public global::Streams.IStream writeFileStream;
+            public Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox;
+            public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
+            public long bytesWritten;
+            public long flushAt;
+
+            internal nj(global::WebRTC.RTCDataChannelBase dataChannel, global::Streams.IStream writeFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, long bytesWritten, long flushAt)
+            {
+                this.dataChannel = dataChannel;
+                this.writeFileStream = writeFileStream;
+                this.inbox = inbox;
+                this.totalBytesRead = totalBytesRead;
+                this.bytesWritten = bytesWritten;
+                this.flushAt = flushAt;
+            }
+
+            public override Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit unitVar)
+            {
+                Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> body = Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Microsoft.FSharp.Core.Unit>(new CoreState.ne(dataChannel, writeFileStream, inbox, totalBytesRead, bytesWritten, flushAt));
+                return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Microsoft.FSharp.Core.Unit>(new CoreState.ni(body));
+            }
+        }
+
+        internal sealed class StartReceiveLoop : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>
+        {
+            public global::WebRTC.RTCDataChannelBase dataChannel;
+            public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
+            public global::Streams.IStream writeFileStream;
+            public Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox;
+
+            internal StartReceiveLoop(global::WebRTC.RTCDataChannelBase dataChannel, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, global::Streams.IStream writeFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox)
+            {
+                this.dataChannel = dataChannel;
+                this.totalBytesRead = totalBytesRead;
+                this.writeFileStream = writeFileStream;
+                this.inbox = inbox;
+            }
+
+            public override Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit _arg10)
+            {
+                return CoreState.awb(dataChannel, writeFileStream, inbox, totalBytesRead, 0L, long.MaxValue);
+            }
+        }
+
+        internal sealed class ReceiveBind : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Control.AsyncActivation<Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Control.AsyncReturn>
+        {
+            public Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> computation;
+            public Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> binder;
+
+            internal ReceiveBind(Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> computation, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> binder)
+            {
+                this.computation = computation;
+                this.binder = binder;
+            }
+
+            public override Microsoft.FSharp.Control.AsyncReturn Invoke(Microsoft.FSharp.Control.AsyncActivation<Microsoft.FSharp.Core.Unit> ctxt)
+            {
+                return Microsoft.FSharp.Control.AsyncPrimitives.Bind<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>(ctxt, computation, binder);
+            }
+        }
+
+        internal sealed class ReceiveOnNewThread : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>
+        {
+            public global::WebRTC.RTCDataChannelBase dataChannel;
+            public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
+            public global::Streams.IStream writeFileStream;
+            public Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox;
+
+            internal ReceiveOnNewThread(global::WebRTC.RTCDataChannelBase dataChannel, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, global::Streams.IStream writeFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox)
+            {
+                this.dataChannel = dataChannel;
+                this.totalBytesRead = totalBytesRead;
+                this.writeFileStream = writeFileStream;
+                this.inbox = inbox;
+            }
+
+            public override Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit unitVar)
+            {
+                Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> switchThread = Microsoft.FSharp.Control.FSharpAsync.SwitchToNewThread();
+                Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> receiveLoop = new CoreState.StartReceiveLoop(dataChannel, totalBytesRead, writeFileStream, inbox);
+                return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Microsoft.FSharp.Core.Unit>(new CoreState.ReceiveBind(switchThread, receiveLoop));
+            }
+        }
+
+        internal sealed class nn : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]>, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>
+        {
+            public global::WebRTC.RTCDataChannelBase dataChannel;
+            public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
+            public global::Streams.IStream writeFileStream;
+
+            internal nn(global::WebRTC.RTCDataChannelBase dataChannel, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, global::Streams.IStream writeFileStream)
+            {
+                this.dataChannel = dataChannel;
+                this.totalBytesRead = totalBytesRead;
+                this.writeFileStream = writeFileStream;
+            }
+
+            public override Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox)
+            {
+                return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Microsoft.FSharp.Core.Unit>(new CoreState.ReceiveOnNewThread(dataChannel, totalBytesRead, writeFileStream, inbox));
+            }
+        }
+
+        internal sealed class ReturnStream : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Control.AsyncActivation<global::Streams.IStream>, Microsoft.FSharp.Control.AsyncReturn>
+        {
+            public global::Streams.IStream value;
+
+            internal ReturnStream(global::Streams.IStream value)
+            {
+                this.value = value;
+            }
+
+            public override Microsoft.FSharp.Control.AsyncReturn Invoke(Microsoft.FSharp.Control.AsyncActivation<global::Streams.IStream> ctxt)
+            {
+                return ctxt.OnSuccess(value);
+            }
+        }
+
+        internal sealed class np : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<global::Streams.IStream>>
+        {
+            internal np()
+            {
+            }
+
+            public override Microsoft.FSharp.Control.FSharpAsync<global::Streams.IStream> Invoke(Microsoft.FSharp.Core.Unit unitVar)
+            {
+                global::Streams.IStream stream = new global::Streams.NullStream();
+                return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<global::Streams.IStream>(new CoreState.ReturnStream(stream));
+            }
+
+            internal static readonly CoreState.np azo = new CoreState.np();
+        }
+
+        internal sealed class HasMoreToSend : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, bool>
+        {
+            public global::Streams.IStream readFileStream;
+            public long endPosition;
+
+            internal HasMoreToSend(global::Streams.IStream readFileStream, long endPosition)
+            {
+                this.readFileStream = readFileStream;
+                this.endPosition = endPosition;
+            }
+
+            public override bool Invoke(Microsoft.FSharp.Core.Unit unitVar)
+            {
+                return readFileStream.Position < endPosition;
+            }
+        }
+
+        internal sealed class CountSentBytes : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>
+        {
+            public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
+            public byte[] tBuf;
+
+            internal CountSentBytes(Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, byte[] tBuf)
+            {
+                this.totalBytesRead = totalBytesRead;
+                this.tBuf = tBuf;
+            }
+
+            public override Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit _arg16)
+            {
+                totalBytesRead.contents = totalBytesRead.contents + (tBuf.Length - 8);
+                return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+            }
+        }
+
+        internal sealed class SendBind : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Control.AsyncActivation<Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Control.AsyncReturn>
+        {
+            public Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> computation;
+            public Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> binder;
+
+            internal SendBind(Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> computation, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> binder)
+            {
+                this.computation = computation;
+                this.binder = binder;
+            }
+
+            public override Microsoft.FSharp.Control.AsyncReturn Invoke(Microsoft.FSharp.Control.AsyncActivation<Microsoft.FSharp.Core.Unit> ctxt)
+            {
+                return Microsoft.FSharp.Control.AsyncPrimitives.Bind<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>(ctxt, computation, binder);
+            }
+        }
+
+        internal sealed class SendChunk : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>
+        {
+            public Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send;
+            public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
+            public byte[] tBuf;
+
+            internal SendChunk(Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, byte[] tBuf)
+            {
+                this.send = send;
+                this.totalBytesRead = totalBytesRead;
+                this.tBuf = tBuf;
+            }
+
+            public override Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit _arg15)
+            {
+                Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> sending = send.Invoke(tBuf);
+                Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> afterSend = new CoreState.CountSentBytes(totalBytesRead, tBuf);
+                return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Microsoft.FSharp.Core.Unit>(new CoreState.SendBind(sending, afterSend));
+            }
+        }
+
+        internal sealed class ReadBind : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Control.AsyncActivation<Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Control.AsyncReturn>
+        {
+            public Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> computation;
+            public Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> binder;
+
+            internal ReadBind(Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> computation, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> binder)
+            {
+                this.computation = computation;
+                this.binder = binder;
+            }
+
+            public override Microsoft.FSharp.Control.AsyncReturn Invoke(Microsoft.FSharp.Control.AsyncActivation<Microsoft.FSharp.Core.Unit> ctxt)
+            {
+                return Microsoft.FSharp.Control.AsyncPrimitives.Bind<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>(ctxt, computation, binder);
+            }
+        }
+
+        internal sealed class ReadChunk : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>
+        {
+            public global::CoreTypes.TransferRequest transferRequest;
+            public Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send;
+            public global::Streams.IStream readFileStream;
+            public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
+            public long endPosition;
+
+            internal ReadChunk(global::CoreTypes.TransferRequest transferRequest, Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send, global::Streams.IStream readFileStream, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, long endPosition)
+            {
+                this.transferRequest = transferRequest;
+                this.send = send;
+                this.readFileStream = readFileStream;
+                this.totalBytesRead = totalBytesRead;
+                this.endPosition = endPosition;
+            }
+
+            public override Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit unitVar)
+            {
+                long position = readFileStream.Position;
+                int chunkLength = (int)(8L + System.Math.Min(endPosition - position, (long)transferRequest.bfg - 8L));
+                byte[] tBuf = Microsoft.FSharp.Collections.ArrayModule.ZeroCreate<byte>(chunkLength);
+                // Header: file offset of the payload, 8 bytes little-endian
+                for (int index = 0; index < 8; index++)
+                {
+                    tBuf[index] = (byte)(position >> (index * 8) & 255L);
+                }
+                Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> reading = Microsoft.FSharp.Control.FSharpAsync.Ignore<int>(readFileStream.ReadAsync(tBuf, 8, tBuf.Length - 8));
+                Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> afterRead = new CoreState.SendChunk(send, totalBytesRead, tBuf);
+                return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Microsoft.FSharp.Core.Unit>(new CoreState.ReadBind(reading, afterRead));
+            }
+        }
+
+        internal sealed class ContinueListening<TResult> : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<TResult>>
+        {
+            public global::CoreTypes.TransferRequest transferRequest;
+            public Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send;
+            public global::Streams.IStream readFileStream;
+            public Microsoft.FSharp.Control.FSharpMailboxProcessor<string> inbox;
+            public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
+            public byte[] slidingBuffer;
+
+            internal ContinueListening(global::CoreTypes.TransferRequest transferRequest, Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send, global::Streams.IStream readFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<string> inbox, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, byte[] slidingBuffer)
+            {
+                this.transferRequest = transferRequest;
+                this.send = send;
+                this.readFileStream = readFileStream;
+                this.inbox = inbox;
+                this.totalBytesRead = totalBytesRead;
+                this.slidingBuffer = slidingBuffer;
+            }
+
+            public override Microsoft.FSharp.Control.FSharpAsync<TResult> Invoke(Microsoft.FSharp.Core.Unit unitVar)
+            {
+                return CoreState.awc<TResult>(transferRequest, send, readFileStream, inbox, totalBytesRead, slidingBuffer);
+            }
+        }
+
+        internal sealed class ReturnComputation<TResult> : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<TResult>>
+        {
+            public Microsoft.FSharp.Control.FSharpAsync<TResult> computation2;
+
+            internal ReturnComputation(Microsoft.FSharp.Control.FSharpAsync<TResult> computation2)
+            {
+                this.computation2 = computation2;
+            }
+
+            public override Microsoft.FSharp.Control.FSharpAsync<TResult> Invoke(Microsoft.FSharp.Core.Unit unitVar0)
+            {
+                return computation2;
+            }
+        }
+
+        internal sealed class TransferBind<TResult> : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Control.AsyncActivation<TResult>, Microsoft.FSharp.Control.AsyncReturn>
+        {
+            public Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> computation1;
+            public Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<TResult>> part2;
+
+            internal TransferBind(Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> computation1, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<TResult>> part2)
+            {
+                this.computation1 = computation1;
+                this.part2 = part2;
+            }
+
+            public override Microsoft.FSharp.Control.AsyncReturn Invoke(Microsoft.FSharp.Control.AsyncActivation<TResult> ctxt)
+            {
+                return Microsoft.FSharp.Control.AsyncPrimitives.Bind<TResult, Microsoft.FSharp.Core.Unit>(ctxt, computation1, part2);
+            }
+        }
+
+        internal sealed class nz<TResult> : Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Control.FSharpAsync<TResult>>
+        {
+            public global::CoreTypes.TransferRequest transferRequest;
+            public Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send;
+            public global::Streams.IStream readFileStream;
+            public Microsoft.FSharp.Control.FSharpMailboxProcessor<string> inbox;
+            public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
+            public byte[] slidingBuffer;
+
+            internal nz(global::CoreTypes.TransferRequest transferRequest, Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send, global::Streams.IStream readFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<string> inbox, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, byte[] slidingBuffer)
+            {
+                this.transferRequest = transferRequest;
+                this.send = send;
+                this.readFileStream = readFileStream;
+                this.inbox = inbox;
+                this.totalBytesRead = totalBytesRead;
+                this.slidingBuffer = slidingBuffer;
+            }
+
+            public override Microsoft.FSharp.Control.FSharpAsync<TResult> Invoke(string msg)
+            {
+                Microsoft.FSharp.Core.FSharpOption<Thoth.Json.Net.CaseStrategy> caseStrategy = null;
+                Microsoft.FSharp.Core.FSharpOption<Thoth.Json.Net.ExtraCoders> extraCoders = Microsoft.FSharp.Core.FSharpOption<Thoth.Json.Net.ExtraCoders>.Some(Config.extra);
+                Microsoft.FSharp.Core.FSharpResult<global::CoreTypes.ReadRequest, string> decoded = Thoth.Json.Net.Decode.fromString<global::CoreTypes.ReadRequest>(Thoth.Json.Net.Decode.Auto.generateDecoder<global::CoreTypes.ReadRequest>(caseStrategy, extraCoders), msg);
+                if (decoded.IsOk)
+                {
+                    global::CoreTypes.ReadRequest readRequest = decoded.ResultValue;
+                    if (readRequest.bfh >= 0L && readRequest.bfi >= 0L && readRequest.bfh <= long.MaxValue - readRequest.bfi)
+                    {
+                        readFileStream.Position = readRequest.bfh;
+                        long endPosition = readRequest.bfh + readRequest.bfi;
+                        // Send the requested range chunk by chunk, then wait for the next request
+                        Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> sendRange = Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.While(new CoreState.HasMoreToSend(readFileStream, endPosition), Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<Microsoft.FSharp.Core.Unit>(new CoreState.ReadChunk(transferRequest, send, readFileStream, totalBytesRead, endPosition)));
+                        Microsoft.FSharp.Control.FSharpAsync<TResult> listenAgain = Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay<TResult>(new CoreState.ContinueListening<TResult>(transferRequest, send, readFileStream, inbox, totalBytesRead, slidingBuffer));
+                        Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<TResult>> afterRange = new CoreState.ReturnComputation<TResult>(listenAgain);
+                        return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<TResult>(new CoreState.TransferBind<TResult>(sendRange, afterRange));
+                    }
+                }
+                return CoreState.awc<TResult>(transferRequest, send, readFileStream, inbox, totalBytesRead, slidingBuffer);
+            }
+        }
+    }
+}
