@@ -59,8 +59,8 @@ namespace FileQuickie
                 // direct access to dispatch. Any other description type produces no command.
                 var ret = description.Type.Tag switch
                 {
-                    RTCSessionDescriptionType.Tags.Offer => ofAsync(asyncOf(() => answerOffer(description, peer))),
-                    RTCSessionDescriptionType.Tags.Answer => FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Cons(
+                    RTCSdpType.Tags.Offer => ofAsync(asyncOf(() => answerOffer(description, peer))),
+                    RTCSdpType.Tags.Answer => FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Cons(
                         FuncConvert.FromAction<FSharpFunc<CoreMsg, Unit>>(dispatch => acceptAnswer(description, peer, dispatch)),
                         FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty),
                     _ => FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty
@@ -102,7 +102,7 @@ namespace FileQuickie
 
                 return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(model,
                     send<ServerBridgeMsg, ClientBridgeMsg, CoreMsg>(model.bridgeSend).Invoke(
-                        ServerBridgeMsg.NewConnectToDevice(OptionModule.Map(FuncConvert.FromFunc<TokenResult, string>(tokenResult => tokenResult.token), model.groupId), device)));
+                        ServerBridgeMsg.NewConnectToDevice(OptionModule.Map(FuncConvert.FromFunc<TokenResult, string>(tokenResult => tokenResult.Token), model.groupId), device)));
             }
             else if (msg.IsSendSignedMessage)
             {
