@@ -1,4 +1,4 @@
-using CoreTypes;
+using static FileQuickie.CoreTypes;
 using Elmish;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
@@ -9,7 +9,7 @@ using Shared.Client;
 using Shared.RTC;
 using System;
 using System.Threading;
-using static CoreTypes.CoreMsg;
+using static FileQuickie.CoreTypes.CoreMsg;
 using static Fable.SignalR.Elmish.Cmd.SignalR;
 
 namespace FileQuickie

@@ -13,13 +13,13 @@ namespace FileQuickie
         internal sealed class nj : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>
         {
             public global::WebRTC.RTCDataChannelBase dataChannel;
-            public global::Streams.IStream writeFileStream;
+            public global::FileQuickie.Streams.IStream writeFileStream;
             public Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox;
             public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
             public long bytesWritten;
             public long flushAt;
 
-            internal nj(global::WebRTC.RTCDataChannelBase dataChannel, global::Streams.IStream writeFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, long bytesWritten, long flushAt)
+            internal nj(global::WebRTC.RTCDataChannelBase dataChannel, global::FileQuickie.Streams.IStream writeFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, long bytesWritten, long flushAt)
             {
                 this.dataChannel = dataChannel;
                 this.writeFileStream = writeFileStream;
@@ -40,10 +40,10 @@ namespace FileQuickie
         {
             public global::WebRTC.RTCDataChannelBase dataChannel;
             public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
-            public global::Streams.IStream writeFileStream;
+            public global::FileQuickie.Streams.IStream writeFileStream;
             public Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox;
 
-            internal StartReceiveLoop(global::WebRTC.RTCDataChannelBase dataChannel, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, global::Streams.IStream writeFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox)
+            internal StartReceiveLoop(global::WebRTC.RTCDataChannelBase dataChannel, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, global::FileQuickie.Streams.IStream writeFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox)
             {
                 this.dataChannel = dataChannel;
                 this.totalBytesRead = totalBytesRead;
@@ -78,10 +78,10 @@ namespace FileQuickie
         {
             public global::WebRTC.RTCDataChannelBase dataChannel;
             public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
-            public global::Streams.IStream writeFileStream;
+            public global::FileQuickie.Streams.IStream writeFileStream;
             public Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox;
 
-            internal ReceiveOnNewThread(global::WebRTC.RTCDataChannelBase dataChannel, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, global::Streams.IStream writeFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox)
+            internal ReceiveOnNewThread(global::WebRTC.RTCDataChannelBase dataChannel, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, global::FileQuickie.Streams.IStream writeFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<byte[]> inbox)
             {
                 this.dataChannel = dataChannel;
                 this.totalBytesRead = totalBytesRead;
@@ -101,9 +101,9 @@ namespace FileQuickie
         {
             public global::WebRTC.RTCDataChannelBase dataChannel;
             public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
-            public global::Streams.IStream writeFileStream;
+            public global::FileQuickie.Streams.IStream writeFileStream;
 
-            internal nn(global::WebRTC.RTCDataChannelBase dataChannel, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, global::Streams.IStream writeFileStream)
+            internal nn(global::WebRTC.RTCDataChannelBase dataChannel, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, global::FileQuickie.Streams.IStream writeFileStream)
             {
                 this.dataChannel = dataChannel;
                 this.totalBytesRead = totalBytesRead;
@@ -116,31 +116,31 @@ namespace FileQuickie
             }
         }
 
-        internal sealed class ReturnStream : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Control.AsyncActivation<global::Streams.IStream>, Microsoft.FSharp.Control.AsyncReturn>
+        internal sealed class ReturnStream : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Control.AsyncActivation<global::FileQuickie.Streams.IStream>, Microsoft.FSharp.Control.AsyncReturn>
         {
-            public global::Streams.IStream value;
+            public global::FileQuickie.Streams.IStream value;
 
-            internal ReturnStream(global::Streams.IStream value)
+            internal ReturnStream(global::FileQuickie.Streams.IStream value)
             {
                 this.value = value;
             }
 
-            public override Microsoft.FSharp.Control.AsyncReturn Invoke(Microsoft.FSharp.Control.AsyncActivation<global::Streams.IStream> ctxt)
+            public override Microsoft.FSharp.Control.AsyncReturn Invoke(Microsoft.FSharp.Control.AsyncActivation<global::FileQuickie.Streams.IStream> ctxt)
             {
                 return ctxt.OnSuccess(value);
             }
         }
 
-        internal sealed class np : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<global::Streams.IStream>>
+        internal sealed class np : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<global::FileQuickie.Streams.IStream>>
         {
             internal np()
             {
             }
 
-            public override Microsoft.FSharp.Control.FSharpAsync<global::Streams.IStream> Invoke(Microsoft.FSharp.Core.Unit unitVar)
+            public override Microsoft.FSharp.Control.FSharpAsync<global::FileQuickie.Streams.IStream> Invoke(Microsoft.FSharp.Core.Unit unitVar)
             {
-                global::Streams.IStream stream = new global::Streams.NullStream();
-                return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<global::Streams.IStream>(new CoreState.ReturnStream(stream));
+                global::FileQuickie.Streams.IStream stream = new global::FileQuickie.Streams.NullStream();
+                return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<global::FileQuickie.Streams.IStream>(new CoreState.ReturnStream(stream));
             }
 
             internal static readonly CoreState.np azo = new CoreState.np();
@@ -148,10 +148,10 @@ namespace FileQuickie
 
         internal sealed class HasMoreToSend : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, bool>
         {
-            public global::Streams.IStream readFileStream;
+            public global::FileQuickie.Streams.IStream readFileStream;
             public long endPosition;
 
-            internal HasMoreToSend(global::Streams.IStream readFileStream, long endPosition)
+            internal HasMoreToSend(global::FileQuickie.Streams.IStream readFileStream, long endPosition)
             {
                 this.readFileStream = readFileStream;
                 this.endPosition = endPosition;
@@ -238,13 +238,13 @@ namespace FileQuickie
 
         internal sealed class ReadChunk : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>
         {
-            public global::CoreTypes.TransferRequest transferRequest;
+            public global::FileQuickie.CoreTypes.TransferRequest transferRequest;
             public Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send;
-            public global::Streams.IStream readFileStream;
+            public global::FileQuickie.Streams.IStream readFileStream;
             public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
             public long endPosition;
 
-            internal ReadChunk(global::CoreTypes.TransferRequest transferRequest, Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send, global::Streams.IStream readFileStream, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, long endPosition)
+            internal ReadChunk(global::FileQuickie.CoreTypes.TransferRequest transferRequest, Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send, global::FileQuickie.Streams.IStream readFileStream, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, long endPosition)
             {
                 this.transferRequest = transferRequest;
                 this.send = send;
@@ -271,14 +271,14 @@ namespace FileQuickie
 
         internal sealed class ContinueListening<TResult> : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<TResult>>
         {
-            public global::CoreTypes.TransferRequest transferRequest;
+            public global::FileQuickie.CoreTypes.TransferRequest transferRequest;
             public Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send;
-            public global::Streams.IStream readFileStream;
+            public global::FileQuickie.Streams.IStream readFileStream;
             public Microsoft.FSharp.Control.FSharpMailboxProcessor<string> inbox;
             public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
             public byte[] slidingBuffer;
 
-            internal ContinueListening(global::CoreTypes.TransferRequest transferRequest, Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send, global::Streams.IStream readFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<string> inbox, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, byte[] slidingBuffer)
+            internal ContinueListening(global::FileQuickie.CoreTypes.TransferRequest transferRequest, Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send, global::FileQuickie.Streams.IStream readFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<string> inbox, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, byte[] slidingBuffer)
             {
                 this.transferRequest = transferRequest;
                 this.send = send;
@@ -328,14 +328,14 @@ namespace FileQuickie
 
         internal sealed class nz<TResult> : Microsoft.FSharp.Core.FSharpFunc<string, Microsoft.FSharp.Control.FSharpAsync<TResult>>
         {
-            public global::CoreTypes.TransferRequest transferRequest;
+            public global::FileQuickie.CoreTypes.TransferRequest transferRequest;
             public Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send;
-            public global::Streams.IStream readFileStream;
+            public global::FileQuickie.Streams.IStream readFileStream;
             public Microsoft.FSharp.Control.FSharpMailboxProcessor<string> inbox;
             public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
             public byte[] slidingBuffer;
 
-            internal nz(global::CoreTypes.TransferRequest transferRequest, Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send, global::Streams.IStream readFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<string> inbox, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, byte[] slidingBuffer)
+            internal nz(global::FileQuickie.CoreTypes.TransferRequest transferRequest, Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send, global::FileQuickie.Streams.IStream readFileStream, Microsoft.FSharp.Control.FSharpMailboxProcessor<string> inbox, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, byte[] slidingBuffer)
             {
                 this.transferRequest = transferRequest;
                 this.send = send;
@@ -349,10 +349,10 @@ namespace FileQuickie
             {
                 Microsoft.FSharp.Core.FSharpOption<Thoth.Json.Net.CaseStrategy> caseStrategy = null;
                 Microsoft.FSharp.Core.FSharpOption<Thoth.Json.Net.ExtraCoders> extraCoders = Microsoft.FSharp.Core.FSharpOption<Thoth.Json.Net.ExtraCoders>.Some(Config.extra);
-                Microsoft.FSharp.Core.FSharpResult<global::CoreTypes.ReadRequest, string> decoded = Thoth.Json.Net.Decode.fromString<global::CoreTypes.ReadRequest>(Thoth.Json.Net.Decode.Auto.generateDecoder<global::CoreTypes.ReadRequest>(caseStrategy, extraCoders), msg);
+                Microsoft.FSharp.Core.FSharpResult<global::FileQuickie.CoreTypes.ReadRequest, string> decoded = Thoth.Json.Net.Decode.fromString<global::FileQuickie.CoreTypes.ReadRequest>(Thoth.Json.Net.Decode.Auto.generateDecoder<global::FileQuickie.CoreTypes.ReadRequest>(caseStrategy, extraCoders), msg);
                 if (decoded.IsOk)
                 {
-                    global::CoreTypes.ReadRequest readRequest = decoded.ResultValue;
+                    global::FileQuickie.CoreTypes.ReadRequest readRequest = decoded.ResultValue;
                     if (readRequest.bfh >= 0L && readRequest.bfi >= 0L && readRequest.bfh <= long.MaxValue - readRequest.bfi)
                     {
                         readFileStream.Position = readRequest.bfh;

@@ -1,9 +1,9 @@
 using System;
-using CoreTypes;
+using static FileQuickie.CoreTypes;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using Streams;
+using static FileQuickie.Streams;
 
 namespace FileQuickie
 {

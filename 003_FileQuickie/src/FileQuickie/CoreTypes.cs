@@ -1,7 +1,7 @@
 using System;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
-using Streams;
+using static FileQuickie.Streams;
 
 namespace FileQuickie;
 
