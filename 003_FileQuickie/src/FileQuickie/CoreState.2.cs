@@ -102,7 +102,7 @@ namespace FileQuickie
 
                 return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(model,
                     send<ServerBridgeMsg, ClientBridgeMsg, CoreMsg>(model.bridgeSend).Invoke(
-                        ServerBridgeMsg.NewConnectToDevice(OptionModule.Map(FuncConvert.FromFunc<TokenResult, string>(tokenResult => tokenResult.Token), model.groupId), device)));
+                        ServerBridgeMsg.NewConnectToDevice(OptionModule.Map(FuncConvert.FromFunc<TokenResult, string>(tokenResult => tokenResult.Token), model.LoginToken), device)));
             }
             else if (msg.IsSendSignedMessage)
             {
@@ -137,21 +137,21 @@ namespace FileQuickie
                 // Only the bridge state changes here: after the initial peers are handled, the
                 // client counts as InGroup. Every other field is copied from the folded model.
                 return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>
-                    (new CoreModel(model2.fileShares,
+                    (new CoreModel(model2.Keys,
                                     model2.peers,
-                                    model2.peerConnections,
+                                    model2.callbacks,
                                     BridgeConnectionState.InGroup,
                                     model2.bridgeSend,
-                                    model2.currentFileSelection,
-                                    model2.publicKey,
-                                    model2.privateKey,
-                                    model2.groupId,
-                                    model2.truncatedGroupId,
-                                    model2.hubAddress,
-                                    model2.hubAddressHead,
-                                    model2.signedConnectMessage,
-                                    model2.inviteToken,
-                                    model2.hubDomain),
+                                    model2.Dependencies,
+                                    model2.Name,
+                                    model2.connectingPeers,
+                                    model2.LoginToken,
+                                    model2.MappedPaths,
+                                    model2.MappedPathIds,
+                                    model2.Devices,
+                                    model2.VFS,
+                                    model2.LoginInProgress,
+                                    model2.ApiVersionCompatible),
                     cmd2);
             }
             else if (msg.IsPeerDisconnected)
@@ -167,21 +167,21 @@ namespace FileQuickie
                 // Nothing needs to be sent to the hub when a peer leaves, so the command list is
                 // empty.
                 return new Tuple<CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>>(
-                    new CoreModel(model.fileShares,
+                    new CoreModel(model.Keys,
                                     m,
-                                    model.peerConnections,
+                                    model.callbacks,
                                     model.bridgeState,
                                     model.bridgeSend,
-                                    model.currentFileSelection,
-                                    model.publicKey,
-                                    model.privateKey,
-                                    model.groupId,
-                                    model.truncatedGroupId,
-                                    model.hubAddress,
-                                    model.hubAddressHead,
-                                    model.signedConnectMessage,
-                                    model.inviteToken,
-                                    model.hubDomain),
+                                    model.Dependencies,
+                                    model.Name,
+                                    model.connectingPeers,
+                                    model.LoginToken,
+                                    model.MappedPaths,
+                                    model.MappedPathIds,
+                                    model.Devices,
+                                    model.VFS,
+                                    model.LoginInProgress,
+                                    model.ApiVersionCompatible),
                     FSharpList<FSharpFunc<FSharpFunc<CoreMsg, Unit>, Unit>>.Empty);
             }
             else if (msg.IsSendCandidate)

@@ -256,7 +256,7 @@ namespace FileQuickie
             public override Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit unitVar)
             {
                 long position = readFileStream.Position;
-                int chunkLength = (int)(8L + System.Math.Min(endPosition - position, (long)transferRequest.bfg - 8L));
+                int chunkLength = (int)(8L + System.Math.Min(endPosition - position, (long)transferRequest.ChunkSize - 8L));
                 byte[] tBuf = Microsoft.FSharp.Collections.ArrayModule.ZeroCreate<byte>(chunkLength);
                 // Header: file offset of the payload, 8 bytes little-endian
                 for (int index = 0; index < 8; index++)

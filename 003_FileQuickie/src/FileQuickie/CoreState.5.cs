@@ -44,7 +44,7 @@ namespace FileQuickie
                     ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(
                         FSharpAsync.SwitchToNewThread(),
                         FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(__ =>
-                            awc<Unit>(transferRequest, send, readFileStream, inbox, totalBytesRead, ArrayModule.ZeroCreate<byte>(transferRequest.bfg))
+                            awc<Unit>(transferRequest, send, readFileStream, inbox, totalBytesRead, ArrayModule.ZeroCreate<byte>(transferRequest.ChunkSize))
                         )
                     )
                 ))
@@ -105,8 +105,8 @@ namespace FileQuickie
                 // When no MIME type is known for the file, an empty string is logged in its place.
                 logEvent.Invoke(Shared.EventType.NewStreamRequested(
                     requestId,
-                    peer.bew.Id,
-                    OptionModule.DefaultValue<string>("", Config.tryFileMimeType(transferRequest.bfe)),
+                    peer.DeviceId.Id,
+                    OptionModule.DefaultValue<string>("", Config.tryFileMimeType(transferRequest.path)),
                     Shared.StreamRequestType.NewTotalTransfered(totalBytesWritten.contents, totalBytesRead.contents, DateTime.Now - startTime)
                 ));
                 return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();

@@ -122,7 +122,7 @@ namespace FileQuickie
         // error either.
         if ((permissions & 1L) == 1L || (permissions & 2L) == 2L) {
           return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(
-            model.fileSystem.FileExists(path),
+            model.VFS.FileExists(path),
             new OnFileExists(dataChannel, model, transferRequest, send, waitForClose, requestId, peer, permissions, path));
         }
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
@@ -174,7 +174,7 @@ namespace FileQuickie
         // Without write permission a placeholder stream is supplied, so the Using and mailbox
         // steps below run the same way for read-only transfers.
         var openWriteFile = (permissions & 2L) == 2L
-          ? model.fileSystem.OpenFile(path)
+          ? model.VFS.OpenFile(path)
           : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(NoWriteStream.Instance);
 
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(
@@ -274,7 +274,7 @@ namespace FileQuickie
         // read-write mode the same path is opened twice, and OpenFile has to allow two concurrent
         // handles on one file.
         var openReadFile = (permissions & 1L) == 1L
-          ? model.fileSystem.OpenFile(path)
+          ? model.VFS.OpenFile(path)
           : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(NoReadStream.Instance);
 
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(

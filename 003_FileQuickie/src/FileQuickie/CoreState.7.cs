@@ -87,7 +87,7 @@ namespace FileQuickie
 
             public override Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> Invoke(CoreTypes.CoreModel model)
             {
-                return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.StartCurrentTransfers, model.StartAllTransfers, model.CurrentTransfers, model.AllTransfers, model.ExplorerState, model.FilesToSend, model.FilesToDisplay, model.FileToPreview, model.LoginToken, model.TransferSignalRHub, model.ConfigBackend, model.ConfigSignalRHub, model.ConfigSIPSocket, false, model.TransferSIPWindow), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+                return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.Keys, model.peers, model.callbacks, model.bridgeState, model.bridgeSend, model.Dependencies, model.Name, model.connectingPeers, model.LoginToken, model.MappedPaths, model.MappedPathIds, model.Devices, model.VFS, false, model.ApiVersionCompatible), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
             }
 
             internal static readonly CoreState.ResetLoginInProgress Instance = new CoreState.ResetLoginInProgress();
@@ -350,7 +350,7 @@ namespace FileQuickie
 
             public override Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>> Invoke(CoreTypes.CoreModel model)
             {
-                return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.StartCurrentTransfers, model.StartAllTransfers, model.CurrentTransfers, model.AllTransfers, model.ExplorerState, model.FilesToSend, model.FilesToDisplay, model.FileToPreview, model.LoginToken, model.TransferSignalRHub, model.ConfigBackend, model.ConfigSignalRHub, model.ConfigSIPSocket, false, model.TransferSIPWindow), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
+                return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>>(new CoreTypes.CoreModel(model.Keys, model.peers, model.callbacks, model.bridgeState, model.bridgeSend, model.Dependencies, model.Name, model.connectingPeers, model.LoginToken, model.MappedPaths, model.MappedPathIds, model.Devices, model.VFS, false, model.ApiVersionCompatible), FSharpList<FSharpFunc<FSharpFunc<CoreTypes.CoreMsg, Unit>, Unit>>.Empty);
             }
 
             internal static readonly CoreState.ResetLoginInProgressOnError Instance = new CoreState.ResetLoginInProgressOnError();

@@ -149,7 +149,7 @@ namespace FileQuickie
       /// </summary>
       public override Tuple<T2, FSharpList<FSharpFunc<FSharpFunc<T3, T4>, T4>>> Invoke(T2 model)
       {
-        return new Tuple<T2, FSharpList<FSharpFunc<FSharpFunc<T3, T4>, T4>>>(new CoreModel(model.bgb, model.bgc, model.bgd, model.bge, model.bgf, model.bgg, model.bgh, model.bgi, model.bgj, model.bgk, model.bgl, model.bgm, model.bgn, false, model.bgp), FSharpList<FSharpFunc<FSharpFunc<T3, T4>, T4>>.Empty);
+        return new Tuple<T2, FSharpList<FSharpFunc<FSharpFunc<T3, T4>, T4>>>(new CoreModel(model.Keys, model.peers, model.callbacks, model.bridgeState, model.bridgeSend, model.Dependencies, model.Name, model.connectingPeers, model.LoginToken, model.MappedPaths, model.MappedPathIds, model.Devices, model.VFS, false, model.ApiVersionCompatible), FSharpList<FSharpFunc<FSharpFunc<T3, T4>, T4>>.Empty);
       }
 
       internal static readonly rn baa = new rn();

@@ -1,4 +1,4 @@
-using Dependencies;
+using FileQuickie.Dependencies;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
@@ -7,6 +7,7 @@ using Shared.BridgeMessages;
 using Shared.Client;
 using System;
 using System.Linq;
+using static FileQuickie.CoreTypes;
 
 namespace FileQuickie
 {
@@ -96,10 +97,10 @@ namespace FileQuickie
             var state = new CoreTypes.CoreModel(new KeyPair(privateKey, uriidOfPrivateKey, null, ""), peers, handlers, BridgeConnectionState.InitialState, null, dependencies, name, SetModule.Empty<string>(), null, mappedPaths, MapModule.OfArray((from arr in MapModule.ToArray(mappedPaths) select new Tuple<string, Guid>(arr.Item2, arr.Item1)).ToArray()), MapModule.Empty<Guid, Device>(), fileSystem, false, FSharpOption<bool>.None);
             // Gives the fixed mount paths their display names and icons, so the folder is shown as
             // "/My Devices" rather than the Guid path.
-            state.fileSystem.AddMountNormalizedPath("/8ddcca43-3362-48cb-b076-bdd604e05722", "/My Devices");
-            state.fileSystem.AddMountIconOverides("/8ddcca43-3362-48cb-b076-bdd604e05722", new IconOverrides(FSharpOption<Icon>.Some(Icon.Devices), null));
-            state.fileSystem.AddMountNormalizedPath("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", "/Shared With Me");
-            state.fileSystem.AddMountIconOverides("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", new IconOverrides(FSharpOption<Icon>.Some(Icon.Group), null));
+            state.VFS.AddMountNormalizedPath("/8ddcca43-3362-48cb-b076-bdd604e05722", "/My Devices");
+            state.VFS.AddMountIconOverides("/8ddcca43-3362-48cb-b076-bdd604e05722", new IconOverrides(FSharpOption<Icon>.Some(Icon.Devices), null));
+            state.VFS.AddMountNormalizedPath("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", "/Shared With Me");
+            state.VFS.AddMountIconOverides("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", new IconOverrides(FSharpOption<Icon>.Some(Icon.Group), null));
             // currentModel is assigned before the setup commands are built and before the peer
             // listener starts, so the code those commands run sees this model.
             currentModel = state;
@@ -113,7 +114,7 @@ namespace FileQuickie
                                                            Elmish.Cmd.OfAsync.result(startupMessage()),
                                                            Elmish.Cmd.OfAsync.result(peerListenerTask),
                                                            Fable.SignalR.Elmish.Cmd.SignalRModule.connect<ServerBridgeMsg, ClientBridgeMsg, CoreTypes.CoreMsg>(
-                                                               FuncConvert.FromFunc<BridgeHub, CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewHubEstablished),
+                                                               FuncConvert.FromFunc<BridgeHub, CoreTypes.CoreMsg>(CoreTypes.CoreMsg.NewRegisterHub),
                                                                FuncConvert.FromFunc<HubBuilder, HubBuilder>(configureHub))
                                                        }));
             return new Tuple<CoreTypes.CoreModel, FSharpList<FSharpFunc<BR, Unit>>>(state, setupCommands);

@@ -121,7 +121,7 @@ public static partial class CoreTypes {
         public override FSharpAsync<Unit> Invoke(Unit unitVar) {
             // The peer is asked to set the file's length by path. The local size changes only if
             // the peer answers true.
-            FSharpAsync<bool> computation = this.@this.peer.bfb.bet.Invoke(CoreTypes.PeerPathOperations.NewSetLength(this.@this.transferRequest.bfe, v));
+            FSharpAsync<bool> computation = this.@this.peer.bfb.bet.Invoke(CoreTypes.PeerPathOperations.NewSetLength(this.@this.transferRequest.path, v));
             FSharpFunc<bool, FSharpAsync<Unit>> binder = new CoreTypes.acb(this.@this, v);
             return AsyncPrimitives.MakeAsync<Unit>(new CoreTypes.acd(computation, binder));
         }
@@ -282,7 +282,7 @@ public static partial class CoreTypes {
             // handler of the request, so split answers add up against the same total.
             FSharpRef<int> fSharpRef = new FSharpRef<int>(0);
             FSharpTypeFunc fSharpTypeFunc = new CoreTypes.acf(this.buffer, this.offset, this.lockedPosition, this.count, item, fSharpRef);
-            CoreTypes.DownloadType dFile = this.@this.transferRequest.bff;
+            CoreTypes.DownloadType dFile = this.@this.transferRequest.downloadType;
             CoreTypes.DownloadType dFile1 = CoreTypes.DownloadType.Binary;
             // Only one handler is subscribed per read: binary replies for Binary transfers, text
             // replies otherwise. A reply arriving on the other event is not seen by this read.
@@ -450,7 +450,7 @@ public static partial class CoreTypes {
             numArray[6] = (byte)(this.@this.writtenSoFar >> 48 & (long)255);
             numArray[7] = (byte)(this.@this.writtenSoFar >> 56 & (long)255);
             FSharpFunc<byte[], FSharpAsync<Unit>> fSharpFunc;
-            CoreTypes.DownloadType dFile = this.@this.transferRequest.bff;
+            CoreTypes.DownloadType dFile = this.@this.transferRequest.downloadType;
             CoreTypes.DownloadType dFile1 = CoreTypes.DownloadType.Binary;
             // Binary transfers send the length bytes raw on the channel, and other transfers go
             // through the text sender, so the peer must be read in the same mode as the transfer

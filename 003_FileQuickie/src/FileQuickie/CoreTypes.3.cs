@@ -51,7 +51,7 @@ namespace FileQuickie
                 // Binary transfers send the raw chunk; other types send it as URI-safe base64
                 // text, so the header and payload are encoded together.
                 Func<byte[], FSharpAsync<Unit>> send;
-                if (transferRequest.DownloadType.Equals(DownloadType.Binary))
+                if (transferRequest.downloadType.Equals(DownloadType.Binary))
                     send = dc.SendPeerBinary;
                 else
                     send = (byte[] bytes) => this.dc.SendMsg(Security.ToURIBase64(bytes));
