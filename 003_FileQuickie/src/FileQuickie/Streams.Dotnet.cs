@@ -24,6 +24,27 @@ namespace FileQuickie {
             /// </summary>
             internal long _position;
 
+            public SystemStreamStream(Stream stream, FSharpOption<string> path) {
+                this.stream = stream;
+                this.path = path;
+            }
+
+            public override long Length => this.stream.Length;
+
+            public override long Position {
+                get => this.stream.CanSeek ? this.stream.Position : this._position;
+                // A stream that cannot seek keeps its running total, so a set is ignored.
+                set {
+                    if (this.stream.CanSeek) {
+                        this.stream.Position = value;
+                    }
+                }
+            }
+
+            public override void Close() {
+                this.stream.Close();
+            }
+
             public override FSharpAsync<Unit> SetLengthAsync(long v) {
                 // Delay defers SetLength until the async is run, so building the async has no side
                 // effect.
@@ -71,6 +92,39 @@ namespace FileQuickie {
         [Serializable]
         [CompilationMapping(SourceConstructFlags.ObjectType)]
         public class IStreamWrapper : Stream {
+
+            public IStreamWrapper(Streams.IStream stream) {
+                this.stream = stream;
+            }
+
+            public override bool CanRead => true;
+
+            public override bool CanSeek => true;
+
+            public override bool CanWrite => true;
+
+            public override long Length => this.stream.Length;
+
+            public override long Position {
+                get => this.stream.Position;
+                set => this.stream.Position = value;
+            }
+
+            public override void Flush() {
+                FSharpAsync.RunSynchronously(this.stream.FlushAsync(), null, null);
+            }
+
+            public override int Read(byte[] buffer, int offset, int count) {
+                return FSharpAsync.RunSynchronously(this.stream.ReadAsync(buffer, offset, count), null, null);
+            }
+
+            public override void SetLength(long value) {
+                FSharpAsync.RunSynchronously(this.stream.SetLengthAsync(value), null, null);
+            }
+
+            public override void Write(byte[] buffer, int offset, int count) {
+                FSharpAsync.RunSynchronously(this.stream.WriteAsync(buffer, offset, count), null, null);
+            }
 
             public override long Seek(long offset, SeekOrigin origin) {
                 switch (origin) {

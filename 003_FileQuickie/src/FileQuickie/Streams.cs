@@ -115,6 +115,8 @@ namespace FileQuickie
             return @this.sortedDownloadedRanges.GetRange(lower, upper - lower + 1).ToArray();
         }
 
+        internal static Tuple<long, int> ToDownloadRequest(long start, long end) => Tuple.Create(start, (int)(end - start));
+
         internal static FSharpAsync<Unit> ReadFromSource(CachedStream @this, int offset, byte[] buffer, long dOffset, int dCount) =>
             DelayAsync(() =>
             {
@@ -236,6 +238,54 @@ namespace FileQuickie
             public IStream CacheStream { get; }
             public IStream StreamToCache { get; }
 
+            public CachedStream(List<Tuple<long, long>> sortedDownloadedRanges, IStream cacheStream, IStream streamToCache)
+            {
+                this.sortedDownloadedRanges = SortedDownloadedRanges = sortedDownloadedRanges;
+                this.cacheStream = CacheStream = cacheStream;
+                this.streamToCache = StreamToCache = streamToCache;
+            }
+
+            public override long Length => streamToCache.Length;
+
+            public override long Position
+            {
+                get => position;
+                set => position = value;
+            }
+
+            // Both sides are resized, so bytes cut off and grown back read as zeros from either.
+            public override FSharpAsync<Unit> SetLengthAsync(long v) =>
+                TaskAsync(async () =>
+                {
+                    await RunAsync(streamToCache.SetLengthAsync(v));
+                    await RunAsync(cacheStream.SetLengthAsync(v));
+                });
+
+            // A write goes to the source and to the cache, so the written span counts as cached.
+            public override FSharpAsync<Unit> WriteAsync(byte[] buffer, int offset, int count) =>
+                TaskAsync(async () =>
+                {
+                    streamToCache.Position = position;
+                    await RunAsync(streamToCache.WriteAsync(buffer, offset, count));
+                    cacheStream.Position = position;
+                    await RunAsync(cacheStream.WriteAsync(buffer, offset, count));
+                    AddDownloadedRange(this, position + count);
+                    position += count;
+                });
+
+            public override FSharpAsync<Unit> FlushAsync() =>
+                TaskAsync(async () =>
+                {
+                    await RunAsync(streamToCache.FlushAsync());
+                    await RunAsync(cacheStream.FlushAsync());
+                });
+
+            public override void Close()
+            {
+                streamToCache.Close();
+                cacheStream.Close();
+            }
+
             public override FSharpAsync<int> ReadAsync(byte[] buffer, int offset, int count) =>
                 TaskAsync(async () =>
                 {
@@ -355,7 +405,7 @@ namespace FileQuickie
         {
             // The read is clamped to the bytes left. At or past the end this returns 0 without
             // changing position.
-            int readBytes = (int)Math.Min(@this.GetLength() - @this.position, count);
+            int readBytes = (int)Math.Max(0L, Math.Min(@this.GetLength() - @this.position, count));
             if (readBytes != 0)
             {
                 int intofBuckets = (int)(@this.position / @this.bucketSizeL);
@@ -491,6 +541,25 @@ namespace FileQuickie
             internal int bufCount = -1;
             internal long position;
 
+            public BufferedStream(IStream stream)
+            {
+                this.stream = stream;
+            }
+
+            public IStream StreamToBuffer => stream;
+
+            public override long Length => stream.Length;
+
+            public override long Position
+            {
+                get => position;
+                set => position = value;
+            }
+
+            public override FSharpAsync<Unit> SetLengthAsync(long v) => DelayAsync(() => stream.SetLengthAsync(v));
+            public override FSharpAsync<Unit> FlushAsync() => DelayAsync(() => stream.FlushAsync());
+            public override void Close() => stream.Close();
+
             public override FSharpAsync<int> ReadAsync(byte[] buffer, int offset, int count)
             {
                 long remaining = stream.Length - position;
@@ -543,6 +612,15 @@ namespace FileQuickie
         [Serializable]
         public partial class NullStream : IStream
         {
+            public override long Length => 0L;
+
+            public override long Position
+            {
+                get => 0L;
+                set { }
+            }
+
+            public override void Close() { }
             public override FSharpAsync<Unit> FlushAsync() => DelayAsync(Zero);
             public override FSharpAsync<Unit> SetLengthAsync(long v) => DelayAsync(Zero);
             public override FSharpAsync<int> ReadAsync(byte[] buffer, int offset, int count) => DelayAsync(() => Return(0));
@@ -555,6 +633,30 @@ namespace FileQuickie
             internal IStream outputStream;
             internal IStream inputStream;
             internal long position;
+
+            public CombinedStream(IStream outputStream, IStream inputStream)
+            {
+                this.outputStream = outputStream;
+                this.inputStream = inputStream;
+            }
+
+            // Reads see the input's length; length changes and flushes go to the output.
+            public override long Length => inputStream.Length;
+
+            public override long Position
+            {
+                get => position;
+                set => position = value;
+            }
+
+            public override FSharpAsync<Unit> SetLengthAsync(long v) => DelayAsync(() => outputStream.SetLengthAsync(v));
+            public override FSharpAsync<Unit> FlushAsync() => DelayAsync(() => outputStream.FlushAsync());
+
+            public override void Close()
+            {
+                outputStream.Close();
+                inputStream.Close();
+            }
 
             public override FSharpAsync<int> ReadAsync(byte[] buffer, int offset, int count) =>
                 TaskAsync(async () =>
@@ -583,6 +685,26 @@ namespace FileQuickie
         {
             internal Lazy<T> lazyStream;
 
+            public LazyStream(Lazy<T> lazyStream)
+            {
+                this.lazyStream = lazyStream;
+            }
+
+            public override long Length => lazyStream.Value.Length;
+
+            public override long Position
+            {
+                get => lazyStream.Value.Position;
+                set => lazyStream.Value.Position = value;
+            }
+
+            // A stream never opened is not opened just to be closed.
+            public override void Close()
+            {
+                if (lazyStream.IsValueCreated)
+                    lazyStream.Value.Close();
+            }
+
             public override FSharpAsync<Unit> FlushAsync() => DelayAsync(() => lazyStream.Value.FlushAsync());
             public override FSharpAsync<Unit> SetLengthAsync(long v) => DelayAsync(() => lazyStream.Value.SetLengthAsync(v));
             public override FSharpAsync<int> ReadAsync(byte[] buffer, int offset, int count) => DelayAsync(() => lazyStream.Value.ReadAsync(buffer, offset, count));
@@ -596,6 +718,28 @@ namespace FileQuickie
             internal int bucketSize;
             internal long bucketSizeL;
             internal long position;
+
+            public MemoryStream(int bucketSize, List<byte[]> buckets)
+            {
+                this.bucketSize = bucketSize;
+                bucketSizeL = bucketSize;
+                this.buckets = Buckets = buckets;
+            }
+
+            // Every bucket but the last is full.
+            internal long GetLength() =>
+                buckets.Count == 0 ? 0L : (buckets.Count - 1) * bucketSizeL + buckets[buckets.Count - 1].Length;
+
+            public override long Length => GetLength();
+
+            public override long Position
+            {
+                get => position;
+                set => position = value;
+            }
+
+            // The buckets are shared with the accessor's other streams, so closing keeps them.
+            public override void Close() { }
 
             internal void SetLength(long v)
             {
@@ -696,6 +840,16 @@ namespace FileQuickie
             internal long position;
 
             public byte[] Buffer { get; set; } = new byte[0];
+
+            public override long Length => Buffer.Length;
+
+            public override long Position
+            {
+                get => position;
+                set => position = value;
+            }
+
+            public override void Close() { }
 
             public override FSharpAsync<Unit> SetLengthAsync(long v) =>
                 DelayAsync(() =>
