@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using FSharp.Control;
+using IAsyncEnumerable = FSharp.Control.IAsyncEnumerable<System.Tuple<string, Shared.EntryMetadata>>;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Shared;
@@ -22,7 +23,7 @@ namespace FileQuickie.Dependencies
         FSharpAsync<Tuple<bool, bool>> EntryMaybeExists(string path);
         FSharpAsync<EntryMetadata> GetFileMetadata(string path);
         /// <summary>The entries of a folder by full path; the options narrow the listing (see Entries.shape).</summary>
-        IAsyncEnumerable<Tuple<string, EntryMetadata>> EnumerateEntries(string path, FSharpOption<string> search, FSharpOption<int> skip, FSharpOption<int> take,
+        IAsyncEnumerable EnumerateEntries(string path, FSharpOption<string> search, FSharpOption<int> skip, FSharpOption<int> take,
             FSharpOption<string> sortBy, FSharpOption<bool> descending);
         FSharpAsync<IStream> OpenFile(string path);
         FSharpAsync<Unit> MoveFile(string oldPath, string newPath);
@@ -39,7 +40,7 @@ namespace FileQuickie.Dependencies
         internal static string Join(string folder, string name) => folder.TrimEnd('/') + "/" + name;
 
         /// <summary>Entries whose name holds search, sorted by "name" (the default) or "size", then skip and take.</summary>
-        public static IAsyncEnumerable<Tuple<string, EntryMetadata>> shape(IEnumerable<Tuple<string, EntryMetadata>> entries, FSharpOption<string> search,
+        public static IAsyncEnumerable shape(IEnumerable<Tuple<string, EntryMetadata>> entries, FSharpOption<string> search,
             FSharpOption<int> skip, FSharpOption<int> take, FSharpOption<string> sortBy, FSharpOption<bool> descending)
         {
             var e = entries.Where(x => search == null || Config.nameFromPath(x.Item1).Contains(search.Value, StringComparison.OrdinalIgnoreCase));
@@ -139,7 +140,7 @@ namespace FileQuickie.Dependencies
             return fs == null ? Entries.Of<EntryMetadata>(() => throw new FileNotFoundException(path)) : fs.GetFileMetadata(rest);
         }
 
-        public IAsyncEnumerable<Tuple<string, EntryMetadata>> EnumerateEntries(string path, FSharpOption<string> search, FSharpOption<int> skip, FSharpOption<int> take,
+        public IAsyncEnumerable EnumerateEntries(string path, FSharpOption<string> search, FSharpOption<int> skip, FSharpOption<int> take,
             FSharpOption<string> sortBy, FSharpOption<bool> descending)
         {
             var folders = ChildFolders(path).Select(f => Tuple.Create(f, new EntryMetadata(0L)));
@@ -184,7 +185,7 @@ namespace FileQuickie
 
             public FSharpAsync<EntryMetadata> GetFileMetadata(string path) => Entries.Of(() => new EntryMetadata(new FileInfo(Full(path)).Length));
 
-            public IAsyncEnumerable<Tuple<string, EntryMetadata>> EnumerateEntries(string path, FSharpOption<string> search, FSharpOption<int> skip, FSharpOption<int> take,
+            public IAsyncEnumerable EnumerateEntries(string path, FSharpOption<string> search, FSharpOption<int> skip, FSharpOption<int> take,
                 FSharpOption<string> sortBy, FSharpOption<bool> descending) =>
                 Entries.shape(new DirectoryInfo(Full(path)).EnumerateFileSystemInfos().Select(i =>
                     Tuple.Create(Entries.Join(path, i.Name), new EntryMetadata(i is FileInfo f ? f.Length : 0L))), search, skip, take, sortBy, descending);
