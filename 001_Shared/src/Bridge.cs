@@ -49,7 +49,7 @@ namespace Shared.BridgeMessages
         public static class Tags
         {
             public const int ReceivedDescription = 0, NewPeer = 1, SendKeyPair = 2, BeginConnectToDevice = 3, SendSignedMessage = 4, InitialPeers = 5,
-                PeerDisconnected = 6, SendCandidate = 7, SendDescription = 8, BridgeConnected = 9, LocalGroupsResponse = 10, EncryptLocalGroup = 11;
+                PeerDisconnected = 6, SendCandidate = 7, SendDescription = 8, BridgeConnected = 9, LocalGroupsResponse = 10, EncryptLocalGroup = 11, ReceivedCandidate = 12;
         }
         private ClientBridgeMsg(int tag) : base(tag) { }
         public bool IsReceivedDescription => Tag == Tags.ReceivedDescription;
@@ -64,6 +64,7 @@ namespace Shared.BridgeMessages
         public bool IsBridgeConnected => Tag == Tags.BridgeConnected;
         public bool IsLocalGroupsResponse => Tag == Tags.LocalGroupsResponse;
         public bool IsEncryptLocalGroup => Tag == Tags.EncryptLocalGroup;
+        public bool IsReceivedCandidate => Tag == Tags.ReceivedCandidate;
 
         [CompilationMapping(SourceConstructFlags.UnionCase, 0)] public static ClientBridgeMsg NewReceivedDescription(PeerId item1, RTCSessionDescription item2) => new ReceivedDescription(item1, item2);
         [CompilationMapping(SourceConstructFlags.UnionCase, 1)] public static ClientBridgeMsg NewNewPeer(FSharpSet<Guid> item1, PeerId item2) => new NewPeer(item1, item2);
@@ -77,6 +78,7 @@ namespace Shared.BridgeMessages
         [CompilationMapping(SourceConstructFlags.UnionCase, 9)] public static ClientBridgeMsg NewBridgeConnected(BridgeConnectionState item) => new BridgeConnected(item);
         [CompilationMapping(SourceConstructFlags.UnionCase, 10)] public static ClientBridgeMsg NewLocalGroupsResponse(string publicKey, string encryptedGroupId) => new LocalGroupsResponse(publicKey, encryptedGroupId);
         [CompilationMapping(SourceConstructFlags.UnionCase, 11)] public static ClientBridgeMsg NewEncryptLocalGroup(string publicKey) => new EncryptLocalGroup(publicKey);
+        [CompilationMapping(SourceConstructFlags.UnionCase, 12)] public static ClientBridgeMsg NewReceivedCandidate(PeerId item1, string item2) => new ReceivedCandidate(item1, item2);
 
         public sealed class ReceivedDescription : ClientBridgeMsg
         {
@@ -138,6 +140,13 @@ namespace Shared.BridgeMessages
         {
             internal EncryptLocalGroup(string publicKey) : base(Tags.EncryptLocalGroup) { this.publicKey = publicKey; }
             [CompilationMapping(SourceConstructFlags.Field, 11, 0)] public string publicKey { get; }
+        }
+        /// <summary>A peer's ICE candidate (JSON, as in SendCandidate) relayed by the server; Item1 is the sender.</summary>
+        public sealed class ReceivedCandidate : ClientBridgeMsg
+        {
+            internal ReceivedCandidate(PeerId item1, string item2) : base(Tags.ReceivedCandidate) { Item1 = item1; Item2 = item2; }
+            [CompilationMapping(SourceConstructFlags.Field, 12, 0)] public PeerId Item1 { get; }
+            [CompilationMapping(SourceConstructFlags.Field, 12, 1)] public string Item2 { get; }
         }
     }
 

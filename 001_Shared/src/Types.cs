@@ -92,6 +92,7 @@ namespace Shared
     [Serializable, CompilationMapping(SourceConstructFlags.SumType)]
     public sealed class RegisterError : Union
     {
+        public static class Tags { public const int UserExists = 0; }
         private RegisterError() : base(0) { }
         [CompilationMapping(SourceConstructFlags.UnionCase, 0)] public static RegisterError UserExists { get; } = new();
     }
@@ -99,6 +100,7 @@ namespace Shared
     [Serializable, CompilationMapping(SourceConstructFlags.SumType)]
     public sealed class LoginError : Union
     {
+        public static class Tags { public const int InvalidCredentials = 0; }
         private LoginError() : base(0) { }
         [CompilationMapping(SourceConstructFlags.UnionCase, 0)] public static LoginError InvalidCredentials { get; } = new();
     }
