@@ -143,6 +143,27 @@ namespace FileQuickie
 			internal WebRTCNative.dc_on_ba_change onBufferedAmountChange;
 			internal void* cbPtr;
 
+			/// <summary>
+			/// The delegates are kept in fields because the native side holds only their function
+			/// pointers.
+			/// </summary>
+			public NDRTCDataChannel(NDRTCPeerConnection pc, void* dcPtr) : base(FuncConvert.FromAction<object>(_ => { }))
+			{
+				this.pc = pc;
+				this.dcPtr = dcPtr;
+				onStateChange = HandleStateChange;
+				onMessage = HandleMessage;
+				onBufferedAmountChange = HandleBufferedAmountChange;
+				cbPtr = WebRTCNative.registerDCCallbacks(dcPtr, onStateChange, onMessage, onBufferedAmountChange);
+			}
+
+			/// <summary>Strings go as UTF-8 text messages, byte arrays as binary ones.</summary>
+			public override void Send(object o)
+			{
+				byte[] bytes = o as byte[] ?? Encoding.UTF8.GetBytes((string)o);
+				WebRTCNative.sendDC(this.dcPtr, o is byte[], bytes, (IntPtr)bytes.Length);
+			}
+
 			public void Delete(void* pcPtr)
 			{
 				WebRTCNative.deleteDC(pcPtr, this.dcPtr);
@@ -280,6 +301,22 @@ namespace FileQuickie
 			internal FSharpFunc<RTCDataChannelBase, Unit> dataChannelOpened;
 			internal FSharpFunc<RTCPeerConnectionIceEvent, Unit> iceCandidateFound;
 			internal FSharpAsync<Unit> iceGathered;
+
+			public NDRTCPeerConnection()
+			{
+				dataChannels = new List<NDRTCDataChannel>();
+				mainCreator = MainCreator.NoMain;
+				connectionStateChanged = FuncConvert.FromAction<Unit>(_ => { });
+				dataChannelOpened = FuncConvert.FromAction<RTCDataChannelBase>(_ => { });
+				iceCandidateFound = FuncConvert.FromAction<RTCPeerConnectionIceEvent>(_ => { });
+				// The native layer reports no gathering state, so gathering counts as done.
+				iceGathered = ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
+				pco = WebRTCNative.createPeerConnection();
+				onIceCandidate = HandleIceCandidate;
+				onConnectionState = HandleConnectionStateChange;
+				onDatachannel = HandleDataChannel;
+				WebRTCNative.registerPCCallbacks(pco, onIceCandidate, onConnectionState, onDatachannel);
+			}
 
 			internal List<NDRTCDataChannel> dcs => this.dataChannels;
 			public MainCreator main
@@ -504,6 +541,15 @@ namespace FileQuickie
 		{
 			internal Sip.RTCDataChannel dataChannel;
 
+			public DRTCDataChannel(FSharpFunc<object, Unit> onMessage, Sip.RTCDataChannel dataChannel) : base(onMessage)
+			{
+				this.dataChannel = dataChannel;
+				dataChannel.onmessage += HandleMessage;
+				dataChannel.onopen += HandleOpen;
+				dataChannel.onerror += HandleError;
+				dataChannel.onclose += HandleClose;
+			}
+
 			/// <summary>
 			/// Accepts only byte arrays and strings; any other payload throws
 			/// MatchFailureException.
@@ -604,6 +650,20 @@ namespace FileQuickie
 			internal FSharpFunc<RTCDataChannelBase, Unit> dataChannelOpened;
 			internal FSharpFunc<RTCPeerConnectionIceEvent, Unit> iceCandidateFound;
 			internal FSharpAsync<Unit> iceGathered;
+
+			public DRTCPeerConnection()
+			{
+				connectionStateChanged = FuncConvert.FromAction<Unit>(_ => { });
+				dataChannelOpened = FuncConvert.FromAction<RTCDataChannelBase>(_ => { });
+				iceCandidateFound = FuncConvert.FromAction<RTCPeerConnectionIceEvent>(_ => { });
+				connection = new Sip.RTCPeerConnection();
+				connection.onconnectionstatechange += HandleConnectionStateChange;
+				connection.ondatachannel += HandleDataChannel;
+				connection.onicecandidate += HandleIceCandidate;
+				connection.onicecandidateerror += HandleIceCandidateError;
+				connection.onnegotiationneeded += HandleNegotiationNeeded;
+				iceGathered = cache(GatherIce());
+			}
 
 			internal FSharpFunc<RTCSessionDescription, Unit> AnswerSuccess
 			{
@@ -809,6 +869,60 @@ namespace FileQuickie
 			public delegate void on_ice_candidate(IntPtr sdpMid, int sdpMidIndex, IntPtr candidate);
 			public delegate void success_sdp(IntPtr p0);
 			public delegate void success_set_sdp();
+
+			/// <summary>
+			/// The native library (libwebrtcnative.so, webrtcnative.dll, libwebrtcnative.dylib). Its C
+			/// exports, cdecl, strings UTF-8 and NUL-terminated, booleans passed as int (0 or 1):
+			/// <code>
+			/// typedef void (*on_ice_candidate)(const char* sdpMid, int sdpMLineIndex, const char* candidate);
+			/// typedef void (*on_connection_state_change)(void);
+			/// typedef void (*on_datachannel)(void* dc);
+			/// typedef void (*dc_on_state_change)(int state);  /* 0 connecting, 1 open, 2 closing, 3 closed */
+			/// typedef void (*dc_on_message)(int isBinary, const void* data, size_t size);  /* data valid during the call */
+			/// typedef void (*dc_on_ba_change)(uint64_t bufferedAmount, uint64_t sent);
+			/// typedef void (*success_sdp)(const char* sdp);
+			/// typedef void (*failure_sdp)(void);
+			/// typedef void (*success_set_sdp)(void);
+			/// typedef void (*failure_set_sdp)(void);
+			///
+			/// void* createPeerConnection(void);
+			/// void  deletePeerConnection(void* pc);
+			/// void  registerPCCallbacks(void* pc, on_ice_candidate, on_connection_state_change, on_datachannel);
+			/// void  createOffer(void* pc, success_sdp, failure_sdp);
+			/// void  createAnswer(void* pc, success_sdp, failure_sdp);
+			/// void  setLocalDescription(void* pc, int isOffer, const char* sdp, success_set_sdp, failure_set_sdp);
+			/// void  setRemoteDescription(void* pc, int isOffer, const char* sdp, success_set_sdp, failure_set_sdp);
+			/// void  addIceCandidate(void* pc, const char* candidate, const char* sdpMid, int sdpMLineIndex);
+			/// void* createDataChannel(void* pc, const char* label, int ordered);
+			/// void* registerDCCallbacks(void* dc, dc_on_state_change, dc_on_message, dc_on_ba_change);  /* returns the registration */
+			/// void  unRegisterDCCallbacks(void* dc, void* registration);
+			/// void  sendDC(void* dc, int isBinary, const void* data, size_t size);  /* copies data */
+			/// void  closeDC(void* dc);
+			/// int   getDCReadyState(void* dc);  /* the dc_on_state_change codes */
+			/// const char* getDCLabel(void* dc);  /* owned by the library, valid while dc lives */
+			/// void  deleteDC(void* pc, void* dc);
+			/// </code>
+			/// A channel the other side opens arrives through on_datachannel. dc_on_ba_change follows every
+			/// change of the channel's unsent amount, sends included, so a low buffer is seen after each send.
+			/// </summary>
+			const string Lib = "webrtcnative";
+
+			[DllImport(Lib)] public static extern unsafe void* createPeerConnection();
+			[DllImport(Lib)] public static extern unsafe void deletePeerConnection(void* pc);
+			[DllImport(Lib)] public static extern unsafe void registerPCCallbacks(void* pc, on_ice_candidate onIceCandidate, on_connection_state_change onConnectionStateChange, on_datachannel onDatachannel);
+			[DllImport(Lib)] public static extern unsafe void createOffer(void* pc, success_sdp success, failure_sdp failure);
+			[DllImport(Lib)] public static extern unsafe void createAnswer(void* pc, success_sdp success, failure_sdp failure);
+			[DllImport(Lib)] public static extern unsafe void setLocalDescription(void* pc, bool isOffer, string sdp, success_set_sdp success, failure_set_sdp failure);
+			[DllImport(Lib)] public static extern unsafe void setRemoteDescription(void* pc, bool isOffer, string sdp, success_set_sdp success, failure_set_sdp failure);
+			[DllImport(Lib)] public static extern unsafe void addIceCandidate(void* pc, string candidate, string sdpMid, int sdpMLineIndex);
+			[DllImport(Lib)] public static extern unsafe void* createDataChannel(void* pc, string label, bool ordered);
+			[DllImport(Lib)] public static extern unsafe void* registerDCCallbacks(void* dc, dc_on_state_change onStateChange, dc_on_message onMessage, dc_on_ba_change onBufferedAmountChange);
+			[DllImport(Lib)] public static extern unsafe void unRegisterDCCallbacks(void* dc, void* registration);
+			[DllImport(Lib)] public static extern unsafe void sendDC(void* dc, bool isBinary, byte[] data, IntPtr size);
+			[DllImport(Lib)] public static extern unsafe void closeDC(void* dc);
+			[DllImport(Lib)] public static extern unsafe int getDCReadyState(void* dc);
+			[DllImport(Lib)] public static extern unsafe IntPtr getDCLabel(void* dc);
+			[DllImport(Lib)] public static extern unsafe void deleteDC(void* pc, void* dc);
 		}
 	}
 }
