@@ -118,6 +118,8 @@ public static partial class CoreTypes {
 
         public long v;
 
+        internal ace(CoreTypes.NetworkStream @this, long v) { this.@this = @this; this.v = v; }
+
         public override FSharpAsync<Unit> Invoke(Unit unitVar) {
             // The peer is asked to set the file's length by path. The local size changes only if
             // the peer answers true.
@@ -139,6 +141,8 @@ public static partial class CoreTypes {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         public Lazy<FSharpHandler<byte[]>> handler;
 
+        internal ach(CoreTypes.NetworkStream @this, Lazy<FSharpHandler<byte[]>> handler) { this.@this = @this; this.handler = handler; }
+
         public override Unit Invoke(Unit unitVar0) {
             ((IDelegateEvent<FSharpHandler<byte[]>>)this.@this.onBinMessageEvent.Publish).RemoveHandler(this.handler.Value);
             return null;
@@ -154,6 +158,8 @@ public static partial class CoreTypes {
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         public Lazy<FSharpHandler<byte[]>> handler;
+
+        internal aci(CoreTypes.NetworkStream @this, FSharpTypeFunc hFunc, Lazy<FSharpHandler<byte[]>> handler) { this.@this = @this; this.hFunc = hFunc; this.handler = handler; }
 
         internal void Invoke(object delegateArg0, byte[] delegateArg1) {
             FSharpTypeFunc typeFunc = this.hFunc;
@@ -175,6 +181,8 @@ public static partial class CoreTypes {
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         public Lazy<FSharpHandler<string>> handler;
+
+        internal ack(CoreTypes.NetworkStream @this, Lazy<FSharpHandler<string>> handler) { this.@this = @this; this.handler = handler; }
 
         public override Unit Invoke(Unit unitVar0) {
             ((IDelegateEvent<FSharpHandler<string>>)this.@this.onStrMessageEvent.Publish).RemoveHandler(this.handler.Value);
@@ -204,6 +212,10 @@ public static partial class CoreTypes {
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         public Lazy<FSharpHandler<string>> handler;
+
+        internal acl(CoreTypes.NetworkStream @this, byte[] buffer, int offset, long lockedPosition, int count, FSharpFunc<Unit, Unit> success, FSharpRef<int> totalDownloaded, Lazy<FSharpHandler<string>> handler) {
+            this.@this = @this; this.buffer = buffer; this.offset = offset; this.lockedPosition = lockedPosition; this.count = count; this.success = success; this.totalDownloaded = totalDownloaded; this.handler = handler;
+        }
 
         internal void Invoke(object sender, string str) {
             // Text replies carry base64 in URI form. A reply that does not decode is dropped
@@ -237,6 +249,10 @@ public static partial class CoreTypes {
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         public Lazy<FSharpHandler<string>> handler;
 
+        internal acm(CoreTypes.NetworkStream @this, byte[] buffer, int offset, long lockedPosition, int count, FSharpFunc<Unit, Unit> success, FSharpRef<int> totalDownloaded, Lazy<FSharpHandler<string>> handler) {
+            this.@this = @this; this.buffer = buffer; this.offset = offset; this.lockedPosition = lockedPosition; this.count = count; this.success = success; this.totalDownloaded = totalDownloaded; this.handler = handler;
+        }
+
         public override FSharpHandler<string> Invoke(Unit unitVar) {
             return new FSharpHandler<string>(new CoreTypes.acl(this.@this, this.buffer, this.offset, this.lockedPosition, this.count, this.success, this.totalDownloaded, this.handler).Invoke);
         }
@@ -251,6 +267,8 @@ public static partial class CoreTypes {
 
         [DebuggerBrowsable(DebuggerBrowsableState.Never)]
         public Lazy<FSharpHandler<byte[]>> handler;
+
+        internal acj(CoreTypes.NetworkStream @this, FSharpTypeFunc hFunc, Lazy<FSharpHandler<byte[]>> handler) { this.@this = @this; this.hFunc = hFunc; this.handler = handler; }
 
         public override FSharpHandler<byte[]> Invoke(Unit unitVar) {
             return new FSharpHandler<byte[]>(new CoreTypes.aci(this.@this, this.hFunc, this.handler).Invoke);
@@ -433,9 +451,21 @@ public static partial class CoreTypes {
         public int offset;
 
         public int count;
+
+        internal acv(CoreTypes.NetworkStream @this, byte[] buffer, int offset, int count) { this.@this = @this; this.buffer = buffer; this.offset = offset; this.count = count; }
+
+        /// <summary>Asks the peer for the range from the position, clamped to the size, and ends when it has all arrived.</summary>
+        public override FSharpAsync<int> Invoke(Unit unitVar) {
+            long lockedPosition = this.@this.position;
+            long endL = Math.Min(lockedPosition + count, this.@this.size);
+            FSharpAsync<Unit> computation1 = endL > lockedPosition
+                ? FSharpAsync.FromContinuations(new CoreTypes.acn { @this = this.@this, buffer = buffer, offset = offset, lockedPosition = lockedPosition, count = (int)(endL - lockedPosition) })
+                : CoreTypes.acp.bfq.Invoke(null);
+            return AsyncPrimitives.MakeAsync<int>(new CoreTypes.acu(computation1, new CoreTypes.acs { @this = this.@this, lockedPosition = lockedPosition, endL = endL }));
+        }
     }
 
-    internal sealed partial class aca : FSharpFunc<Unit, FSharpAsync<Unit>> {
+    internal sealed partial class FlushAsyncBody : FSharpFunc<Unit, FSharpAsync<Unit>> {
 
         public override FSharpAsync<Unit> Invoke(Unit unitVar) {
             // The written length goes out as 8 bytes, least significant first; e.g. 300 becomes 2C
@@ -457,20 +487,20 @@ public static partial class CoreTypes {
             // request.
             if (object.Equals(dFile, dFile1)) {
                 RTCDataChannelBase rTCDataChannelBase = this.@this.dc;
-                CoreTypes.abq binarySender = new CoreTypes.abq(rTCDataChannelBase);
+                CoreTypes.SendBinaryFunc binarySender = new CoreTypes.SendBinaryFunc(rTCDataChannelBase);
                 fSharpFunc = binarySender;
             } else {
-                CoreTypes.abr textSender = new CoreTypes.abr(this.@this);
+                CoreTypes.SendBase64Func textSender = new CoreTypes.SendBase64Func(this.@this);
                 fSharpFunc = textSender;
             }
             FSharpFunc<byte[], FSharpAsync<Unit>> item = fSharpFunc;
             // The wait for a text reply is started as a child before anything is sent, so a reply
             // that arrives quickly is not missed. A timeout of -1 means it waits with no time
             // limit.
-            FSharpAsync<object> fSharpAsyncSingleton = Event.waitWithTimeout<string, object>(CoreTypes.abs.bfm, -1, this.@this.onStrMessageEvent.Publish, CoreTypes.abt.bfn);
+            FSharpAsync<object> fSharpAsyncSingleton = Event.waitWithTimeout<string, object>(CoreTypes.ParseControlMessage.@delegate, -1, this.@this.onStrMessageEvent.Publish, CoreTypes.IdentityUnit.@delegate);
             FSharpAsync<FSharpAsync<object>> fSharpAsyncSingleton1 = FSharpAsync.StartChild<object>(fSharpAsyncSingleton, null);
-            CoreTypes.aby continuation = new CoreTypes.aby(this.@this, numArray, item);
-            return AsyncPrimitives.MakeAsync<Unit>(new CoreTypes.abz(fSharpAsyncSingleton1, continuation));
+            CoreTypes.SendThenAwaitFlushResponse continuation = new CoreTypes.SendThenAwaitFlushResponse(this.@this, numArray, item);
+            return AsyncPrimitives.MakeAsync<Unit>(new CoreTypes.BindFlushResponseWaiter(fSharpAsyncSingleton1, continuation));
         }
     }
 
@@ -483,6 +513,8 @@ public static partial class CoreTypes {
         public CoreTypes.NetworkStream @this;
 
         public long v;
+
+        internal acb(CoreTypes.NetworkStream @this, long v) { this.@this = @this; this.v = v; }
 
         /// <summary>
         /// If the peer refuses, the local size stays as it was, and the caller is not told.

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Fable.Remoting.DotnetClient;
 using Shared;
 using SIPSorcery.Net;
-using SIPSorcery.Media;
 
 namespace FileQuickie
 {

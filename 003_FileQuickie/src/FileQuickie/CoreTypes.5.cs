@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using Fable.Remoting.DotnetClient;
 using Microsoft.FSharp.Collections;
 using Microsoft.FSharp.Control;
@@ -296,6 +297,96 @@ namespace FileQuickie
             void Dispatch(TMsg msg);
             /// <summary>(old model, new model, the message between them), for each message applied.</summary>
             IObservable<Tuple<TModel, TModel, TMsg>> Events { get; }
+        }
+
+        public partial class NetworkStream
+        {
+            /// <summary>A stream of size bytes over dc, the channel the transfer was asked for on.</summary>
+            public NetworkStream(TransferRequest transferRequest, Peer peer, WebRTC.RTCDataChannelBase dc, long size)
+            {
+                this.transferRequest = transferRequest; this.peer = peer; this.dc = dc; this.size = size;
+                onStrMessageEvent = new FSharpEvent<string>();
+                onBinMessageEvent = new FSharpEvent<byte[]>();
+                events = new FSharpEvent<NetworkEvent>().Publish;
+                dc.OnMessage = new MessageRouter(this);
+            }
+
+            System.Threading.Tasks.Task readRemote(int offset, byte[] buffer, long readPosition, int readLength) =>
+                FSharpAsync.StartAsTask(FSharpAsync.FromContinuations(new acn { @this = this, buffer = buffer, offset = offset, lockedPosition = readPosition, count = readLength }), null, null);
+
+            System.Threading.Tasks.Task<int> readAsync(long readPosition, long readEnd)
+            {
+                position = readEnd;
+                return System.Threading.Tasks.Task.FromResult((int)(readEnd - readPosition));
+            }
+        }
+
+        /// <summary>
+        /// Copies one chunk of a range read (an 8-byte little-endian file position, then the bytes) to its place in buffer;
+        /// once count bytes have arrived, removes the handler and reports success.
+        /// </summary>
+        internal static void bdp<T>(int offset, byte[] buffer, long lockedPosition, int count, FSharpFunc<Unit, Unit> success, FSharpRef<int> totalDownloaded,
+            FSharpFunc<Unit, Unit> removeHandler, T sender, byte[] bytes)
+        {
+            if (bytes.Length < 8) return;
+            var at = BitConverter.ToInt64(bytes, 0) - lockedPosition;
+            if (at < 0 || at >= count) return;
+            var length = (int)Math.Min(bytes.Length - 8, count - at);
+            Array.Copy(bytes, 8, buffer, offset + at, length);
+            totalDownloaded.contents += length;
+            if (totalDownloaded.contents < count) return;
+            removeHandler.Invoke(null);
+            success.Invoke(null);
+        }
+
+        public static class Event
+        {
+            /// <summary>The first value of evt that choose keeps; after timeoutMs (-1: never) onTimeout runs and the wait fails.</summary>
+            public static FSharpAsync<U> waitWithTimeout<T, U>(FSharpFunc<T, FSharpOption<U>> choose, int timeoutMs, IEvent<FSharpHandler<T>, T> evt, FSharpFunc<Unit, Unit> onTimeout) =>
+                ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<U>>(_ =>
+                {
+                    var found = new System.Threading.Tasks.TaskCompletionSource<U>(System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+                    FSharpHandler<T> handler = null;
+                    handler = new FSharpHandler<T>((o, v) =>
+                    {
+                        var chosen = choose.Invoke(v);
+                        if (chosen != null && found.TrySetResult(chosen.Value)) evt.RemoveHandler(handler);
+                    });
+                    evt.AddHandler(handler);
+                    if (timeoutMs >= 0)
+                        System.Threading.Tasks.Task.Delay(timeoutMs).ContinueWith(t =>
+                        {
+                            evt.RemoveHandler(handler);
+                            if (!found.Task.IsCompleted) { onTimeout.Invoke(null); found.TrySetException(new TimeoutException()); }
+                        });
+                    return FSharpAsync.AwaitTask(found.Task);
+                }));
+        }
+
+        public partial class UploadProgress
+        {
+            public sealed class Zipping(double percent, string currentFile) : UploadProgress
+            {
+                public double Percent => percent;
+                public string CurrentFile => currentFile;
+            }
+            public sealed class Uploading(double percent, long bps) : UploadProgress
+            {
+                public double Percent => percent;
+                public long Bps => bps;
+            }
+
+            static int CompareUploadProgress(UploadProgress a, UploadProgress b, IComparer comp) =>
+                a is Zipping za && b is Zipping zb
+                    ? (za.Percent.CompareTo(zb.Percent) is var c and not 0 ? c : string.CompareOrdinal(za.CurrentFile, zb.CurrentFile))
+                    : (((Uploading)a).Percent.CompareTo(((Uploading)b).Percent) is var d and not 0 ? d : ((Uploading)a).Bps.CompareTo(((Uploading)b).Bps));
+            static int CompareUploadProgress(IComparer comp, UploadProgress a, UploadProgress b, IComparer x) => CompareUploadProgress(a, b, comp);
+
+            public bool Equals(UploadProgress other) => other is not null && Tag == other.Tag && CompareUploadProgress(this, other, null) == 0;
+            public override bool Equals(object obj) => Equals(obj as UploadProgress);
+            public bool Equals(object obj, IEqualityComparer comp) => Equals(obj as UploadProgress);
+            public override int GetHashCode() => this is Zipping z ? HashCode.Combine(0, z.Percent, z.CurrentFile) : HashCode.Combine(1, ((Uploading)this).Percent, ((Uploading)this).Bps);
+            public int GetHashCode(IEqualityComparer comp) => GetHashCode();
         }
 
         [Serializable] public sealed class NetworkEvent { }

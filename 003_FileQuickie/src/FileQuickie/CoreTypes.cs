@@ -427,7 +427,7 @@ public static partial class CoreTypes
 	/// </summary>
 	[Serializable]
 	[Microsoft.FSharp.Core.CompilationMapping(Microsoft.FSharp.Core.SourceConstructFlags.ObjectType)]
-	public class NetworkStream : IStream
+	public partial class NetworkStream : IStream
 	{
 		internal TransferRequest transferRequest;
 
@@ -464,7 +464,7 @@ public static partial class CoreTypes
 		public override FSharpAsync<Unit> SetLengthAsync(long v)
 		{
 			return Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay((Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit,
-				Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>)(object)new SetLengthAsyncBody(this, v));
+				Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>)(object)new ace(this, v));
 		}
 
 		public override long Position
@@ -485,7 +485,7 @@ public static partial class CoreTypes
 		{
 			return
 				Microsoft.FSharp.Core.ExtraTopLevelOperators.DefaultAsyncBuilder.Delay((Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit,
-					Microsoft.FSharp.Control.FSharpAsync<int>>)(object)new ReadAsyncBody(this, buffer, offset, count));
+					Microsoft.FSharp.Control.FSharpAsync<int>>)(object)new acv(this, buffer, offset, count));
 		}
 
 		public override FSharpAsync<Unit> WriteAsync(byte[] buffer, int offset, int count)
@@ -513,6 +513,8 @@ public static partial class CoreTypes
 	{
 		[System.Diagnostics.DebuggerBrowsable(System.Diagnostics.DebuggerBrowsableState.Never)]
 		public NetworkStream @this;
+
+		internal MessageRouter(NetworkStream @this) { this.@this = @this; }
 
 		public override Unit Invoke(object msg)
 		{
@@ -559,6 +561,8 @@ public static partial class CoreTypes
 	Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>
 	{
 		public NetworkStream @this;
+
+		internal SendBase64Func(NetworkStream @this) { this.@this = @this; }
 
 		public override FSharpAsync<Unit> Invoke(byte[] bytes)
 		{
@@ -636,6 +640,8 @@ public static partial class CoreTypes
 	{
 		public NetworkStream @this;
 
+		internal ResetWrittenSoFar(NetworkStream @this) { this.@this = @this; }
+
 		public override FSharpAsync<Unit> Invoke(Unit unit)
 		{
 			// writtenSoFar is cleared only here. Nothing in the shown code locks it, so a
@@ -677,6 +683,8 @@ public static partial class CoreTypes
 		public NetworkStream @this;
 
 		public FSharpAsync<object> waitForFlushResponse;
+
+		internal AwaitFlushResponseThenReset(NetworkStream @this, FSharpAsync<object> waitForFlushResponse) { this.@this = @this; this.waitForFlushResponse = waitForFlushResponse; }
 
 		public override FSharpAsync<Unit> Invoke(Unit unit)
 		{
@@ -725,6 +733,8 @@ public static partial class CoreTypes
 
 		public FSharpFunc<byte[], FSharpAsync<Unit>> send;
 
+		internal SendThenAwaitFlushResponse(NetworkStream @this, byte[] tBuf, FSharpFunc<byte[], FSharpAsync<Unit>> send) { this.@this = @this; this.tBuf = tBuf; this.send = send; }
+
 		/// <summary>
 		/// Build the per-chunk step. The send is started first, then the caller's flush-response
 		/// wait. Only after that wait completes is writtenSoFar cleared, so the counter always
@@ -772,5 +782,13 @@ public static partial class CoreTypes
 	Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>
 	{
 		public NetworkStream @this;
+
+		internal FlushAsyncBody(NetworkStream @this) { this.@this = @this; }
+	}
+
+	[Serializable]
+	internal sealed class WriteAsyncBody(NetworkStream @this, byte[] buffer, int offset, int count) : FSharpFunc<Unit, FSharpAsync<Unit>>
+	{
+		public override FSharpAsync<Unit> Invoke(Unit unit) => FSharpAsync.AwaitTask(@this.AsyncWrite(buffer, offset, count));
 	}
 }
