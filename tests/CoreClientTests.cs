@@ -1,0 +1,51 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using FileQuickie;
+using Microsoft.FSharp.Collections;
+using Microsoft.FSharp.Core;
+using Xunit;
+using Cmd = Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<int, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>;
+
+public class CoreClientTests
+{
+    [Fact]
+    public void FileStorageKeepsValuesAcrossAReload()
+    {
+        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
+        var storage = CoreTypes.createFileStringStorage(path);
+        Assert.Null(storage.load.Invoke("Name"));
+        FSharpFunc<string, string>.InvokeFast(storage.save, "Name", "Laptop");
+        var key = storage.CreateOrGetPrivateKey();
+        var reloaded = CoreTypes.createFileStringStorage(path);
+        Assert.Equal("Laptop", reloaded.load.Invoke("Name"));
+        Assert.Equal(key, reloaded.CreateOrGetPrivateKey());
+        reloaded.Clear.Invoke(null);
+        Assert.Null(CoreTypes.createFileStringStorage(path).load.Invoke("Name"));
+    }
+
+    [Fact]
+    public void ClientAppliesMessagesInOrderRunsCommandsAndPublishesEvents()
+    {
+        // The model is the list of messages seen; message 1 asks, through a command, for message 10.
+        static Cmd one(Action<FSharpFunc<int, Unit>> run) => ListModule.Singleton(FuncConvert.FromAction(run));
+        var events = new List<Tuple<string, string, int>>();
+        var disposed = 0;
+        var client = CoreClient.createCoreClient<string, string, int>("start",
+            FuncConvert.FromFunc<string, Tuple<string, Cmd>>(d => Tuple.Create(d, one(dispatch => dispatch.Invoke(1)))),
+            FuncConvert.FromFunc<int, string, Tuple<string, Cmd>>((msg, model) =>
+                Tuple.Create(model + "," + msg, msg == 1 ? one(dispatch => dispatch.Invoke(10)) : Cmd.Empty)),
+            FuncConvert.FromAction<string>(_ => disposed++));
+        Microsoft.FSharp.Control.CommonExtensions.AddToObservable(client.Events, FuncConvert.FromAction<Tuple<string, string, int>>(e => { lock (events) events.Add(e); }));
+        SpinWait.SpinUntil(() => client.Model == "start,1,10", 5000);
+        client.Dispatch(2);
+        client.Dispatch(3);
+        SpinWait.SpinUntil(() => client.Model.Split(',').Length == 5, 5000);
+        Assert.Equal("start,1,10,2,3", client.Model);
+        lock (events) Assert.Contains(Tuple.Create("start,1,10,2", "start,1,10,2,3", 3), events);
+        client.Dispose();
+        client.Dispose();
+        Assert.Equal(1, disposed);
+    }
+}
