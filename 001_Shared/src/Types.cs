@@ -52,8 +52,10 @@ namespace Shared
     [Serializable, CompilationMapping(SourceConstructFlags.RecordType)]
     public sealed class ShareMember
     {
-        public ShareMember(Member member) { Member = member; }
+        public ShareMember(Member member, long permissions) { Member = member; Permissions = permissions; }
         [CompilationMapping(SourceConstructFlags.Field, 0)] public Member Member { get; }
+        /// <summary>Bit 1: the member may read the share; bit 2: write it.</summary>
+        [CompilationMapping(SourceConstructFlags.Field, 1)] public long Permissions { get; }
     }
 
     /// <summary>What a listing or a share says of an entry; Size is the file's length in bytes.</summary>

@@ -69,7 +69,7 @@ namespace Server
         {
             var (user, _) = Authorized(token);
             var id = Guid.NewGuid();
-            var members = FSharpList<ShareMember>.Cons(new ShareMember(new Member(user)), FSharpList<ShareMember>.Empty);
+            var members = FSharpList<ShareMember>.Cons(new ShareMember(new Member(user), 3L), FSharpList<ShareMember>.Empty);
             lock (gate) shares[id] = (user, name, metadata, members);
             return Tuple.Create(id, members);
         }

@@ -22,7 +22,7 @@ namespace FileQuickie
             return FSharpFunc<FSharpFunc<a, Unit>, Unit>.FromConverter(dispatch =>
             {
                 // create an API based on our Peer
-                var api = PeerAPI.buildApi(peer, coreClientProxy, dispatch);
+                var api = PeerAPI.buildApi(peer, Startup.CoreState.client, dispatch);
 
                 // decode to the IPeerAPI's method's first argument type
                 var decodeResult =

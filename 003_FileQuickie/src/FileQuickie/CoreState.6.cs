@@ -69,13 +69,13 @@ namespace FileQuickie
         // Binary downloads send raw chunks; any other download type goes through SendCompatible
         // instead.
         var send = transferRequest.downloadType.Equals((object)CoreTypes.DownloadType.Binary, LanguagePrimitives.GenericEqualityComparer)
-          ? (FSharpFunc<byte[], FSharpAsync<Unit>>)new SendBinary(dataChannel)
-          : new SendCompatible(dataChannel);
+          ? sendBinaryAsync(dataChannel)
+          : sendStringAsync(dataChannel);
 
         // StartChild begins listening for the channel close right away and hands back an async
         // that only waits for that result. A close that happens while paths are resolved or files
         // are opened is therefore still seen.
-        var waitForClose = FSharpAsync.StartChild(FSharpAsync.FromContinuations(new AwaitChannelClose(dataChannel)), null);
+        var waitForClose = FSharpAsync.StartChild(onclose(dataChannel), null);
 
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(
           waitForClose,
@@ -175,7 +175,7 @@ namespace FileQuickie
         // steps below run the same way for read-only transfers.
         var openWriteFile = (permissions & 2L) == 2L
           ? model.VFS.OpenFile(path)
-          : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(NoWriteStream.Instance);
+          : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(np.azo);
 
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(
           openWriteFile,
@@ -258,28 +258,28 @@ namespace FileQuickie
 
       public override FSharpAsync<Unit> Invoke(Streams.IStream writeFileStream) {
         // Prevent disk IO contention with a FIFO write queue
-        var writeProcessor = FSharpMailboxProcessor<byte[]>.Start(new WriteLoop(dataChannel, totalBytesRead, writeFileStream), null);
+        var writeProcessor = FSharpMailboxProcessor<byte[]>.Start(new nn(dataChannel, totalBytesRead, writeFileStream), null);
 
         // The mailbox is disposed before the write stream. Chunks still queued when the transfer
         // ends may therefore be dropped rather than written.
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Using(
           writeProcessor,
-          new OpenTransferStream(dataChannel, model, transferRequest, send, waitForClose, requestId, peer, permissions, path, totalBytesRead, totalBytesWritten, startTime));
+          new WriteProcessorBody(dataChannel, model, transferRequest, send, waitForClose, requestId, peer, permissions, path, totalBytesRead, totalBytesWritten, startTime));
       }
     }
 
-    internal sealed partial class OpenTransferStream : FSharpFunc<FSharpMailboxProcessor<byte[]>, FSharpAsync<Unit>> {
+    internal sealed partial class WriteProcessorBody : FSharpFunc<FSharpMailboxProcessor<byte[]>, FSharpAsync<Unit>> {
       public override FSharpAsync<Unit> Invoke(FSharpMailboxProcessor<byte[]> writeProcessor) {
         // The read stream is opened only after the write stream and the write queue exist. So in
         // read-write mode the same path is opened twice, and OpenFile has to allow two concurrent
         // handles on one file.
         var openReadFile = (permissions & 1L) == 1L
           ? model.VFS.OpenFile(path)
-          : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(NoReadStream.Instance);
+          : ExtraTopLevelOperators.DefaultAsyncBuilder.Delay(np.azo);
 
         return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(
           openReadFile,
-          new RunTransfer(dataChannel, transferRequest, send, waitForClose, requestId, peer, totalBytesRead, totalBytesWritten, startTime, writeProcessor));
+          withReadFileStream(dataChannel, transferRequest, send, waitForClose, requestId, peer, totalBytesRead, totalBytesWritten, startTime, writeProcessor));
       }
     }
 

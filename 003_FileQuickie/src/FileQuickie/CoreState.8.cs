@@ -15,7 +15,7 @@ namespace FileQuickie
 {
   public static partial class CoreState
   {
-    internal sealed partial class ri : FSharpFunc<T, FSharpAsync<T3>>
+    internal sealed partial class RegisterWithDevice : FSharpFunc<T, FSharpAsync<T3>>
     {
       /// <summary>
       /// Runs once a device exists: sends the register model and device to the server, then hands
@@ -24,11 +24,11 @@ namespace FileQuickie
       public override FSharpAsync<T3> Invoke(T device)
       {
         FSharpAsync<FSharpResult<TokenResult, FSharpList<RegisterError>>> a = CoreTypes.API.Register.Invoke(new Tuple<T1, T>(registerModel, device));
-        FSharpFunc<FSharpResult<TokenResult, FSharpList<RegisterError>>, FSharpAsync<T3>> b = new rg(model, onSuccess, onFail);
+        FSharpFunc<FSharpResult<TokenResult, FSharpList<RegisterError>>, FSharpAsync<T3>> b = new HandleRegisterResult(model, onSuccess, onFail);
 
         // The call is not made here; MakeAsync defers it until the returned async is started, and
         // then binds the server result into rg.
-        return AsyncPrimitives.MakeAsync(new rh(a, b));
+        return AsyncPrimitives.MakeAsync(new BindRegisterResult(a, b));
       }
     }
 
@@ -82,7 +82,7 @@ namespace FileQuickie
       {
         FSharpAsync<T> a = FileQuickie.CoreState.generateDevice(model);
 
-        FSharpFunc<T, FSharpAsync<T3>> b = new ri(model, registerModel, onSuccess, onFail);
+        FSharpFunc<T, FSharpAsync<T3>> b = new RegisterWithDevice(model, registerModel, onSuccess, onFail);
 
         // Order matters: the device must be generated before ri can send it, so ri is the binder
         // and never runs on its own.

@@ -101,9 +101,9 @@ namespace FileQuickie
             state.VFS.AddMountIconOverides("/8ddcca43-3362-48cb-b076-bdd604e05722", new IconOverrides(FSharpOption<Icon>.Some(Icon.Devices), null));
             state.VFS.AddMountNormalizedPath("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", "/Shared With Me");
             state.VFS.AddMountIconOverides("/e6a7bfe6-74ce-4d55-9811-1286e53230f3", new IconOverrides(FSharpOption<Icon>.Some(Icon.Group), null));
-            // currentModel is assigned before the setup commands are built and before the peer
+            // The module's state is assigned before the setup commands are built and before the peer
             // listener starts, so the code those commands run sees this model.
-            currentModel = state;
+            Startup.CoreState.state = state;
             FSharpAsync<CoreTypes.CoreMsg> peerListenerTask = listenForPeers(dependencies, privateKey);
             Console.Out.WriteLine($"Server: {Config.server}");
             // Starts file watching, the start-up message, the peer listener and the hub connection

@@ -156,15 +156,18 @@ namespace FileQuickie
         [Serializable, CompilationMapping(SourceConstructFlags.RecordType)]
         public sealed class Peer
         {
-            public Peer(PeerId deviceId, FSharpSet<Guid> groups, WebRTC.IRTCPeerConnection connection, IPeerAPI bfb)
+            public Peer(PeerId deviceId, FSharpSet<Guid> groups, WebRTC.IRTCPeerConnection connection, WebRTC.RTCDataChannelBase main, IPeerAPI bfb)
             {
-                DeviceId = deviceId; Groups = groups; Connection = connection; this.bfb = bfb;
+                DeviceId = deviceId; Groups = groups; Connection = connection; Main = main; this.bfb = bfb;
             }
             [CompilationMapping(SourceConstructFlags.Field, 0)] public PeerId DeviceId { get; }
+            /// <summary>The groups (users) the peer belongs to.</summary>
             [CompilationMapping(SourceConstructFlags.Field, 1)] public FSharpSet<Guid> Groups { get; }
             [CompilationMapping(SourceConstructFlags.Field, 2)] public WebRTC.IRTCPeerConnection Connection { get; }
+            /// <summary>The channel labelled main, which carries the peer calls, once it is open.</summary>
+            [CompilationMapping(SourceConstructFlags.Field, 3)] public WebRTC.RTCDataChannelBase Main { get; }
             /// <summary>The peer's calls, once BuildApi has made them.</summary>
-            [CompilationMapping(SourceConstructFlags.Field, 3)] public IPeerAPI bfb { get; }
+            [CompilationMapping(SourceConstructFlags.Field, 4)] public IPeerAPI bfb { get; }
         }
 
         /// <summary>A file transfer a peer asks for on a data channel of its own.</summary>
@@ -225,8 +228,24 @@ namespace FileQuickie
         [Serializable, CompilationMapping(SourceConstructFlags.RecordType)]
         public sealed class IPeerAPI
         {
-            public IPeerAPI(FSharpFunc<PeerPathOperations, FSharpAsync<bool>> bet) { this.bet = bet; }
+            public IPeerAPI(FSharpFunc<PeerPathOperations, FSharpAsync<bool>> bet, FSharpFunc<Unit, FSharpAsync<string>> Name,
+                FSharpFunc<string, FSharpAsync<Tuple<bool, bool>>> EntryMaybeExists, FSharpFunc<string, FSharpAsync<EntryMetadata>> GetFileMetadata,
+                FSharpFunc<string, FSharpAsync<Tuple<string, EntryMetadata>[]>> EnumerateEntries, FSharpFunc<Tuple<string, string>, FSharpAsync<bool>> MoveFile,
+                FSharpFunc<string, FSharpAsync<bool>> CreateFile)
+            {
+                this.bet = bet; this.Name = Name; this.EntryMaybeExists = EntryMaybeExists; this.GetFileMetadata = GetFileMetadata;
+                this.EnumerateEntries = EnumerateEntries; this.MoveFile = MoveFile; this.CreateFile = CreateFile;
+            }
+            /// <summary>Sets the length of a file of the peer's.</summary>
             [CompilationMapping(SourceConstructFlags.Field, 0)] public FSharpFunc<PeerPathOperations, FSharpAsync<bool>> bet { get; }
+            /// <summary>The device's name.</summary>
+            [CompilationMapping(SourceConstructFlags.Field, 1)] public FSharpFunc<Unit, FSharpAsync<string>> Name { get; }
+            /// <summary>The rest are the IFileSystem calls over the folders the device shares with the caller.</summary>
+            [CompilationMapping(SourceConstructFlags.Field, 2)] public FSharpFunc<string, FSharpAsync<Tuple<bool, bool>>> EntryMaybeExists { get; }
+            [CompilationMapping(SourceConstructFlags.Field, 3)] public FSharpFunc<string, FSharpAsync<EntryMetadata>> GetFileMetadata { get; }
+            [CompilationMapping(SourceConstructFlags.Field, 4)] public FSharpFunc<string, FSharpAsync<Tuple<string, EntryMetadata>[]>> EnumerateEntries { get; }
+            [CompilationMapping(SourceConstructFlags.Field, 5)] public FSharpFunc<Tuple<string, string>, FSharpAsync<bool>> MoveFile { get; }
+            [CompilationMapping(SourceConstructFlags.Field, 6)] public FSharpFunc<string, FSharpAsync<bool>> CreateFile { get; }
         }
 
         [Serializable, CompilationMapping(SourceConstructFlags.RecordType)]
