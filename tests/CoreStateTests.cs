@@ -1,0 +1,113 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using FileQuickie;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.FSharp.Core;
+using Shared;
+using Xunit;
+using static FileQuickie.CoreTypes;
+
+/// <summary>The stand-in server on a loopback port of its own, shared by the tests of the core.</summary>
+public sealed class ServerFixture : IDisposable
+{
+    public readonly string Url;
+    public readonly WebApplication App;
+
+    public ServerFixture()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        App = Server.ServerApp.Build("--urls", Url);
+        App.StartAsync().Wait();
+    }
+
+    public void Dispose() => App.StopAsync().Wait();
+}
+
+[CollectionDefinition("core", DisableParallelization = true)]
+public class CoreCollection : ICollectionFixture<ServerFixture> { }
+
+[Collection("core")]
+public class CoreStateTests(ServerFixture server)
+{
+    static string NewUser() => "user-" + Guid.NewGuid().ToString("N")[..8];
+
+    [Fact]
+    public void StartKeepsItsSettingsAndChecksTheServersVersion()
+    {
+        using var device = new Device(server.Url, useNative: null);
+        Assert.True(device.WaitFor(m => m.ApiVersionCompatible != null));
+        Assert.True(device.Core.Model.ApiVersionCompatible.Value);
+        var storage = createFileStringStorage(Path.Combine(device.Dir, "settings.json"));
+        Assert.Equal(device.Core.Model.Name, storage.load.Invoke("Name"));
+        Assert.Equal(device.Core.Model.Keys.Private, storage.CreateOrGetPrivateKey());
+        Assert.Equal(ApiVersionModule.API_VERSION, storage.load.Invoke("ApiVersion"));
+        Assert.Equal(ApiVersionModule.PEER_API_VERSION, storage.load.Invoke("PeerApiVersion"));
+        Assert.Equal("True", storage.load.Invoke("UseNative"));
+    }
+
+    [Fact]
+    public void LoginGivesATokenOnceAndRefusesWrongOrBlankCredentials()
+    {
+        var user = NewUser();
+        using var device = new Device(server.Url);
+        Assert.True(Device.Run(API.Register.Invoke(Tuple.Create(new RegisterModel(user, "secret"), new DeviceRegistration()))).IsOk);
+        Assert.Null(device.Login(user, " "));
+        Assert.True(device.WaitFor(m => !m.LoginInProgress));
+        Assert.Null(device.Login(user, "wrong"));
+        Assert.True(device.WaitFor(m => !m.LoginInProgress));
+        var token = device.Login(user, "secret");
+        Assert.NotNull(token);
+        Assert.True(device.WaitFor(m => m.LoginToken != null && !m.LoginInProgress));
+        Assert.Equal(token, device.Core.Model.LoginToken.Value.Token);
+        Assert.Equal(token, device.Login(user, "secret"));
+    }
+
+    [Fact]
+    public void RegisterSignsInANewUserAndRefusesATakenName()
+    {
+        var user = NewUser();
+        using var device = new Device(server.Url);
+        Assert.True(device.Register(user, "secret"));
+        Assert.True(device.WaitFor(m => m.LoginToken != null));
+        Assert.False(device.Register(user, "again"));
+    }
+
+    [Fact]
+    public void AnUnreachableServerFailsTheLoginAndTheVersionCheck()
+    {
+        using var device = new Device("http://127.0.0.1:9");
+        Assert.True(device.WaitFor(m => m.ApiVersionCompatible != null));
+        Assert.False(device.Core.Model.ApiVersionCompatible.Value);
+        Assert.Null(device.Login(NewUser(), "secret"));
+        Assert.True(device.WaitFor(m => !m.LoginInProgress));
+    }
+
+    [Fact]
+    public void SharingMapsTheFolderAndNotesItsMembers()
+    {
+        using var device = new Device(server.Url);
+        device.Register(NewUser(), "secret");
+        var folder = device.Share("docs", 0, "a.txt", "hello");
+        var model = device.Core.Model;
+        var id = model.MappedPathIds[folder];
+        Assert.Equal(3L, model.LoginToken.Value.SharingWith[id].Single().Value.Permissions);
+        Assert.Contains("docs", device.List("/"));
+        Assert.Equal(new[] { "a.txt" }, device.List("/docs"));
+        Assert.Equal(folder, createFileStringStorage(Path.Combine(device.Dir, "settings.json")).GetMappedPaths()[id]);
+    }
+
+    [Fact]
+    public void EventsReachTheServer()
+    {
+        using var device = new Device(server.Url);
+        var events = Server.ServerApp.StoreOf(server.App).Events;
+        CoreState.logEvent.Invoke(EventType.NewError("boom", "here"));
+        Assert.True(System.Threading.SpinWait.SpinUntil(() => events.Any(e => e.Item2 is EventType.Error error && error.Item1 == "boom"), 10000));
+    }
+}
