@@ -12,19 +12,20 @@ using static FileQuickie.WebRTCImplementation;
 
 public class WebRTCTests
 {
-	const int Timeout = 5000;
+	internal const int Timeout = 5000;
 
-	static T Run<T>(FSharpAsync<T> computation) =>
+	internal static T Run<T>(FSharpAsync<T> computation) =>
 		FSharpAsync.RunSynchronously(computation, FSharpOption<int>.Some(Timeout), null);
 
 	static void Pass(IRTCPeerConnection from, IRTCPeerConnection to) =>
 		from.OnIceCandidate = FuncConvert.FromAction<RTCPeerConnectionIceEvent>(e =>
 			Run(to.AddIceCandidate(e.candidate.Value.candidate, e.candidate.Value.sdpMid.Value, (int)e.candidate.Value.sdpMLineIndex.Value, null)));
 
+	static (RTCDataChannelBase local, RTCDataChannelBase remote) Connect() => Connect(new DRTCPeerConnection(), new DRTCPeerConnection());
+
 	/// <summary>Offer, answer and candidates between two peers; "main" is open on both sides.</summary>
-	static (RTCDataChannelBase local, RTCDataChannelBase remote) Connect()
+	internal static (RTCDataChannelBase local, RTCDataChannelBase remote) Connect(IRTCPeerConnection a, IRTCPeerConnection b)
 	{
-		IRTCPeerConnection a = new DRTCPeerConnection(), b = new DRTCPeerConnection();
 		Pass(a, b);
 		Pass(b, a);
 		var received = new TaskCompletionSource<RTCDataChannelBase>();
@@ -56,6 +57,11 @@ public class WebRTCTests
 	public void TextAndBinaryArriveAsSent()
 	{
 		var (local, remote) = Connect();
+		AssertTextAndBinaryArrive(local, remote);
+	}
+
+	internal static void AssertTextAndBinaryArrive(RTCDataChannelBase local, RTCDataChannelBase remote)
+	{
 		var inbox = new BlockingCollection<object>();
 		remote.OnMessage = FuncConvert.FromAction<object>(inbox.Add);
 		Run(local.SendMsg("héllo"));
@@ -86,6 +92,11 @@ public class WebRTCTests
 	public void CloseFiresOnCloseOnTheOtherSide()
 	{
 		var (local, remote) = Connect();
+		AssertCloseReachesTheOtherSide(local, remote);
+	}
+
+	internal static void AssertCloseReachesTheOtherSide(RTCDataChannelBase local, RTCDataChannelBase remote)
+	{
 		var closed = new TaskCompletionSource();
 		remote.OnClose = FuncConvert.FromAction<Unit>(_ => closed.SetResult());
 		local.Close();

@@ -99,7 +99,8 @@ namespace FileQuickie
 			[DebuggerBrowsable(DebuggerBrowsableState.Never)]
 			public int Tag => _tag;
 
-			public override string ToString() => ExtraTopLevelOperators.PrintFormatToString<FSharpFunc<MainCreator, string>>(new PrintfFormat<FSharpFunc<MainCreator, string>, Unit, string, string, MainCreator>("%+A")).Invoke(this);
+			// "%+A" would call this again: the class carries no F# union metadata.
+			public override string ToString() => new[] { "NoMain", "CreatedMain", "ReceivedMain" }[_tag];
 
 			/// <summary>
 			/// Ordering follows the tag: NoMain &lt; CreatedMain &lt; ReceivedMain. A null argument
