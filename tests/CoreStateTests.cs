@@ -111,3 +111,48 @@ public class CoreStateTests(ServerFixture server)
         Assert.True(System.Threading.SpinWait.SpinUntil(() => events.Any(e => e.Item2 is EventType.Error error && error.Item1 == "boom"), 10000));
     }
 }
+
+[Collection("core")]
+public class TwoDevicesTests(ServerFixture server)
+{
+    [Fact]
+    public void DevicesOfOneUserSeeReadAndWriteEachOthersSharedFolders()
+    {
+        var user = "user-" + Guid.NewGuid().ToString("N")[..8];
+        var text = string.Concat(Enumerable.Range(0, 5000).Select(i => (char)('a' + i % 26)));
+        using var a = new Device(server.Url);
+        Assert.True(a.Register(user, "secret"));
+        using var b = new RemoteDevice(server.Url);
+        Assert.NotNull(b.Call("Login", user, "secret"));
+        Assert.True(a.WaitPeers(1));
+        Assert.True((bool)b.Call("WaitPeers", 1));
+        var docs = (string)b.Call("Share", "docs", 3L, new[] { "a.txt", text });
+        var readOnly = (string)b.Call("Share", "readonly", 1L, new[] { "r.txt", "keep" });
+        b.Call("Share", "private", 4L, new[] { "p.txt", "none" });
+
+        var name = (string)b.Call("Name");
+        Assert.Equal(new[] { name }, a.List("/My Devices"));
+        Assert.Equal(new[] { "docs", "readonly" }, a.List("/My Devices/" + name));
+        Assert.Equal(new[] { "a.txt" }, a.List("/My Devices/" + name + "/docs"));
+        Assert.Equal(text, a.Read($"/My Devices/{name}/docs/a.txt", 0, 10000));
+        Assert.Equal(text.Substring(4321, 600), a.Read($"/My Devices/{name}/docs/a.txt", 4321, 600));
+
+        a.Write($"/My Devices/{name}/docs/a.txt", 2, "XYZ");
+        Assert.Equal("abXYZf", File.ReadAllText(Path.Combine(docs, "a.txt"))[..6]);
+        a.Write($"/My Devices/{name}/readonly/r.txt", 0, "gone");
+        Assert.Equal("keep", File.ReadAllText(Path.Combine(readOnly, "r.txt")));
+        Assert.ThrowsAny<Exception>(() => a.Read($"/My Devices/{name}/private/p.txt", 0, 4));
+
+        // A call whose argument does not decode is answered with an error.
+        var peer = a.Core.Model.peers.Single().Value;
+        var failed = new System.Threading.Tasks.TaskCompletionSource<Exception>();
+        var id = Guid.NewGuid();
+        a.Core.Dispatch(CoreMsg.NewAddCallBack(id, typeof(bool), FuncConvert.FromAction<object>(_ => { }), FuncConvert.FromAction<Exception>(e => failed.TrySetResult(e))));
+        peer.Main.SendPeerMsg(a.Core.Model.Keys.Private, WebRTC.PeerMsg.NewRequest(id, "CreateFile", "{not json"));
+        Assert.True(failed.Task.Wait(20000));
+
+        b.Dispose();
+        Assert.True(a.WaitFor(m => m.peers.IsEmpty));
+        Assert.Empty(a.List("/My Devices"));
+    }
+}

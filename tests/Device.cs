@@ -23,7 +23,7 @@ public sealed class Device : IDisposable
     public readonly string Dir = Path.Combine(Path.GetTempPath(), "fq-device-" + Guid.NewGuid());
     public readonly ICoreClient<CoreModel, CoreMsg> Core;
 
-    public Device(string server, string useNative = "False")
+    public Device(string server, string useNative = null)
     {
         Directory.CreateDirectory(Dir);
         var storage = createFileStringStorage(Path.Combine(Dir, "settings.json"));
@@ -71,7 +71,7 @@ public sealed class Device : IDisposable
         return folder;
     }
 
-    public int PeerCount(bool withApi) => Core.Model.peers.Count(p => !withApi || p.Value.bfb != null);
+    public string Name() => Core.Model.Name;
 
     public bool WaitPeers(int count) => WaitFor(m => m.peers.Count(p => p.Value.bfb != null) == count && m.bridgeState.Tag == BridgeConnectionState.Tags.InGroup);
 
@@ -121,7 +121,7 @@ public sealed class RemoteDevice : IDisposable
     public RemoteDevice(string server)
     {
         var tests = typeof(Device).Assembly.Location;
-        device = Activator.CreateInstance(new Context(Path.GetDirectoryName(tests)).LoadFromAssemblyPath(tests).GetType("Device"), server, "False");
+        device = Activator.CreateInstance(new Context(Path.GetDirectoryName(tests)).LoadFromAssemblyPath(tests).GetType("Device"), server, null);
     }
 
     public object Call(string method, params object[] args) => device.GetType().GetMethod(method).Invoke(device, args);
