@@ -46,7 +46,9 @@ public sealed class Device : IDisposable
         var result = new TaskCompletionSource<string>();
         Core.Dispatch(CoreMsg.NewLoginAttempt(new LoginModel(user, password), FuncConvert.FromAction<Unit>(_ => result.TrySetResult(null)),
             FuncConvert.FromAction<string>(token => result.TrySetResult(token))));
-        return result.Task.Wait(20000) ? result.Task.Result : throw new TimeoutException();
+        if (!result.Task.Wait(20000)) throw new TimeoutException();
+        WaitFor(m => result.Task.Result == null || m.LoginToken != null);
+        return result.Task.Result;
     }
 
     public bool Register(string user, string password)
@@ -54,7 +56,9 @@ public sealed class Device : IDisposable
         var result = new TaskCompletionSource<bool>();
         Core.Dispatch(CoreMsg.NewRegisterAttempt(new RegisterModel(user, password), FuncConvert.FromAction<Unit>(_ => result.TrySetResult(false)),
             FuncConvert.FromAction<Unit>(_ => result.TrySetResult(true))));
-        return result.Task.Wait(20000) ? result.Task.Result : throw new TimeoutException();
+        if (!result.Task.Wait(20000)) throw new TimeoutException();
+        WaitFor(m => !result.Task.Result || m.LoginToken != null);
+        return result.Task.Result;
     }
 
     /// <summary>Shares a new folder holding the given files; permissions 0 leaves the members to the server.</summary>

@@ -100,7 +100,11 @@ namespace WebRTC
 	{
 		static readonly FSharpFunc<Unit, Unit> nothing = FuncConvert.FromAction<Unit>(_ => { });
 
-		protected RTCDataChannelBase(FSharpFunc<object, Unit> onMessage) { OnMessage = onMessage; }
+		readonly System.Collections.Generic.List<object> held = new();
+		FSharpFunc<object, Unit> onMessage;
+		bool handled;
+
+		protected RTCDataChannelBase(FSharpFunc<object, Unit> onMessage) { this.onMessage = onMessage; }
 
 		/// <summary>Takes a string (a text message) or a byte[] (a binary message).</summary>
 		public abstract void Send(object o);
@@ -111,7 +115,35 @@ namespace WebRTC
 
 		public FSharpFunc<Unit, Unit> OnOpen { get; set; } = nothing;
 		public FSharpFunc<Unit, Unit> OnClose { get; set; } = nothing;
-		public FSharpFunc<object, Unit> OnMessage { get; set; }
+		/// <summary>
+		/// Messages that arrive before a handler is set are held and handed to the first one, so a peer may send
+		/// as soon as the channel is open.
+		/// </summary>
+		public FSharpFunc<object, Unit> OnMessage
+		{
+			get => FuncConvert.FromAction<object>(Deliver);
+			set
+			{
+				lock (held)
+				{
+					onMessage = value;
+					handled = true;
+					foreach (var m in held) value.Invoke(m);
+					held.Clear();
+				}
+			}
+		}
+
+		void Deliver(object message)
+		{
+			FSharpFunc<object, Unit> handler;
+			lock (held)
+			{
+				if (!handled) { held.Add(message); return; }
+				handler = onMessage;
+			}
+			handler.Invoke(message);
+		}
 		public FSharpFunc<Unit, Unit> OnBufferedAmountLow { get; set; } = nothing;
 		public FSharpFunc<Exception, Unit> OnError { get; set; } = FuncConvert.FromAction<Exception>(_ => { });
 
