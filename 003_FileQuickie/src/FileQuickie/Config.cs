@@ -14,8 +14,13 @@ namespace FileQuickie
         /// <summary>Bytes in one transfer chunk.</summary>
         public static long chunkSize = 16384L;
 
-        /// <summary>The extra coders of every JSON message between peers, to the server and over IPC.</summary>
-        public static readonly ExtraCoders extra = Extra.withUInt64(Extra.withInt64(Extra.empty));
+        /// <summary>
+        /// The extra coders of every JSON message between peers, to the server and over IPC. A CoreMsg (its cases may hold
+        /// functions) is written as its case name only, and cannot be read back.
+        /// </summary>
+        public static readonly ExtraCoders extra = Extra.withCustom(FuncConvert.FromFunc<CoreTypes.CoreMsg, Newtonsoft.Json.Linq.JToken>(msg => Encode.@string(msg.GetType().Name)),
+            FuncConvert.FromFunc<string, Newtonsoft.Json.Linq.JToken, FSharpResult<CoreTypes.CoreMsg, Tuple<string, ErrorReason>>>((path, json) =>
+                Decode.fail<CoreTypes.CoreMsg>("A CoreMsg is sent as its case name only", path, json)), Extra.withUInt64(Extra.withInt64(Extra.empty)));
 
         /// <summary>How long a listing of the virtual file system is kept before it is read again.</summary>
         public static readonly TimeSpan CONTENT_PATHS_CACHE = TimeSpan.FromSeconds(5);
