@@ -19,12 +19,15 @@ public static class ServiceHelper
         return mountPath;
   }
 
+  /// <summary>Where the service mounts; the environment variable ALBEVEX_MOUNT sets another (the tests' own folders).</summary>
+  public static string mountPoint = System.Environment.GetEnvironmentVariable("ALBEVEX_MOUNT") ?? "/mnt/albevex";
+
   public static void  unmountFQ() {
     try {
-      System.Console.Out.WriteLine(@"{0} {1}", "/bin/sh", "-c \"umount /mnt/albevex\"");
-      // The unmount goes through sh -c with a fixed mount point, so the same command runs on every
+      System.Console.Out.WriteLine(@"{0} {1}", "/bin/sh", $"-c \"umount {mountPoint}\"");
+      // The unmount goes through sh -c with the mount point, so the same command runs on every
       // call.
-      var p = new ProcessStartInfo("/bin/sh", "-c \"umount /mnt/albevex\"");
+      var p = new ProcessStartInfo("/bin/sh", $"-c \"umount {mountPoint}\"");
       p.CreateNoWindow = true;
       p.UseShellExecute = false;
       // Output and error are redirected but never read. Heavy output could fill the pipe before
@@ -119,7 +122,7 @@ public static class ServiceHelper
     public override  Microsoft.FSharp.Core.Unit Invoke(System.Collections.Generic.KeyValuePair<int,FileQuickie.Streams.IStream> item)
     {
       // A stream whose Dispose throws stops the loop, and the streams after it stay open.
-      item.Value.Dispose();
+      ((System.IDisposable)item.Value).Dispose();
       // Null is how the F# unit value is returned.
       return null;
     }

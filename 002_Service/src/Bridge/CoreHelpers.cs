@@ -7,7 +7,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Cloudtoid.Interprocess;
-using FileQuickie.Streams;
+using static FileQuickie.Streams;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using Shared;
@@ -98,20 +98,20 @@ internal static partial class CoreHelpers
 
         public override FSharpAsync<object> Invoke(Unit unitVar)
         {
-            CoreTypes.StringStorage storage = coreClient.Model.Dependencies.Storage;
+            CoreTypes.StringStorage storage = coreClient.Model.Dependencies.LocalStorage;
             object res;
             switch (funcName)
             {
-                case "Get":
-                    res = storage.Get.Invoke(DecodeJson<string>(args, args));
+                case IPCTypes.Functions.Get:
+                    res = storage.load.Invoke(DecodeJson<string>(args, args));
                     break;
-                case "Set":
+                case IPCTypes.Functions.Set:
                 {
                     Tuple<string, string> pair = DecodeJson<Tuple<string, string>>(args, args);
-                    res = FSharpFunc<string, string>.InvokeFast<Unit>(storage.Set, pair.Item1, pair.Item2);
+                    res = FSharpFunc<string, string>.InvokeFast<Unit>(storage.save, pair.Item1, pair.Item2);
                     break;
                 }
-                case "Clear":
+                case IPCTypes.Functions.Clear:
                     res = storage.Clear.Invoke(null);
                     break;
                 default:
@@ -383,13 +383,13 @@ internal static partial class CoreHelpers
                         Guid streamId = Guid.NewGuid();
 
                         QueueOptions pStreamServerOptions = new QueueOptions(
-                            "tmss-" + streamId.ToString().Split('-')[0], 6400L * FileQuickie.Config.chunkSize);
+                            IPCTypes.queueName(IPCTypes.StreamServerQueue, streamId), IPCTypes.StreamQueueCapacity);
                         QueueOptions sStreamClientOptions = new QueueOptions(
-                            "tmcs-" + streamId.ToString().Split('-')[0], 6400L * FileQuickie.Config.chunkSize);
+                            IPCTypes.queueName(IPCTypes.StreamClientQueue, streamId), IPCTypes.StreamQueueCapacity);
 
                         IPublisher pStreamServer = factory.CreatePublisher(pStreamServerOptions);
                         ISubscriber sStreamClient = factory.CreateSubscriber(sStreamClientOptions);
-                        streamIds.Add(streamId, new QueuePair(pStreamServer, sStreamClient));
+                        lock (streamIds) streamIds.Add(streamId, new QueuePair(pStreamServer, sStreamClient));
 
                         ArrayPool<byte> arrayPool = ArrayPool<byte>.Create();
 
@@ -469,7 +469,7 @@ internal static partial class CoreHelpers
                 try
                 {
                     Dictionary<Guid, QueuePair>.ValueCollection values = clients.Values;
-                    foreach (QueuePair t in values)
+                    lock (clients) foreach (QueuePair t in values)
                     {
                         IPublisher client = t.Item1;
                         bool enqueued = client.TryEnqueue(Encoding.Default.GetBytes(Encode.Auto.toString(4, msgToClients, null, FSharpOption<ExtraCoders>.Some(FileQuickie.Config.extra), null)));
@@ -484,7 +484,7 @@ internal static partial class CoreHelpers
             QueueFactory factory = new QueueFactory();
 
             Console.WriteLine("Starting server");
-            QueueOptions options = new QueueOptions("tmsl", 1048576L);
+            QueueOptions options = new QueueOptions(IPCTypes.ListenQueue, IPCTypes.QueueCapacity);
             try
             {
                 ISubscriber server = factory.CreateSubscriber(options);
@@ -597,7 +597,7 @@ internal static partial class CoreHelpers
                     Console.WriteLine("Unmounted");
                 };
 
-                return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(FSharpAsync.AwaitTask(Task.Delay(-1)), FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(waited =>
+                return ExtraTopLevelOperators.DefaultAsyncBuilder.Bind(FSharpAsync.Sleep(Timeout.Infinite), FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(waited =>
                 {
                     return ExtraTopLevelOperators.DefaultAsyncBuilder.Zero();
                 }));

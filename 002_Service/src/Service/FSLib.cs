@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using FileQuickie.CoreTypes;
+using static FileQuickie.CoreTypes;
 using FileQuickie.Dependencies;
-using FileQuickie.Streams;
+using static FileQuickie.Streams;
 using FSharp.Control;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Hosting;
@@ -25,6 +25,24 @@ namespace Service
         internal Dictionary<IntPtr, Context> handles;
         internal Random random;
         internal MemoryCache cacheEntryExistsProvider, cacheInfoProvider, cacheListProvider;
+
+        public FileQuickieFileSystem(ICoreClient<CoreModel, CoreMsg> coreClient)
+        {
+            this.coreClient = coreClient;
+            handles = new Dictionary<IntPtr, Context>();
+            cacheEntryExistsProvider = new MemoryCache(new MemoryCacheOptions());
+            cacheInfoProvider = new MemoryCache(new MemoryCacheOptions());
+            cacheListProvider = new MemoryCache(new MemoryCacheOptions());
+            MountPoint = mountPoint;
+        }
+
+        /// <summary>Mounts at MountPoint, made if missing, and serves it on a thread of its own until Dispose unmounts it.</summary>
+        public void Mount()
+        {
+            Directory.CreateDirectory(MountPoint);
+            Task.Factory.StartNew(Start, TaskCreationOptions.LongRunning)
+                .ContinueWith(t => Console.WriteLine($"Mount failed: {t.Exception.InnerException.Message}"), TaskContinuationOptions.OnlyOnFaulted);
+        }
 
         public override Errno OnGetPathStatus(string path, out Mono.Unix.Native.Stat stBuf)
         {
@@ -79,7 +97,7 @@ namespace Service
             }
             else
             {
-                array = cacheListProvider.GetOrCreateAsync<Tuple<string, EntryMetadata>[]>(path, e =>
+                array = cacheListProvider.GetOrCreateAsync<Tuple<string, EntryMetadata>[]>(fileNameCleaner(coreClient.Model, path), e =>
                 {
                     // Cached listings expire after Config.CONTENT_PATHS_CACHE, so changes made
                     // outside this mount show up once that time has passed.
@@ -150,9 +168,16 @@ namespace Service
         {
             // Catch turns any failure of the move into a Choice2Of2 result, and every such failure
             // is reported as ENOENT.
+            var (from, to) = (fileNameCleaner(coreClient.Model, oldPath), fileNameCleaner(coreClient.Model, newPath));
             var result = FSharpAsync.RunSynchronously(
-                FSharpAsync.Catch(((IFileSystem)coreClient.Model.VFS).MoveFile(fileNameCleaner(coreClient.Model, oldPath), fileNameCleaner(coreClient.Model, newPath))),
+                FSharpAsync.Catch(((IFileSystem)coreClient.Model.VFS).MoveFile(from, to)),
                 null, null);
+            // As after a create, both names and both folders' listings are looked up afresh.
+            foreach (var p in new[] { from, to })
+            {
+                cacheEntryExistsProvider.Remove(p);
+                cacheListProvider.Remove(new FileInfo(p).Directory.FullName);
+            }
             return result.IsChoice1Of2 ? 0 : Errno.ENOENT;
         }
 
@@ -236,7 +261,7 @@ namespace Service
         public override Errno OnTruncateFile(string file, long length)
         {
             Console.WriteLine($"Truncating file {file}");
-            var stream = FSharpAsync.RunSynchronously(((IFileSystem)coreClient.Model.VFS).OpenFile(file), null, null);
+            var stream = FSharpAsync.RunSynchronously(((IFileSystem)coreClient.Model.VFS).OpenFile(fileNameCleaner(coreClient.Model, file)), null, null);
             FSharpAsync.RunSynchronously(stream.SetLengthAsync(length), null, null);
             return 0;
         }
@@ -274,20 +299,13 @@ namespace Service
     public class FileQuickieService : BackgroundService
     {
         /// <summary>
-        /// The mount runs as long as this task does. The loop keeps checking the token, and once
-        /// the token is cancelled the throw ends the task as cancelled.
+        /// The core, the IPC server and the mount run as long as this task does. Once the token
+        /// is cancelled the core is stopped and the task ends as cancelled.
         /// </summary>
         protected override Task ExecuteAsync(CancellationToken ct)
         {
             var builder = ExtraTopLevelOperators.DefaultAsyncBuilder;
-            return FSharpAsync.StartAsTask(builder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<Unit>>(_ =>
-            {
-                while (!ct.IsCancellationRequested)
-                {
-                    ct.ThrowIfCancellationRequested();
-                }
-                return builder.Zero();
-            })), null, FSharpOption<CancellationToken>.Some(ct));
+            return FSharpAsync.StartAsTask(builder.Delay(Bridge.CoreHelpers.QuickieServiceWorker.Instance), null, FSharpOption<CancellationToken>.Some(ct));
         }
     }
 }

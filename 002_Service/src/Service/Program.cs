@@ -95,6 +95,9 @@ namespace Service {
             return 0;
         }
 
+        public static IHostBuilder createHostBuilder(string[] args) =>
+            Host.CreateDefaultBuilder(args).UseWindowsService(WindowsServiceConfigurator.Invoke).ConfigureServices(HostedServiceRegistrar.Invoke);
+
         internal static class WindowsServiceConfigurator {
             internal static void Invoke(WindowsServiceLifetimeOptions options) {
                 options.ServiceName = "AlbeVex Service";
