@@ -49,8 +49,10 @@ internal static partial class CoreHelpers
             lock (clients) clients[newClientId] = pair;
             try
             {
-                while (DecodeJson<IPCTypes.IPCClientMessage>(Encoding.UTF8.GetString(pair.Item2.Dequeue(CancellationToken.None).Span), "") is IPCTypes.IPCClientMessage.Call call)
+                while (true)
                 {
+                    string json = Encoding.UTF8.GetString(pair.Item2.Dequeue(CancellationToken.None).Span);
+                    if (DecodeJson<IPCTypes.IPCClientMessage>(json, json) is not IPCTypes.IPCClientMessage.Call call) break;
                     // A call that fails is logged and answered with null, as a failed login is.
                     FSharpAsync<object> asyncRes = builder.TryWith(builder.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<object>>(_ => Request(call, sequenceIds))),
                         FuncConvert.FromFunc<Exception, FSharpAsync<object>>(e => builder.Bind(LogErrorAsync(e), FuncConvert.FromFunc<Unit, FSharpAsync<object>>(_ => builder.Return<object>(null)))));
@@ -59,7 +61,7 @@ internal static partial class CoreHelpers
             }
             catch (Exception e)
             {
-                LogErrorAsync(e);
+                LogErrorDetailAsync(e);
             }
             finally
             {

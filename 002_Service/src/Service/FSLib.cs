@@ -166,9 +166,9 @@ namespace Service
 
         public override Errno OnRenamePath(string oldPath, string newPath)
         {
+            var (from, to) = (fileNameCleaner(coreClient.Model, oldPath), fileNameCleaner(coreClient.Model, newPath));
             // Catch turns any failure of the move into a Choice2Of2 result, and every such failure
             // is reported as ENOENT.
-            var (from, to) = (fileNameCleaner(coreClient.Model, oldPath), fileNameCleaner(coreClient.Model, newPath));
             var result = FSharpAsync.RunSynchronously(
                 FSharpAsync.Catch(((IFileSystem)coreClient.Model.VFS).MoveFile(from, to)),
                 null, null);
