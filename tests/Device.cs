@@ -67,8 +67,7 @@ public sealed class Device : IDisposable
         var folder = Path.Combine(Dir, name);
         Directory.CreateDirectory(folder);
         for (var i = 0; i + 1 < files.Length; i += 2) File.WriteAllText(Path.Combine(folder, files[i]), files[i + 1]);
-        var user = Core.Model.peers.SelectMany(p => p.Value.Groups).FirstOrDefault();
-        var members = permissions == 0 ? FSharpList<ShareMember>.Empty : ListModule.Singleton(new ShareMember(new Member(user), permissions));
+        var members = permissions == 0 ? FSharpList<ShareMember>.Empty : ListModule.Singleton(new ShareMember(new Member(Guid.Empty), permissions));
         var id = Guid.NewGuid();
         Core.Dispatch(CoreMsg.NewAddMappedPath(id, folder, members));
         WaitFor(m => m.LoginToken.Value.SharingWith.ContainsKey(id));

@@ -1,6 +1,7 @@
 // An example client of the service's IPC (CoreTypes.IPCTypes has the protocol), as a UI would use it: it sets and
-// gets a setting, logs in, lists a folder of the virtual file system page by page and reads the first file in it.
-// Usage: IpcClient <username> <password> <folder>, e.g. a mapped folder "/8ddcca43-3362-48cb-b076-bdd604e05722/Laptop".
+// gets a setting, logs in, shares a folder if asked to, lists a folder of the virtual file system page by page and reads the first file in it.
+// Usage: IpcClient <username> <password> <folder> [<local folder to share> <permissions: 1 read, 3 read and write>],
+// e.g. a mapped folder "/8ddcca43-3362-48cb-b076-bdd604e05722/Laptop".
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -129,6 +130,8 @@ namespace IpcClient
             Console.WriteLine($"ExampleSetting: {client.Call<FSharpOption<string>>(Functions.Get, Client.Json("ExampleSetting"))?.Value}");
             var token = client.Call<FSharpOption<string>>(Functions.Login, Client.Json(new LoginModel(args[0], args[1])));
             Console.WriteLine(token == null ? "Login failed" : $"Token: {token.Value}");
+            if (args.Length > 4)
+                Console.WriteLine($"Shared {args[3]}: {client.Call<Guid>(Functions.Share, Client.Json(Tuple.Create(args[3], long.Parse(args[4]))))}");
             var listing = client.Call<Guid>(Functions.List, Client.Json(args[2]));
             string file = null;
             for (Tuple<string, EntryMetadata>[] page; (page = client.Call<Tuple<string, EntryMetadata>[]>(Functions.Page, Client.Json(Tuple.Create(listing, FSharpOption<int>.Some(10))))).Length > 0;)

@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading;
 using Cloudtoid.Interprocess;
 using Microsoft.FSharp.Collections;
+using Shared;
 using Microsoft.FSharp.Control;
 using Microsoft.FSharp.Core;
 using static FileQuickie.Streams;
@@ -86,6 +87,13 @@ internal static partial class CoreHelpers
                     Tuple<int, PageSequence> sequence = sequenceIds[page.Item1];
                     return builder.Delay(new LoadPageAsync(sequenceIds, page.Item1, new object[] { page.Item1, page.Item2 },
                         new FSharpRef<int>(sequence.Item1), new FSharpRef<PageSequence>(sequence.Item2)));
+                }
+                case IPCTypes.Functions.Share:
+                {
+                    Tuple<string, long> share = DecodeJson<Tuple<string, long>>(call.args, call.args);
+                    Guid id = Guid.NewGuid();
+                    coreClient.Dispatch(FileQuickie.CoreTypes.CoreMsg.NewAddMappedPath(id, share.Item1, ListModule.Singleton(new ShareMember(new Member(Guid.Empty), share.Item2))));
+                    return builder.Delay(new ReturnResultAsync(id));
                 }
                 case IPCTypes.Functions.Open:
                     return builder.Delay(new AsyncBoxOperation<IStream>(coreClient.Model.VFS.OpenFile(DecodeJson<string>(call.args, call.args))));

@@ -108,7 +108,10 @@ namespace FileQuickie
             if (model.bridgeSend != null) model.bridgeSend.Value.Dispose();
         }
 
-        /// <summary>Keeps the folder under id, shares it on the server and notes the share's members in the token.</summary>
+        /// <summary>
+        /// Keeps the folder under id, shares it on the server and notes the share's members in the token: those given, where a
+        /// member without an id is the user (the share's owner, as the server names it), else those the server gives.
+        /// </summary>
         static Tuple<CoreModel, Cmd> addMappedPath(Guid id, string path, FSharpList<ShareMember> members, CoreModel model)
         {
             var mappedPaths = model.MappedPaths.Add(id, path);
@@ -117,7 +120,8 @@ namespace FileQuickie
             if (model.LoginToken == null) return upd(with(model, mappedPaths: mappedPaths));
             var share = API.CreateShare.Invoke(Tuple.Create(model.LoginToken.Value.Token, path, new EntryMetadata(0L)));
             return upd(with(model, mappedPaths: mappedPaths), ofAsync(bind(share, created => ret(CoreMsg.NewAsyncUpdate(FuncConvert.FromFunc<CoreModel, Tuple<CoreModel, Cmd>>(m =>
-                upd(with(m, loginToken: OptionModule.Map(new rz(id, members.IsEmpty ? created.Item2 : members), m.LoginToken)))))))));
+                upd(with(m, loginToken: OptionModule.Map(new rz(id, members.IsEmpty ? created.Item2 : ListModule.OfSeq(members.Select(member =>
+                    member.Member.Id == Guid.Empty ? new ShareMember(created.Item2.Head.Member, member.Permissions) : member))), m.LoginToken)))))))));
         }
 
         // ---- The bridge ----

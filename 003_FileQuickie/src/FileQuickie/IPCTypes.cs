@@ -16,7 +16,8 @@ namespace FileQuickie
         ///    Events after each message the core applies. Disconnect ends the session.
         /// 3. Functions (args as JSON): Get key gives the value; Set [key, value]; Clear; Login {Username, Password} gives the
         ///    token, or null; List path gives an id; Page [id, page size or null for 100] gives the next entries
-        ///    [[path, {Size}], ...], [] at the end; Open path gives a stream. Paths are the virtual file system's, as List gives them.
+        ///    [[path, {Size}], ...], [] at the end; Open path gives a stream; Share [local folder, permissions (1 read, 2 write)]
+        ///    shares a folder with the user's other devices and gives its id. Paths are the virtual file system's, as List gives them.
         /// 4. A stream has two queues of StreamQueueCapacity: queueName(StreamServerQueue, streamId) to read,
         ///    queueName(StreamClientQueue, streamId) to write. A request is a StreamOp byte and its argument (BitConverter);
         ///    the answer is [0], or [1] when it failed. Read [int32 count] answers [0], [int32 n], [n bytes]; Write [bytes];
@@ -30,7 +31,7 @@ namespace FileQuickie
 
             public static string queueName(string prefix, Guid id) => prefix + id.ToString().Split('-')[0];
 
-            public static class Functions { public const string Get = "Get", Set = "Set", Clear = "Clear", Login = "Login", List = "List", Page = "Page", Open = "Open"; }
+            public static class Functions { public const string Get = "Get", Set = "Set", Clear = "Clear", Login = "Login", List = "List", Page = "Page", Open = "Open", Share = "Share"; }
 
             public static class StreamOp { public const byte Read = 0, Write = 1, Flush = 2, SetLength = 3, Seek = 4, Close = 5; }
 
