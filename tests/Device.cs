@@ -68,9 +68,8 @@ public sealed class Device : IDisposable
         Directory.CreateDirectory(folder);
         for (var i = 0; i + 1 < files.Length; i += 2) File.WriteAllText(Path.Combine(folder, files[i]), files[i + 1]);
         var members = permissions == 0 ? FSharpList<ShareMember>.Empty : ListModule.Singleton(new ShareMember(new Member(Guid.Empty), permissions));
-        var id = Guid.NewGuid();
-        Core.Dispatch(CoreMsg.NewAddMappedPath(id, folder, members));
-        WaitFor(m => m.LoginToken.Value.SharingWith.ContainsKey(id));
+        Core.Dispatch(CoreMsg.NewAddMappedPath(Guid.NewGuid(), folder, members));
+        WaitFor(m => m.MappedPathIds.ContainsKey(folder) && m.LoginToken.Value.SharingWith.ContainsKey(m.MappedPathIds[folder]));
         return folder;
     }
 

@@ -131,7 +131,10 @@ namespace IpcClient
             var token = client.Call<FSharpOption<string>>(Functions.Login, Client.Json(new LoginModel(args[0], args[1])));
             Console.WriteLine(token == null ? "Login failed" : $"Token: {token.Value}");
             if (args.Length > 4)
-                Console.WriteLine($"Shared {args[3]}: {client.Call<Guid>(Functions.Share, Client.Json(Tuple.Create(args[3], long.Parse(args[4]))))}");
+            {
+                client.Call<Unit>(Functions.Share, Client.Json(Tuple.Create(args[3], long.Parse(args[4]))));
+                Console.WriteLine($"Shared {args[3]}");
+            }
             var listing = client.Call<Guid>(Functions.List, Client.Json(args[2]));
             string file = null;
             for (Tuple<string, EntryMetadata>[] page; (page = client.Call<Tuple<string, EntryMetadata>[]>(Functions.Page, Client.Json(Tuple.Create(listing, FSharpOption<int>.Some(10))))).Length > 0;)

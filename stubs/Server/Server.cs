@@ -8,7 +8,7 @@
 // HTTP: POST /api/{field} (Shared.Route.builder("IDefaultApi", field), field = the record's camelCase field name),
 // body = the argument as Thoth Auto JSON (PascalCase, extra coders int64/uint64; a tuple is an array, unit is null),
 // answer 200 = the result the same way; 400 for an argument that does not decode, 401 for an unknown token.
-// Answered: apiVersion, register, login, event, createShare, getDevicesForUser. Each register/login issues a new
+// Answered: apiVersion, register, login, event, createShare, addOrUpdateShareMember, getDevicesForUser. Each register/login issues a new
 // device id and token; register of a taken name gives Error [UserExists], a wrong name or password Error [InvalidCredentials].
 //
 // Bridge: SignalR hub at /bridge. Each message is one Thoth Auto JSON string: client -> server by the hub method
@@ -56,6 +56,7 @@ namespace Server
             Map<Tuple<LoginModel, DeviceRegistration>, FSharpResult<TokenResult, FSharpList<LoginError>>>(app, "login", a => store.Login(a.Item1));
             Map<Tuple<FSharpOption<string>, EventType>, Unit>(app, "event", a => { store.Events.Enqueue(a); return null; });
             Map<Tuple<string, string, EntryMetadata>, Tuple<Guid, FSharpList<ShareMember>>>(app, "createShare", a => store.CreateShare(a.Item1, a.Item2, a.Item3));
+            Map<Tuple<string, Guid, ShareMember>, bool>(app, "addOrUpdateShareMember", a => store.AddOrUpdateShareMember(a.Item1, a.Item2, a.Item3));
             Map<Tuple<string, FSharpOption<Guid>, FSharpList<Guid>>, FSharpMap<Guid, Device>>(app, "getDevicesForUser", a => store.Devices(a.Item1));
             app.MapHub<BridgeHub>("/bridge");
             return app;

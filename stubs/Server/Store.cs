@@ -74,6 +74,18 @@ namespace Server
             return Tuple.Create(id, members);
         }
 
+        /// <summary>Adds the member to a share of the token's user, or replaces the member of the same id.</summary>
+        internal bool AddOrUpdateShareMember(string token, Guid shareId, ShareMember member)
+        {
+            var (user, _) = Authorized(token);
+            lock (gate)
+            {
+                if (!shares.TryGetValue(shareId, out var share) || share.owner != user) return false;
+                shares[shareId] = share with { members = FSharpList<ShareMember>.Cons(member, ListModule.Filter(FuncConvert.FromFunc<ShareMember, bool>(m => m.Member.Id != member.Member.Id), share.members)) };
+                return true;
+            }
+        }
+
         internal FSharpMap<Guid, Device> Devices(string token)
         {
             var (user, _) = Authorized(token);

@@ -91,9 +91,8 @@ internal static partial class CoreHelpers
                 case IPCTypes.Functions.Share:
                 {
                     Tuple<string, long> share = DecodeJson<Tuple<string, long>>(call.args, call.args);
-                    Guid id = Guid.NewGuid();
-                    coreClient.Dispatch(FileQuickie.CoreTypes.CoreMsg.NewAddMappedPath(id, share.Item1, ListModule.Singleton(new ShareMember(new Member(Guid.Empty), share.Item2))));
-                    return builder.Delay(new ReturnResultAsync(id));
+                    coreClient.Dispatch(FileQuickie.CoreTypes.CoreMsg.NewAddMappedPath(Guid.NewGuid(), share.Item1, ListModule.Singleton(new ShareMember(new Member(Guid.Empty), share.Item2))));
+                    return builder.Delay(new ReturnResultAsync(null));
                 }
                 case IPCTypes.Functions.Open:
                     return builder.Delay(new AsyncBoxOperation<IStream>(coreClient.Model.VFS.OpenFile(DecodeJson<string>(call.args, call.args))));

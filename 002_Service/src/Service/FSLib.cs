@@ -22,14 +22,15 @@ namespace Service
     public class FileQuickieFileSystem : FileSystem
     {
         internal ICoreClient<CoreModel, CoreMsg> coreClient;
-        internal Dictionary<IntPtr, Context> handles;
+        internal System.Collections.Concurrent.ConcurrentDictionary<IntPtr, Context> handles;
         internal Random random;
         internal MemoryCache cacheEntryExistsProvider, cacheInfoProvider, cacheListProvider;
 
         public FileQuickieFileSystem(ICoreClient<CoreModel, CoreMsg> coreClient)
         {
             this.coreClient = coreClient;
-            handles = new Dictionary<IntPtr, Context>();
+            handles = new System.Collections.Concurrent.ConcurrentDictionary<IntPtr, Context>();
+            random = new Random();
             cacheEntryExistsProvider = new MemoryCache(new MemoryCacheOptions());
             cacheInfoProvider = new MemoryCache(new MemoryCacheOptions());
             cacheListProvider = new MemoryCache(new MemoryCacheOptions());
@@ -128,6 +129,21 @@ namespace Service
         {
             Console.WriteLine($"Opening {path}");
             path = fileNameCleaner(coreClient.Model, path);
+            // The handle keeps the file's streams (one a thread) until it is released.
+            var file = path;
+            lock (random) fi.Handle = (IntPtr)random.NextInt64(1, long.MaxValue);
+            handles[fi.Handle] = new Context
+            {
+                filePath = file, streamsByThread = new Dictionary<int, IStream>(),
+                streamBuilder = FuncConvert.FromFunc<Unit, IStream>(_ => FSharpAsync.RunSynchronously(((IFileSystem)coreClient.Model.VFS).OpenFile(file), null, null))
+            };
+            return 0;
+        }
+
+        public override Errno OnReleaseHandle(string path, OpenedPathInfo fi)
+        {
+            if (handles.TryRemove(fi.Handle, out var ctxt))
+                ((IDisposable)ctxt).Dispose();
             return 0;
         }
 
@@ -251,10 +267,12 @@ namespace Service
             Console.WriteLine($"Flushing: {info.Handle}");
 
             Context ctxt = null;
-            // Only streams kept for a handle are flushed; temporary streams are already disposed
-            // by the time a flush arrives.
+            // Only streams kept for a handle are flushed, every thread's, since writes may have come
+            // on any; temporary streams are already disposed by the time a flush arrives.
             if (handles.TryGetValue(info.Handle, out ctxt))
-                FSharpAsync.RunSynchronously(ctxt.Stream.FlushAsync(), null, null);
+                lock (ctxt.streamsByThread)
+                    foreach (var stream in ctxt.streamsByThread.Values)
+                        FSharpAsync.RunSynchronously(stream.FlushAsync(), null, null);
             return 0;
         }
 

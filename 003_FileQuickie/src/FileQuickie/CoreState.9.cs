@@ -109,19 +109,32 @@ namespace FileQuickie
         }
 
         /// <summary>
-        /// Keeps the folder under id, shares it on the server and notes the share's members in the token: those given, where a
-        /// member without an id is the user (the share's owner, as the server names it), else those the server gives.
+        /// Shares the folder on the server with the given members (one without an id is the user, the share's owner as the
+        /// server names it; none given: those the server gives), then keeps it under the share's id, serves it in the VFS
+        /// and notes the members in the token. Before sign-in the folder is only kept and served, under id.
         /// </summary>
         static Tuple<CoreModel, Cmd> addMappedPath(Guid id, string path, FSharpList<ShareMember> members, CoreModel model)
+        {
+            if (model.LoginToken == null) return upd(mapPath(model, id, path));
+            var token = model.LoginToken.Value.Token;
+            return upd(model, ofAsync(bind(API.CreateShare.Invoke(Tuple.Create(token, path, new EntryMetadata(0L))), created =>
+            {
+                var given = ListModule.OfSeq(members.Select(m => m.Member.Id == Guid.Empty ? new ShareMember(created.Item2.Head.Member, m.Permissions) : m));
+                var stored = given.Aggregate(ret(true), (done, member) => bind(done, _ => API.AddOrUpdateShareMember.Invoke(Tuple.Create(token, created.Item1, member))));
+                return bind(stored, _ => ret(CoreMsg.NewAsyncUpdate(FuncConvert.FromFunc<CoreModel, Tuple<CoreModel, Cmd>>(m =>
+                {
+                    var mapped = mapPath(m, created.Item1, path);
+                    return upd(with(mapped, loginToken: OptionModule.Map(new rz(created.Item1, given.IsEmpty ? created.Item2 : given), mapped.LoginToken)));
+                }))));
+            })));
+        }
+
+        static CoreModel mapPath(CoreModel model, Guid id, string path)
         {
             var mappedPaths = model.MappedPaths.Add(id, path);
             FSharpFunc<string, string>.InvokeFast(model.Dependencies.LocalStorage.save, "MappedPaths", json(mappedPaths));
             mountMappedPath(model, id, path);
-            if (model.LoginToken == null) return upd(with(model, mappedPaths: mappedPaths));
-            var share = API.CreateShare.Invoke(Tuple.Create(model.LoginToken.Value.Token, path, new EntryMetadata(0L)));
-            return upd(with(model, mappedPaths: mappedPaths), ofAsync(bind(share, created => ret(CoreMsg.NewAsyncUpdate(FuncConvert.FromFunc<CoreModel, Tuple<CoreModel, Cmd>>(m =>
-                upd(with(m, loginToken: OptionModule.Map(new rz(id, members.IsEmpty ? created.Item2 : ListModule.OfSeq(members.Select(member =>
-                    member.Member.Id == Guid.Empty ? new ShareMember(created.Item2.Head.Member, member.Permissions) : member))), m.LoginToken)))))))));
+            return with(model, mappedPaths: mappedPaths);
         }
 
         // ---- The bridge ----

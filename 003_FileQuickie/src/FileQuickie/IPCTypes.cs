@@ -17,7 +17,7 @@ namespace FileQuickie
         /// 3. Functions (args as JSON): Get key gives the value; Set [key, value]; Clear; Login {Username, Password} gives the
         ///    token, or null; List path gives an id; Page [id, page size or null for 100] gives the next entries
         ///    [[path, {Size}], ...], [] at the end; Open path gives a stream; Share [local folder, permissions (1 read, 2 write)]
-        ///    shares a folder with the user's other devices and gives its id. Paths are the virtual file system's, as List gives them.
+        ///    shares a folder with the user's other devices. Paths are the virtual file system's, as List gives them.
         /// 4. A stream has two queues of StreamQueueCapacity: queueName(StreamServerQueue, streamId) to read,
         ///    queueName(StreamClientQueue, streamId) to write. A request is a StreamOp byte and its argument (BitConverter);
         ///    the answer is [0], or [1] when it failed. Read [int32 count] answers [0], [int32 n], [n bytes]; Write [bytes];
