@@ -49,10 +49,13 @@ namespace Service
         {
             path = fileNameCleaner(coreClient.Model, path);
             // The result is cached per cleaned path, so the lookup below reaches the store only
-            // once for each key still held in the cache.
+            // once for each key still held in the cache; like listings, it expires, since peers come and go.
             var v = FSharpAsync.RunSynchronously(
-                FSharpAsync.AwaitTask(cacheEntryExistsProvider.GetOrCreateAsync<Tuple<bool, bool>>(path,
-                    entry => FSharpAsync.StartAsTask(((IFileSystem)coreClient.Model.VFS).EntryMaybeExists(path), null, null))),
+                FSharpAsync.AwaitTask(cacheEntryExistsProvider.GetOrCreateAsync<Tuple<bool, bool>>(path, entry =>
+                {
+                    entry.AbsoluteExpirationRelativeToNow = Config.CONTENT_PATHS_CACHE;
+                    return FSharpAsync.StartAsTask(((IFileSystem)coreClient.Model.VFS).EntryMaybeExists(path), null, null);
+                })),
                 null, null);
             var (entryExists, isFile) = v;
             // When the first flag is set the path is reported as a directory, whatever the second
