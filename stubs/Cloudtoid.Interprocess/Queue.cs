@@ -27,9 +27,7 @@ namespace Cloudtoid.Interprocess
 
     public interface ISubscriber : IDisposable
     {
-        bool TryDequeue(CancellationToken cancellation, out ReadOnlyMemory<byte> message);
         ReadOnlyMemory<byte> Dequeue(CancellationToken cancellation);
-        ReadOnlyMemory<byte> Dequeue(Memory<byte> resultBuffer, CancellationToken cancellation);
     }
 
     public class QueueFactory
@@ -89,7 +87,7 @@ namespace Cloudtoid.Interprocess
             }
         }
 
-        public bool TryDequeue(CancellationToken cancellation, out ReadOnlyMemory<byte> message)
+        bool TryDequeue(CancellationToken cancellation, out ReadOnlyMemory<byte> message)
         {
             cancellation.ThrowIfCancellationRequested();
             message = default;
@@ -121,13 +119,6 @@ namespace Cloudtoid.Interprocess
                 if (TryDequeue(cancellation, out var message)) return message;
                 if (spins < 100) Thread.Yield(); else Thread.Sleep(1);
             }
-        }
-
-        public ReadOnlyMemory<byte> Dequeue(Memory<byte> resultBuffer, CancellationToken cancellation)
-        {
-            var message = Dequeue(cancellation);
-            message.CopyTo(resultBuffer);
-            return resultBuffer[..message.Length];
         }
 
         // Ring-buffer copies: position is a running byte count, wrapped onto the data area.
