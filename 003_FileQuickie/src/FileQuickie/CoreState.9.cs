@@ -45,6 +45,12 @@ namespace FileQuickie
 
         static void dispatch(CoreMsg msg) => Startup.CoreState.client.Dispatch(msg);
 
+        static Unit logError(Exception e) => logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
+
+        /// <summary>Starts work whose failure is only told to the server.</summary>
+        static void startLogged(FSharpAsync<Unit> work) =>
+            startAsync.Invoke(async.TryWith(work, FuncConvert.FromFunc<Exception, FSharpAsync<Unit>>(e => { logError(e); return async.Zero(); })));
+
         static string json<T>(T value) => Encode.Auto.toString(0, value, null, FSharpOption<ExtraCoders>.Some(Config.extra), null);
 
         public static Tuple<CoreModel, Cmd> update(CoreMsg msg, CoreModel model)
@@ -75,7 +81,7 @@ namespace FileQuickie
                     var built = model.peers.TryFind(m.item1.Id);
                     if (built == null) return upd(model);
                     var peer = new Peer(built.Value.DeviceId, built.Value.Groups, built.Value.Connection, built.Value.Main, m.item2);
-                    startAsync.Invoke(bind(m.item2.Name.Invoke(null), name =>
+                    startLogged(bind(m.item2.Name.Invoke(null), name =>
                     {
                         model.VFS.Mount(DevicesMount + "/" + peer.DeviceId.Id, new PeerAPI.PeerFileSystem(peer));
                         model.VFS.AddMountNormalizedPath(DevicesMount + "/" + peer.DeviceId.Id, "/My Devices/" + name);
@@ -117,7 +123,7 @@ namespace FileQuickie
         {
             if (model.LoginToken == null) return upd(mapPath(model, id, path));
             var token = model.LoginToken.Value.Token;
-            return upd(model, ofAsync(bind(API.CreateShare.Invoke(Tuple.Create(token, path, new EntryMetadata(0L))), created =>
+            return upd(model, ofAsync(async.TryWith(bind(API.CreateShare.Invoke(Tuple.Create(token, path, new EntryMetadata(0L))), created =>
             {
                 var given = ListModule.OfSeq(members.Select(m => m.Member.Id == Guid.Empty ? new ShareMember(created.Item2.Head.Member, m.Permissions) : m));
                 var stored = given.Aggregate(ret(true), (done, member) => bind(done, _ => API.AddOrUpdateShareMember.Invoke(Tuple.Create(token, created.Item1, member))));
@@ -126,7 +132,7 @@ namespace FileQuickie
                     var mapped = mapPath(m, created.Item1, path);
                     return upd(with(mapped, loginToken: OptionModule.Map(new rz(created.Item1, given.IsEmpty ? created.Item2 : given), mapped.LoginToken)));
                 }))));
-            })));
+            }), FuncConvert.FromFunc<Exception, FSharpAsync<CoreMsg>>(e => { logError(e); return ret(nothing); }))));
         }
 
         static CoreModel mapPath(CoreModel model, Guid id, string path)
@@ -163,7 +169,7 @@ namespace FileQuickie
             if (peer == null)
                 return upd(model, ofAsync(afterDelay(500, () => CoreMsg.NewBridgeMsg(msg))));
             var candidate = Decode.Auto.unsafeFromString<RTCIceCandidate>(received.Item2, null, FSharpOption<ExtraCoders>.Some(Config.extra));
-            startAsync.Invoke(peer.Value.Connection.AddIceCandidate(candidate.candidate, candidate.sdpMid?.Value, (int)(candidate.sdpMLineIndex?.Value ?? 0u), null));
+            startLogged(peer.Value.Connection.AddIceCandidate(candidate.candidate, candidate.sdpMid?.Value, (int)(candidate.sdpMLineIndex?.Value ?? 0u), null));
             return upd(model);
         }
 
@@ -264,12 +270,12 @@ namespace FileQuickie
                 var peer = Startup.CoreState.state.peers.TryFind(peerId.Id);
                 if (peer == null) return bind(FSharpAsync.Sleep(50), __ => InitiatePeerConnection(peerId));
                 var connection = peer.Value.Connection;
-                return bind(connection.CreateDataChannel("main", true), dc =>
+                return async.TryWith(bind(connection.CreateDataChannel("main", true), dc =>
                 {
                     openMain(peer.Value, dc);
                     return bind(connection.CreateOffer(), offer => bind(connection.SetLocalDescription(offer), __ =>
                         ret(CoreMsg.NewBridgeMsg(ClientBridgeMsg.NewSendDescription(peerId, offer)))));
-                });
+                }), FuncConvert.FromFunc<Exception, FSharpAsync<CoreMsg>>(e => handlePeerClosed(peer.Value, e)));
             }));
 
         static FSharpAsync<CoreMsg> answerOffer(RTCSessionDescription offer, Peer peer) =>
@@ -380,7 +386,7 @@ namespace FileQuickie
 
         static FSharpAsync<Unit> handleTransferFailure(Exception e)
         {
-            logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
+            logError(e);
             Console.WriteLine($"Transfer failed: {e.Message}");
             return async.Zero();
         }
@@ -427,7 +433,7 @@ namespace FileQuickie
 
         static FSharpAsync<CoreMsg> awh(Exception e)
         {
-            logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
+            logError(e);
             return ret(CoreMsg.NewAsyncUpdate(ResetLoginInProgress.Instance));
         }
 
@@ -526,7 +532,7 @@ namespace FileQuickie
             {
                 var exn = e.ExceptionObject as Exception ?? new Exception(e.ExceptionObject?.ToString());
                 Startup.CoreState.errorEvent.Trigger(Tuple.Create(Startup.CoreState.state, exn));
-                logEvent.Invoke(EventType.NewError(exn.Message, exn.StackTrace));
+                logError(exn);
             });
         }
         internal static class ba { internal static readonly FSharpFunc<EventHandler<System.Threading.Tasks.UnobservedTaskExceptionEventArgs>, Unit> awt = FuncConvert.FromAction<EventHandler<System.Threading.Tasks.UnobservedTaskExceptionEventArgs>>(h => System.Threading.Tasks.TaskScheduler.UnobservedTaskException += h); }
@@ -542,7 +548,7 @@ namespace FileQuickie
             {
                 e.SetObserved();
                 Startup.CoreState.errorEvent.Trigger(Tuple.Create<CoreModel, Exception>(Startup.CoreState.state, e.Exception));
-                logEvent.Invoke(EventType.NewError(e.Exception.Message, e.Exception.StackTrace));
+                logError(e.Exception);
             });
         }
 
