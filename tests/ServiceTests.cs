@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using FileQuickie;
-using FileQuickie.Dependencies;
 using IpcClient;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Hosting;
@@ -17,7 +16,6 @@ using Shared;
 using Xunit;
 using static FileQuickie.CoreTypes;
 using static FileQuickie.CoreTypes.IPCTypes;
-using Cmd = Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.FSharpFunc<FileQuickie.CoreTypes.CoreMsg, Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Core.Unit>>;
 
 /// <summary>
 /// A core (CoreState's) against the stand-in server, with a local folder mapped at Laptop, served by the IPC listener
@@ -26,28 +24,24 @@ using Cmd = Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharp
 public sealed class ServiceFixture : IDisposable
 {
     public const string Laptop = "/8ddcca43-3362-48cb-b076-bdd604e05722/Laptop";
-    public readonly string Dir = Path.Combine(Path.GetTempPath(), "svc-" + Guid.NewGuid()), Server;
+    public readonly string Server;
+    readonly Device device;
     public readonly ICoreClient<CoreModel, CoreMsg> Core;
     public readonly Service.FileQuickieFileSystem Fs;
     readonly WebApplication server = global::Server.ServerApp.Build("--urls", "http://127.0.0.1:0");
 
-    public string Files => Path.Combine(Dir, "files");
+    public string Files => Path.Combine(device.Dir, "files");
 
     public ServiceFixture()
     {
-        Directory.CreateDirectory(Files);
         server.Start();
         Server = server.Urls.First();
-        File.WriteAllText(Path.Combine(Dir, "settings.json"), $"{{\"DevSettingsServer\":\"{Server}\"}}");
-        var none = FuncConvert.FromAction(() => { });
-        var deps = new Dependencies(createFileStringStorage(Path.Combine(Dir, "settings.json")), FuncConvert.FromFunc(() => "Tester"),
-            FuncConvert.FromAction<Notification>(_ => { }), FuncConvert.FromFunc<string, FSharpOption<IFileSystem>>(p => FSharpOption<IFileSystem>.Some(FileSystem.FS(p, none))),
-            FuncConvert.FromAction<string>(_ => { }), DeviceType.Linux, "tests");
-        Core = CoreClient.createCoreClient(deps, FuncConvert.FromFunc<Dependencies, Tuple<CoreModel, Cmd>>(CoreState.init),
-            FuncConvert.FromFunc<CoreMsg, CoreModel, Tuple<CoreModel, Cmd>>(CoreState.update), FuncConvert.FromAction<CoreModel>(CoreState.dispose));
-        Core.Model.VFS.Mount(Laptop, FileSystem.FS(Files, none));
+        device = new Device(Server);
+        Core = device.Core;
+        Directory.CreateDirectory(Files);
+        Core.Model.VFS.Mount(Laptop, FileSystem.FS(Files, FuncConvert.FromAction(() => { })));
         Task.Run(new Bridge.CoreHelpers.ServerListener(Core).Invoke);
-        Fs = new Service.FileQuickieFileSystem(Core) { MountPoint = Path.Combine(Dir, "mnt") };
+        Fs = new Service.FileQuickieFileSystem(Core) { MountPoint = Path.Combine(device.Dir, "mnt") };
         Fs.Mount();
         SpinWait.SpinUntil(() => File.ReadAllText("/proc/mounts").Contains(Fs.MountPoint), 10000);
     }
@@ -55,7 +49,7 @@ public sealed class ServiceFixture : IDisposable
     public void Dispose()
     {
         ((IDisposable)Fs).Dispose();
-        Core.Dispose();
+        device.Dispose();
         server.StopAsync().Wait();
     }
 
