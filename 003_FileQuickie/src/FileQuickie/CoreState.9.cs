@@ -20,7 +20,7 @@ namespace FileQuickie
     {
         static readonly FSharpAsyncBuilder async = ExtraTopLevelOperators.DefaultAsyncBuilder;
 
-        static FSharpAsync<T> bind<T, U>(FSharpAsync<U> a, Func<U, FSharpAsync<T>> f) => async.Bind(a, FuncConvert.FromFunc(f));
+        internal static FSharpAsync<T> bind<T, U>(FSharpAsync<U> a, Func<U, FSharpAsync<T>> f) => async.Bind(a, FuncConvert.FromFunc(f));
 
         static FSharpAsync<T> ret<T>(T value) => async.Return(value);
 

@@ -10,6 +10,7 @@ using Shared.Client;
 using Thoth.Json.Net;
 using WebRTC;
 using static FileQuickie.CoreTypes;
+using static FileQuickie.CoreState;
 using IAsyncEnumerable = FSharp.Control.IAsyncEnumerable<System.Tuple<string, Shared.EntryMetadata>>;
 
 namespace FileQuickie
@@ -21,10 +22,6 @@ namespace FileQuickie
     public static class PeerAPI
     {
         static readonly FSharpAsyncBuilder async = ExtraTopLevelOperators.DefaultAsyncBuilder;
-
-        static FSharpAsync<T> bind<T, U>(FSharpAsync<U> a, Func<U, FSharpAsync<T>> f) => async.Bind(a, FuncConvert.FromFunc(f));
-
-        static FSharpAsync<T> of<T>(Func<T> f) => async.Delay(FuncConvert.FromFunc<Unit, FSharpAsync<T>>(_ => async.Return(f())));
 
         /// <summary>
         /// The shared folder a peer's path falls in: (its id, the peer's permissions there: bit 1 read, bit 2 write,
