@@ -43,7 +43,7 @@ public class CoreClientTests
         client.Dispatch(3);
         SpinWait.SpinUntil(() => client.Model.Split(',').Length == 5, 5000);
         Assert.Equal("start,1,10,2,3", client.Model);
-        lock (events) Assert.Contains(Tuple.Create("start,1,10,2", "start,1,10,2,3", 3), events);
+        Assert.True(SpinWait.SpinUntil(() => { lock (events) return events.Contains(Tuple.Create("start,1,10,2", "start,1,10,2,3", 3)); }, 5000));
         client.Dispose();
         client.Dispose();
         Assert.Equal(1, disposed);
