@@ -337,7 +337,9 @@ namespace FileQuickie
                 case WebRTC.PeerMsg.Request request:
                     var peer = model.peers.TryFind(peerId.Id);
                     var property = typeof(IPeerAPI).GetProperty(request.Item2);
-                    if (peer == null || peer.Value.Main == null) return upd(model);
+                    if (peer == null) return upd(model);
+                    // A call can come before this side has noted the channel it came on: it waits for it.
+                    if (peer.Value.Main == null) return upd(model, ofAsync(afterDelay(100, () => CoreMsg.NewPeerMsg(peerId, msg))));
                     if (property == null)
                     {
                         peer.Value.Main.SendPeerMsg(model.Keys.Private, WebRTC.PeerMsg.NewResponseError(request.Item1, "No such call: " + request.Item2));
