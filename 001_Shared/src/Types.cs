@@ -147,7 +147,8 @@ namespace Shared
         public bool IsError => Tag == Tags.Error;
         public bool IsStreamRequested => Tag == Tags.StreamRequested;
         [CompilationMapping(SourceConstructFlags.UnionCase, 0)]
-        public static EventType NewError(string message, string stackTrace) => new Error(message, stackTrace);
+        /// <summary>An exception never thrown has no stack trace: it is sent as empty.</summary>
+        public static EventType NewError(string message, string stackTrace) => new Error(message, stackTrace ?? "");
         [CompilationMapping(SourceConstructFlags.UnionCase, 1)]
         public static EventType NewStreamRequested(Guid requestId, string peerId, string mimeType, StreamRequestType kind) => new StreamRequested(requestId, peerId, mimeType, kind);
 

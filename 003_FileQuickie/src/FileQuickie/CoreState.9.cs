@@ -135,9 +135,11 @@ namespace FileQuickie
             }), FuncConvert.FromFunc<Exception, FSharpAsync<CoreMsg>>(e => { logError(e); return ret(nothing); }))));
         }
 
+        /// <summary>A folder shared again is kept under its new id only.</summary>
         static CoreModel mapPath(CoreModel model, Guid id, string path)
         {
-            var mappedPaths = model.MappedPaths.Add(id, path);
+            foreach (var old in model.MappedPaths.Where(kv => kv.Value == path)) model.VFS.Unmount("/" + old.Key);
+            var mappedPaths = MapModule.OfSeq(model.MappedPaths.Where(kv => kv.Value != path).Select(kv => Tuple.Create(kv.Key, kv.Value))).Add(id, path);
             FSharpFunc<string, string>.InvokeFast(model.Dependencies.LocalStorage.save, "MappedPaths", json(mappedPaths));
             mountMappedPath(model, id, path);
             return with(model, mappedPaths: mappedPaths);
