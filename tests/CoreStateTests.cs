@@ -100,6 +100,8 @@ public class CoreStateTests(ServerFixture server)
         Assert.Contains("docs", device.List("/"));
         Assert.Equal(new[] { "a.txt" }, device.List("/docs"));
         Assert.Equal(folder, createFileStringStorage(Path.Combine(device.Dir, "settings.json")).GetMappedPaths()[id]);
+        device.Share("docs", 0);
+        Assert.NotEqual(id, Assert.Single(device.Core.Model.MappedPaths).Key);
     }
 
     [Fact]
@@ -107,7 +109,7 @@ public class CoreStateTests(ServerFixture server)
     {
         using var device = new Device(server.Url);
         var events = Server.ServerApp.StoreOf(server.App).Events;
-        CoreState.logEvent.Invoke(EventType.NewError("boom", "here"));
+        CoreState.logEvent.Invoke(EventType.NewError("boom", null));
         Assert.True(System.Threading.SpinWait.SpinUntil(() => events.Any(e => e.Item2 is EventType.Error error && error.Item1 == "boom"), 10000));
     }
 }
