@@ -101,7 +101,8 @@ public class CoreStateTests(ServerFixture server)
         Assert.Equal(new[] { "a.txt" }, device.List("/docs"));
         Assert.Equal(folder, createFileStringStorage(Path.Combine(device.Dir, "settings.json")).GetMappedPaths()[id]);
         device.Share("docs", 0);
-        Assert.NotEqual(id, Assert.Single(device.Core.Model.MappedPaths).Key);
+        Assert.True(device.WaitFor(m => !m.MappedPaths.ContainsKey(id)));
+        Assert.Single(device.Core.Model.MappedPaths);
     }
 
     [Fact]
