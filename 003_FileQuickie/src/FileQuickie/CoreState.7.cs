@@ -32,7 +32,7 @@ namespace FileQuickie
             {
                 FSharpAsync<Shared.DeviceRegistration> deviceRegistration = CoreState.generateDevice(model);
                 FSharpFunc<Shared.DeviceRegistration, FSharpAsync<CoreTypes.CoreMsg>> loginWithDevice = new CoreState.qn(model, onSuccess, onFail, loginModel);
-                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.qo(deviceRegistration, loginWithDevice));
+                return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.rj(deviceRegistration, loginWithDevice));
             }
         }
 
@@ -181,8 +181,8 @@ namespace FileQuickie
                 {
                     Console.Out.WriteLine("Already logged in");
                     onSuccess.Invoke(model.LoginToken.Value.Token);
-                    msg = CoreTypes.CoreMsg.NewAsyncUpdate(CoreState.qc.azt);
-                    return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.qd(msg));
+                    msg = CoreTypes.CoreMsg.NewAsyncUpdate(CoreState.ResetLoginInProgress.Instance);
+                    return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.ReturnLoginMsg(msg));
                 }
                 FSharpAsync<Unit> x;
                 FSharpFunc<Unit, FSharpAsync<CoreTypes.CoreMsg>> binder;
@@ -202,8 +202,8 @@ namespace FileQuickie
                 if (string.IsNullOrWhiteSpace(loginModel.Username) || string.IsNullOrWhiteSpace(loginModel.Password))
                 {
                     onFail.Invoke(null);
-                    msg = CoreTypes.CoreMsg.NewAsyncUpdate(CoreState.qh.azu);
-                    return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.qi(msg));
+                    msg = CoreTypes.CoreMsg.NewAsyncUpdate(CoreState.ResetLoginInProgress.Instance);
+                    return AsyncPrimitives.MakeAsync<CoreTypes.CoreMsg>(new CoreState.ReturnLoginMsg(msg));
                 }
                 // Delay defers the device registration until the async is started, so building
                 // this value has no side effects; the failure handler wraps the whole registration

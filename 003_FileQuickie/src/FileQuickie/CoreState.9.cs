@@ -466,26 +466,6 @@ namespace FileQuickie
                 });
         }
 
-        internal sealed class qo(FSharpAsync<DeviceRegistration> computation, FSharpFunc<DeviceRegistration, FSharpAsync<CoreMsg>> binder)
-            : FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>
-        {
-            public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt) => AsyncPrimitives.Bind(ctxt, computation, binder);
-        }
-
-        internal static class qc { internal static readonly FSharpFunc<CoreModel, Tuple<CoreModel, Cmd>> azt = ResetLoginInProgress.Instance; }
-
-        internal static class qh { internal static readonly FSharpFunc<CoreModel, Tuple<CoreModel, Cmd>> azu = ResetLoginInProgress.Instance; }
-
-        internal sealed class qd(CoreMsg value) : FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>
-        {
-            public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt) => ctxt.OnSuccess(value);
-        }
-
-        internal sealed class qi(CoreMsg value) : FSharpFunc<AsyncActivation<CoreMsg>, AsyncReturn>
-        {
-            public override AsyncReturn Invoke(AsyncActivation<CoreMsg> ctxt) => ctxt.OnSuccess(value);
-        }
-
         /// <summary>Tries the login again against the model as it is now.</summary>
         internal sealed class qf(FSharpFunc<string, Unit> onSuccess, FSharpFunc<Unit, Unit> onFail, LoginModel loginModel) : FSharpFunc<Unit, FSharpAsync<CoreMsg>>
         {
