@@ -284,6 +284,7 @@ namespace Service
             Console.WriteLine($"Truncating file {file}");
             var stream = FSharpAsync.RunSynchronously(((IFileSystem)coreClient.Model.VFS).OpenFile(fileNameCleaner(coreClient.Model, file)), null, null);
             FSharpAsync.RunSynchronously(stream.SetLengthAsync(length), null, null);
+            stream.Close();
             return 0;
         }
 
