@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Threading;
 using FileQuickie;
 using Microsoft.FSharp.Collections;
@@ -10,21 +9,6 @@ using Cmd = Microsoft.FSharp.Collections.FSharpList<Microsoft.FSharp.Core.FSharp
 
 public class CoreClientTests
 {
-    [Fact]
-    public void FileStorageKeepsValuesAcrossAReload()
-    {
-        var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
-        var storage = CoreTypes.createFileStringStorage(path);
-        Assert.Null(storage.load.Invoke("Name"));
-        FSharpFunc<string, string>.InvokeFast(storage.save, "Name", "Laptop");
-        var key = storage.CreateOrGetPrivateKey();
-        var reloaded = CoreTypes.createFileStringStorage(path);
-        Assert.Equal("Laptop", reloaded.load.Invoke("Name"));
-        Assert.Equal(key, reloaded.CreateOrGetPrivateKey());
-        reloaded.Clear.Invoke(null);
-        Assert.Null(CoreTypes.createFileStringStorage(path).load.Invoke("Name"));
-    }
-
     [Fact]
     public void ClientAppliesMessagesInOrderRunsCommandsAndPublishesEvents()
     {

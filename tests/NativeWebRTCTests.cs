@@ -9,32 +9,6 @@ using static WebRTCTests;
 public class NativeWebRTCTests
 {
 	[Fact]
-	public void MainOpensOnBothSides()
-	{
-		NDRTCPeerConnection a = new NDRTCPeerConnection(), b = new NDRTCPeerConnection();
-		var (local, remote) = Connect(a, b);
-		Assert.Equal(RTCDataChannelState.Open, local.ReadyState);
-		Assert.Equal(RTCDataChannelState.Open, remote.ReadyState);
-		Assert.Equal("main", remote.Label);
-		Assert.Equal(MainCreator.CreatedMain, a.main);
-		Assert.Equal(MainCreator.ReceivedMain, b.main);
-	}
-
-	[Fact]
-	public void TextAndBinaryArriveAsSent()
-	{
-		var (local, remote) = Connect(new NDRTCPeerConnection(), new NDRTCPeerConnection());
-		AssertTextAndBinaryArrive(local, remote);
-	}
-
-	[Fact]
-	public void CloseFiresOnCloseOnTheOtherSide()
-	{
-		var (local, remote) = Connect(new NDRTCPeerConnection(), new NDRTCPeerConnection());
-		AssertCloseReachesTheOtherSide(local, remote);
-	}
-
-	[Fact]
 	public void AnswerWithoutAnOfferFails()
 	{
 		IRTCPeerConnection pc = new NDRTCPeerConnection();

@@ -18,12 +18,13 @@ using static FileQuickie.CoreTypes;
 using static FileQuickie.CoreTypes.IPCTypes;
 
 /// <summary>
-/// A core (CoreState's) against the stand-in server, with a local folder mapped at Laptop, served by the IPC listener
+/// A core (CoreState's) against the stand-in server, with a local folder shared at Share, served by the IPC listener
 /// (one per test run: listeners share the listen queue's clients) and mounted under a folder of its own.
 /// </summary>
 public sealed class ServiceFixture : IDisposable
 {
-    public const string Laptop = "/8ddcca43-3362-48cb-b076-bdd604e05722/Laptop";
+    /// <summary>Where the VFS serves the shared folder Files: "/{share id}".</summary>
+    public readonly string Share;
     public readonly string Server;
     readonly Device device;
     public readonly ICoreClient<CoreModel, CoreMsg> Core;
@@ -39,7 +40,9 @@ public sealed class ServiceFixture : IDisposable
         device = new Device(Server);
         Core = device.Core;
         Directory.CreateDirectory(Files);
-        Core.Model.VFS.Mount(Laptop, FileSystem.FS(Files, FuncConvert.FromAction(() => { })));
+        Core.Dispatch(CoreMsg.NewAddMappedPath(Guid.NewGuid(), Files, ListModule.Singleton(new ShareMember(new Member(Guid.Empty), 3L))));
+        SpinWait.SpinUntil(() => Core.Model.MappedPathIds.ContainsKey(Files), 10000);
+        Share = "/" + Core.Model.MappedPathIds[Files];
         Task.Run(new Bridge.CoreHelpers.ServerListener(Core).Invoke);
         Fs = new Service.FileQuickieFileSystem(Core) { MountPoint = Path.Combine(device.Dir, "mnt") };
         Fs.Mount();
@@ -69,13 +72,12 @@ public class ServiceTests(ServiceFixture f) : IClassFixture<ServiceFixture>
     static string Text(byte[] bytes) => Encoding.UTF8.GetString(bytes);
 
     [Fact]
-    public void TheMountShowsTheFoldersAndServesAMappedFolder()
+    public void TheMountShowsTheFoldersAndServesASharedFolder()
     {
-        var laptop = Path.Combine(f.Fs.MountPoint, "My Devices", "Laptop");
-        string Sh(string command) => ServiceFixture.Sh($"cd '{laptop}' && {command}");
+        string Sh(string command) => ServiceFixture.Sh($"cd '{Path.Combine(f.Fs.MountPoint, "files")}' && {command}");
         string OnDisk(string name) => File.ReadAllText(Path.Combine(f.Files, name));
         File.WriteAllText(Path.Combine(f.Files, "a.txt"), "hello");
-        Assert.Equal("My Devices\nShared With Me\n", ServiceFixture.Sh($"ls '{f.Fs.MountPoint}'"));
+        Assert.Equal("My Devices\nShared With Me\nfiles\n", ServiceFixture.Sh($"LC_ALL=C ls '{f.Fs.MountPoint}'"));
         Assert.Contains("a.txt\n", Sh("ls"));
         Assert.Equal("hello", Sh("cat a.txt"));
         Sh("printf 'hello world' > a.txt");
@@ -118,11 +120,11 @@ public class ServiceTests(ServiceFixture f) : IClassFixture<ServiceFixture>
         var folder = Directory.CreateDirectory(Path.Combine(f.Files, "list")).FullName;
         foreach (var name in new[] { "a", "b", "c", "d", "e" }) File.WriteAllText(Path.Combine(folder, name), name);
         using var c = new Client();
-        var id = c.Call<Guid>(Functions.List, Client.Json(ServiceFixture.Laptop + "/list"));
+        var id = c.Call<Guid>(Functions.List, Client.Json(f.Share + "/list"));
         var args = Client.Json(Tuple.Create(id, FSharpOption<int>.Some(2)));
         var pages = Enumerable.Range(0, 4).Select(_ => c.Call<Tuple<string, EntryMetadata>[]>(Functions.Page, args)).ToList();
         Assert.Equal(new[] { 2, 2, 1, 0 }, pages.Select(p => p.Length));
-        Assert.Equal(Tuple.Create(ServiceFixture.Laptop + "/list/c", 1L), Tuple.Create(pages[1][0].Item1, pages[1][0].Item2.Size));
+        Assert.Equal(Tuple.Create(f.Share + "/list/c", 1L), Tuple.Create(pages[1][0].Item1, pages[1][0].Item2.Size));
         // The listing is dropped once a page comes back empty, so a further page fails: null.
         Assert.Equal("null", ((IPCServerMessage.FuncSuccess)c.Send(Functions.Page, args)).json);
     }
@@ -132,7 +134,7 @@ public class ServiceTests(ServiceFixture f) : IClassFixture<ServiceFixture>
     {
         File.WriteAllText(Path.Combine(f.Files, "s.txt"), "hello");
         using var c = new Client();
-        using (var s = c.Open(ServiceFixture.Laptop + "/s.txt"))
+        using (var s = c.Open(f.Share + "/s.txt"))
         {
             Assert.Equal("hello", Text(s.Read(100)));
             Assert.Equal(0, s.Write("!!"u8.ToArray()));
@@ -145,7 +147,7 @@ public class ServiceTests(ServiceFixture f) : IClassFixture<ServiceFixture>
             Assert.Equal(1, s.Send(StreamOp.Seek, BitConverter.GetBytes(-1L)));
             Assert.Equal(1, s.Send(99));
         }
-        Assert.Equal("null", ((IPCServerMessage.FuncSuccess)c.Send(Functions.Open, Client.Json(ServiceFixture.Laptop + "/missing"))).json);
+        Assert.Equal("null", ((IPCServerMessage.FuncSuccess)c.Send(Functions.Open, Client.Json(f.Share + "/missing"))).json);
     }
 
     [Fact]
@@ -160,7 +162,7 @@ public class ServiceTests(ServiceFixture f) : IClassFixture<ServiceFixture>
         {
             (IPCModel model, string msg) e;
             do e = c.NextEvent(); while (e.msg != "Name");
-            Assert.NotNull(e.model.Name);
+            Assert.Equal("Renamed", e.model.Name);
         }
     }
 }

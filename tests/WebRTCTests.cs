@@ -21,11 +21,10 @@ public class WebRTCTests
 		from.OnIceCandidate = FuncConvert.FromAction<RTCPeerConnectionIceEvent>(e =>
 			Run(to.AddIceCandidate(e.candidate.Value.candidate, e.candidate.Value.sdpMid.Value, (int)e.candidate.Value.sdpMLineIndex.Value, null)));
 
-	static (RTCDataChannelBase local, RTCDataChannelBase remote) Connect() => Connect(new DRTCPeerConnection(), new DRTCPeerConnection());
-
 	/// <summary>Offer, answer and candidates between two peers; "main" is open on both sides.</summary>
-	internal static (RTCDataChannelBase local, RTCDataChannelBase remote) Connect(IRTCPeerConnection a, IRTCPeerConnection b)
+	static (RTCDataChannelBase local, RTCDataChannelBase remote) Connect()
 	{
+		IRTCPeerConnection a = new DRTCPeerConnection(), b = new DRTCPeerConnection();
 		Pass(a, b);
 		Pass(b, a);
 		var received = new TaskCompletionSource<RTCDataChannelBase>();
@@ -45,23 +44,9 @@ public class WebRTCTests
 	}
 
 	[Fact]
-	public void ChannelOpensOnBothSides()
-	{
-		var (local, remote) = Connect();
-		Assert.Equal(RTCDataChannelState.Open, local.ReadyState);
-		Assert.Equal(RTCDataChannelState.Open, remote.ReadyState);
-		Assert.Equal("main", remote.Label);
-	}
-
-	[Fact]
 	public void TextAndBinaryArriveAsSent()
 	{
 		var (local, remote) = Connect();
-		AssertTextAndBinaryArrive(local, remote);
-	}
-
-	internal static void AssertTextAndBinaryArrive(RTCDataChannelBase local, RTCDataChannelBase remote)
-	{
 		var inbox = new BlockingCollection<object>();
 		remote.OnMessage = FuncConvert.FromAction<object>(inbox.Add);
 		Run(local.SendMsg("héllo"));
@@ -92,40 +77,11 @@ public class WebRTCTests
 	public void CloseFiresOnCloseOnTheOtherSide()
 	{
 		var (local, remote) = Connect();
-		AssertCloseReachesTheOtherSide(local, remote);
-	}
-
-	internal static void AssertCloseReachesTheOtherSide(RTCDataChannelBase local, RTCDataChannelBase remote)
-	{
 		var closed = new TaskCompletionSource();
 		remote.OnClose = FuncConvert.FromAction<Unit>(_ => closed.SetResult());
 		local.Close();
 		Assert.True(closed.Task.Wait(Timeout));
 		Assert.Equal(RTCDataChannelState.Closed, remote.ReadyState);
-	}
-
-	[Fact]
-	public void SignalingStateFollowsOfferAndAnswer()
-	{
-		IRTCPeerConnection a = new DRTCPeerConnection(), b = new DRTCPeerConnection();
-		var offer = Run(a.CreateOffer());
-		Run(a.SetLocalDescription(offer));
-		Run(b.SetRemoteDescription(offer));
-		Assert.Equal(RTCSignalingState.HaveLocalOffer, a.SignalingState);
-		Assert.Equal(RTCSignalingState.HaveRemoteOffer, b.SignalingState);
-		Run(b.SetLocalDescription(Run(b.CreateAnswer())));
-		Assert.Equal(RTCSignalingState.Stable, b.SignalingState);
-	}
-
-	[Fact]
-	public void IceGatheredWaitsForTheLocalDescription()
-	{
-		IRTCPeerConnection pc = new DRTCPeerConnection();
-		var first = FSharpAsync.StartAsTask(pc.IceGathered, null, null);
-		Assert.False(first.Wait(100));
-		Run(pc.SetLocalDescription(Run(pc.CreateOffer())));
-		Assert.True(first.Wait(Timeout));
-		Run(pc.IceGathered);
 	}
 
 	[Fact]

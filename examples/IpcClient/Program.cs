@@ -1,7 +1,7 @@
 // An example client of the service's IPC (CoreTypes.IPCTypes has the protocol), as a UI would use it: it sets and
 // gets a setting, logs in, shares a folder if asked to, lists a folder of the virtual file system page by page and reads the first file in it.
 // Usage: IpcClient <username> <password> <folder> [<local folder to share> <permissions: 1 read, 3 read and write>],
-// e.g. a mapped folder "/8ddcca43-3362-48cb-b076-bdd604e05722/Laptop".
+// e.g. the root "/", a folder shared here "/{share id}" or another device's "/8ddcca43-3362-48cb-b076-bdd604e05722/{device id}".
 using System;
 using System.Collections.Generic;
 using System.Text;

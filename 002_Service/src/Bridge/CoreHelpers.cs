@@ -102,16 +102,16 @@ internal static partial class CoreHelpers
             object res;
             switch (funcName)
             {
-                case IPCTypes.Functions.Get:
+                case "Get":
                     res = storage.load.Invoke(DecodeJson<string>(args, args));
                     break;
-                case IPCTypes.Functions.Set:
+                case "Set":
                 {
                     Tuple<string, string> pair = DecodeJson<Tuple<string, string>>(args, args);
                     res = FSharpFunc<string, string>.InvokeFast<Unit>(storage.save, pair.Item1, pair.Item2);
                     break;
                 }
-                case IPCTypes.Functions.Clear:
+                case "Clear":
                     res = storage.Clear.Invoke(null);
                     break;
                 default:
@@ -383,9 +383,9 @@ internal static partial class CoreHelpers
                         Guid streamId = Guid.NewGuid();
 
                         QueueOptions pStreamServerOptions = new QueueOptions(
-                            IPCTypes.queueName(IPCTypes.StreamServerQueue, streamId), IPCTypes.StreamQueueCapacity);
+                            "tmss-" + streamId.ToString().Split('-')[0], 6400L * FileQuickie.Config.chunkSize);
                         QueueOptions sStreamClientOptions = new QueueOptions(
-                            IPCTypes.queueName(IPCTypes.StreamClientQueue, streamId), IPCTypes.StreamQueueCapacity);
+                            "tmcs-" + streamId.ToString().Split('-')[0], 6400L * FileQuickie.Config.chunkSize);
 
                         IPublisher pStreamServer = factory.CreatePublisher(pStreamServerOptions);
                         ISubscriber sStreamClient = factory.CreateSubscriber(sStreamClientOptions);
@@ -484,7 +484,7 @@ internal static partial class CoreHelpers
             QueueFactory factory = new QueueFactory();
 
             Console.WriteLine("Starting server");
-            QueueOptions options = new QueueOptions(IPCTypes.ListenQueue, IPCTypes.QueueCapacity);
+            QueueOptions options = new QueueOptions("tmsl", 1048576L);
             try
             {
                 ISubscriber server = factory.CreateSubscriber(options);

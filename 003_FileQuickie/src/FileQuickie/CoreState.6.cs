@@ -66,7 +66,7 @@ namespace FileQuickie
       }
 
       public override FSharpAsync<Unit> Invoke(Unit _arg1) {
-        // Binary downloads send raw chunks; any other download type goes through SendCompatible
+        // Binary downloads send raw chunks; any other download type goes through sendStringAsync
         // instead.
         var send = transferRequest.downloadType.Equals((object)CoreTypes.DownloadType.Binary, LanguagePrimitives.GenericEqualityComparer)
           ? sendBinaryAsync(dataChannel)

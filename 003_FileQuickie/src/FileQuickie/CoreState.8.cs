@@ -19,7 +19,7 @@ namespace FileQuickie
     {
       /// <summary>
       /// Runs once a device exists: sends the register model and device to the server, then hands
-      /// the result to rg, which picks onSuccess or onFail.
+      /// the result to HandleRegisterResult, which picks onSuccess or onFail.
       /// </summary>
       public override FSharpAsync<T3> Invoke(T device)
       {
@@ -27,7 +27,7 @@ namespace FileQuickie
         FSharpFunc<FSharpResult<TokenResult, FSharpList<RegisterError>>, FSharpAsync<T3>> b = new HandleRegisterResult(model, onSuccess, onFail);
 
         // The call is not made here; MakeAsync defers it until the returned async is started, and
-        // then binds the server result into rg.
+        // then binds the server result into HandleRegisterResult.
         return AsyncPrimitives.MakeAsync(new BindRegisterResult(a, b));
       }
     }
@@ -84,7 +84,7 @@ namespace FileQuickie
 
         FSharpFunc<T, FSharpAsync<T3>> b = new RegisterWithDevice(model, registerModel, onSuccess, onFail);
 
-        // Order matters: the device must be generated before ri can send it, so ri is the binder
+        // Order matters: the device must be generated before RegisterWithDevice can send it, so RegisterWithDevice is the binder
         // and never runs on its own.
         return AsyncPrimitives.MakeAsync(new rj(a, b));
       }

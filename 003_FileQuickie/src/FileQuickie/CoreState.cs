@@ -107,7 +107,7 @@ namespace FileQuickie
             FSharpAsync<CoreTypes.CoreMsg> peerListenerTask = listenForPeers(dependencies, privateKey);
             Console.Out.WriteLine($"Server: {Config.server}");
             // Starts file watching, the start-up message, the peer listener and the hub connection
-            // as one batch. Once the hub connects, it reports back through NewHubEstablished.
+            // as one batch. Once the hub connects, it reports back through NewRegisterHub.
             var setupCommands = Elmish.Cmd.batch<FSharpList<S>, CoreTypes.CoreMsg>(ListModule.OfArray(new[]
                                                        {
                                                            ListModule.Singleton(FuncConvert.FromAction<BR>(watchFiles)),
