@@ -6,18 +6,25 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
-/// <summary>The Service program itself, with a home, a temp folder (so its own listen queue) and a mount point of its own.</summary>
+/// <summary>
+/// The Service program itself, with a home, a temp folder (so its own listen queue) and a mount namespace (so its own
+/// /mnt/albevex) of its own.
+/// </summary>
 public class ServiceProcessTests
 {
-    static readonly string home = Path.Combine(Path.GetTempPath(), "svc-" + Guid.NewGuid()), mount = Path.Combine(home, "mnt");
+    const string mount = "/mnt/albevex";
+    static readonly string home = Path.Combine(Path.GetTempPath(), "svc-" + Guid.NewGuid());
 
-    static Process Start(StringBuilder output, params string[] args)
+    /// <summary>Runs the commands given, then the program, in a shell; what is mounted at the mount point once it ends is printed last.</summary>
+    static Process Start(StringBuilder output, string before, params string[] args)
     {
         // Run with the tests' frameworks and dependencies: ASP.NET's (the stand-in server's) supply the hosting assemblies here.
-        var info = new ProcessStartInfo("dotnet", ["exec", "--runtimeconfig", Path.Combine(AppContext.BaseDirectory, "Tests.runtimeconfig.json"),
+        var info = new ProcessStartInfo("unshare", ["-m", "--propagation", "private", "sh", "-c",
+            $"{before} dotnet exec \"$@\"; grep ' {mount} ' /proc/self/mounts || echo 'Nothing at {mount}'", "sh",
+            "--runtimeconfig", Path.Combine(AppContext.BaseDirectory, "Tests.runtimeconfig.json"),
             "--depsfile", Path.Combine(AppContext.BaseDirectory, "Tests.deps.json"), typeof(Service.Program).Assembly.Location, .. args])
             { RedirectStandardOutput = true, WorkingDirectory = home };
-        (info.Environment["HOME"], info.Environment["TMPDIR"], info.Environment["ALBEVEX_MOUNT"]) = (home, Path.Combine(home, "tmp"), mount);
+        (info.Environment["HOME"], info.Environment["TMPDIR"]) = (home, Path.Combine(home, "tmp"));
         var p = Process.Start(info);
         p.OutputDataReceived += (_, line) => { lock (output) output.AppendLine(line.Data); };
         p.BeginOutputReadLine();
@@ -36,7 +43,7 @@ public class ServiceProcessTests
     [Fact]
     public void InstallAndUninstallOffWindowsPrintResTrue()
     {
-        var runs = new[] { "/Install", "/Uninstall" }.Select(arg => (output: new StringBuilder(), arg)).Select(r => (r.output, p: Start(r.output, r.arg))).ToList();
+        var runs = new[] { "/Install", "/Uninstall" }.Select(arg => (output: new StringBuilder(), arg)).Select(r => (r.output, p: Start(r.output, "", r.arg))).ToList();
         foreach (var (output, p) in runs)
         {
             Assert.True(p.WaitForExit(20000));
@@ -48,25 +55,22 @@ public class ServiceProcessTests
     [Fact]
     public void ServiceClearsAStaleMountMountsAndStopsOnSigterm()
     {
-        Directory.CreateDirectory(mount);
-        ServiceFixture.Sh($"mount -t tmpfs stale '{mount}'");
         var output = new StringBuilder();
-        using var p = Start(output);
+        using var p = Start(output, $"mkdir -p {mount} && mount -t tmpfs stale {mount} &&");
         try
         {
             Assert.True(SpinWait.SpinUntil(() => Shows(output, "Mounted") && Shows(output, "Server listening"), 30000), output.ToString());
-            Assert.Contains($"/dev/fuse {mount} fuse", File.ReadAllText("/proc/mounts"));
-            Assert.Equal("My Devices\nShared With Me\n", ServiceFixture.Sh($"ls '{mount}'"));
-            ServiceFixture.Sh($"kill -TERM {p.Id}");
+            Assert.Contains($"/dev/fuse {mount} fuse", File.ReadAllText($"/proc/{p.Id}/mounts"));
+            Assert.Equal("My Devices\nShared With Me\n", ServiceFixture.Sh($"nsenter -t {p.Id} -m ls {mount}"));
+            ServiceFixture.Sh($"pkill -TERM -P {p.Id}");
             Assert.True(p.WaitForExit(20000));
             p.WaitForExit();
-            Assert.True(Shows(output, "Unmounted"), output.ToString());
-            Assert.DoesNotContain(mount, File.ReadAllText("/proc/mounts"));
+            Assert.True(Shows(output, "Unmounted") && Shows(output, $"Nothing at {mount}"), output.ToString());
         }
         finally
         {
-            if (!p.HasExited) p.Kill();
-            ServiceFixture.Sh($"grep -q ' {mount} ' /proc/mounts && umount -l '{mount}'; grep -q ' {mount} ' /proc/mounts && umount -l '{mount}'");
+            // The namespace, and whatever is mounted in it, ends with its processes.
+            if (!p.HasExited) p.Kill(true);
         }
     }
 }

@@ -19,15 +19,12 @@ public static class ServiceHelper
         return mountPath;
   }
 
-  /// <summary>Where the service mounts; the environment variable ALBEVEX_MOUNT sets another (the tests' own folders).</summary>
-  public static string mountPoint = System.Environment.GetEnvironmentVariable("ALBEVEX_MOUNT") ?? "/mnt/albevex";
-
   public static void  unmountFQ() {
     try {
-      System.Console.Out.WriteLine(@"{0} {1}", "/bin/sh", $"-c \"umount {mountPoint}\"");
-      // The unmount goes through sh -c with the mount point, so the same command runs on every
+      System.Console.Out.WriteLine(@"{0} {1}", "/bin/sh", "-c \"umount /mnt/albevex\"");
+      // The unmount goes through sh -c with a fixed mount point, so the same command runs on every
       // call.
-      var p = new ProcessStartInfo("/bin/sh", $"-c \"umount {mountPoint}\"");
+      var p = new ProcessStartInfo("/bin/sh", "-c \"umount /mnt/albevex\"");
       p.CreateNoWindow = true;
       p.UseShellExecute = false;
       // Output and error are redirected but never read. Heavy output could fill the pipe before

@@ -34,7 +34,7 @@ namespace Service
             cacheEntryExistsProvider = new MemoryCache(new MemoryCacheOptions());
             cacheInfoProvider = new MemoryCache(new MemoryCacheOptions());
             cacheListProvider = new MemoryCache(new MemoryCacheOptions());
-            MountPoint = mountPoint;
+            MountPoint = "/mnt/albevex";
         }
 
         /// <summary>Mounts at MountPoint, made if missing, and serves it on a thread of its own until Dispose unmounts it.</summary>
