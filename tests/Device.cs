@@ -61,7 +61,7 @@ public sealed class Device : IDisposable
         return result.Task.Result;
     }
 
-    /// <summary>Shares a new folder holding the given files; permissions 0 leaves the members to the server.</summary>
+    /// <summary>Shares a new folder holding the given files; permissions 0 leaves the members to the server. Before sign-in it is only served.</summary>
     public string Share(string name, long permissions, params string[] files)
     {
         var folder = Path.Combine(Dir, name);
@@ -69,7 +69,7 @@ public sealed class Device : IDisposable
         for (var i = 0; i + 1 < files.Length; i += 2) File.WriteAllText(Path.Combine(folder, files[i]), files[i + 1]);
         var members = permissions == 0 ? FSharpList<ShareMember>.Empty : ListModule.Singleton(new ShareMember(new Member(Guid.Empty), permissions));
         Core.Dispatch(CoreMsg.NewAddMappedPath(Guid.NewGuid(), folder, members));
-        WaitFor(m => m.MappedPathIds.ContainsKey(folder) && m.LoginToken.Value.SharingWith.ContainsKey(m.MappedPathIds[folder]));
+        WaitFor(m => m.MappedPathIds.ContainsKey(folder) && (m.LoginToken == null || m.LoginToken.Value.SharingWith.ContainsKey(m.MappedPathIds[folder])));
         return folder;
     }
 

@@ -39,10 +39,8 @@ public sealed class ServiceFixture : IDisposable
         Server = server.Urls.First();
         device = new Device(Server);
         Core = device.Core;
-        Directory.CreateDirectory(Files);
-        Core.Dispatch(CoreMsg.NewAddMappedPath(Guid.NewGuid(), Files, ListModule.Singleton(new ShareMember(new Member(Guid.Empty), 3L))));
-        SpinWait.SpinUntil(() => Core.Model.MappedPathIds.ContainsKey(Files), 10000);
-        Share = "/" + Core.Model.MappedPathIds[Files];
+        var folder = device.Share("files", 3L);
+        Share = "/" + Core.Model.MappedPathIds[folder];
         Task.Run(new Bridge.CoreHelpers.ServerListener(Core).Invoke);
         Fs = new Service.FileQuickieFileSystem(Core) { MountPoint = Path.Combine(device.Dir, "mnt") };
         Fs.Mount();

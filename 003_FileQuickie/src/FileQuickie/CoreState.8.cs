@@ -84,8 +84,8 @@ namespace FileQuickie
 
         FSharpFunc<T, FSharpAsync<T3>> b = new RegisterWithDevice(model, registerModel, onSuccess, onFail);
 
-        // Order matters: the device must be generated before RegisterWithDevice can send it, so RegisterWithDevice is the binder
-        // and never runs on its own.
+        // Order matters: the device must be generated before RegisterWithDevice can send it, so
+        // RegisterWithDevice is the binder and never runs on its own.
         return AsyncPrimitives.MakeAsync(new rj(a, b));
       }
     }
