@@ -82,11 +82,18 @@ public class ServiceTests(ServiceFixture f) : IClassFixture<ServiceFixture>
         Assert.Equal("hello world", OnDisk("a.txt"));
         Sh("truncate -s 5 a.txt");
         Assert.Equal("hello", OnDisk("a.txt"));
-        Sh("printf new > b.txt && mv b.txt c.txt");
+        // A listing and a status seen before a move are not shown after it.
+        Sh("printf new > b.txt && ls && stat b.txt && mv b.txt c.txt");
         Assert.Equal("new", OnDisk("c.txt"));
         Assert.False(File.Exists(Path.Combine(f.Files, "b.txt")));
         Assert.Contains("c.txt\n", Sh("ls"));
+        Assert.DoesNotContain("b.txt", Sh("ls"));
+        Assert.Contains("No such file or directory", Sh("cat b.txt"));
+        Assert.Equal("new", Sh("cat c.txt"));
         Assert.Contains("No such file or directory", Sh("cat missing.txt"));
+        Directory.CreateDirectory(Path.Combine(f.Files, "empty"));
+        Assert.Equal(0, (int)f.Fs.OnReadDirectory("/files/empty", null, out var entries));
+        Assert.Empty(entries);
     }
 
     [Fact]

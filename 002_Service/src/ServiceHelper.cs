@@ -55,20 +55,21 @@ public static class ServiceHelper
     public FileQuickie.Streams.IStream Stream {
       get {
         // Streams are keyed by managed thread id, so each thread reads through its own stream and
-        // position. The dictionary has no lock, so two threads missing at once can race on the
-        // check and the Add.
-        if (this.streamsByThread.ContainsKey(System.Threading.Thread.CurrentThread.ManagedThreadId)) {
-          return this.streamsByThread[System.Threading.Thread.CurrentThread.ManagedThreadId];
-        } else {
-          // The builder is invoked once per new thread; passing null here stands for the unit
-          // argument.
-          var newStream = this.streamBuilder.Invoke(null);
-          this.streamsByThread.Add(System.Threading.Thread.CurrentThread.ManagedThreadId, newStream);
-          // This logs the stream count after the add, so the first thread prints "Streams: 1".
-          var clo1 = Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<int,Microsoft.FSharp.Core.FSharpFunc<int,Microsoft.FSharp.Core.Unit>>,System.IO.TextWriter,Microsoft.FSharp.Core.Unit,Microsoft.FSharp.Core.Unit,System.Tuple<int, int>>("Streams: %i, Added thread %i"));
-          clo1.Invoke(this.streamsByThread.Count).Invoke(System.Threading.Thread.CurrentThread.ManagedThreadId);
-          return newStream;
-        }
+        // position. The dictionary is locked, as flushes take it, so two threads missing at once
+        // don't race on the check and the Add.
+        lock (this.streamsByThread)
+          if (this.streamsByThread.ContainsKey(System.Threading.Thread.CurrentThread.ManagedThreadId)) {
+            return this.streamsByThread[System.Threading.Thread.CurrentThread.ManagedThreadId];
+          } else {
+            // The builder is invoked once per new thread; passing null here stands for the unit
+            // argument.
+            var newStream = this.streamBuilder.Invoke(null);
+            this.streamsByThread.Add(System.Threading.Thread.CurrentThread.ManagedThreadId, newStream);
+            // This logs the stream count after the add, so the first thread prints "Streams: 1".
+            var clo1 = Microsoft.FSharp.Core.PrintfModule.PrintFormatLineToTextWriter(System.Console.Out, new Microsoft.FSharp.Core.PrintfFormat<Microsoft.FSharp.Core.FSharpFunc<int,Microsoft.FSharp.Core.FSharpFunc<int,Microsoft.FSharp.Core.Unit>>,System.IO.TextWriter,Microsoft.FSharp.Core.Unit,Microsoft.FSharp.Core.Unit,System.Tuple<int, int>>("Streams: %i, Added thread %i"));
+            clo1.Invoke(this.streamsByThread.Count).Invoke(System.Threading.Thread.CurrentThread.ManagedThreadId);
+            return newStream;
+          }
       }
     }
 

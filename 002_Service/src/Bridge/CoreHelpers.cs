@@ -466,18 +466,18 @@ internal static partial class CoreHelpers
                 CoreTypes.CoreMsg msg = tupledArg.Item3;
 
                 IPCTypes.IPCServerMessage msgToClients = IPCTypes.IPCServerMessage.NewEvents(IPCTypes.coreModelToIPC(newModel), msg);
-                try
+                Dictionary<Guid, QueuePair>.ValueCollection values = clients.Values;
+                lock (clients) foreach (QueuePair t in values)
                 {
-                    Dictionary<Guid, QueuePair>.ValueCollection values = clients.Values;
-                    lock (clients) foreach (QueuePair t in values)
+                    try
                     {
                         IPublisher client = t.Item1;
                         bool enqueued = client.TryEnqueue(Encoding.Default.GetBytes(Encode.Auto.toString(4, msgToClients, null, FSharpOption<ExtraCoders>.Some(FileQuickie.Config.extra), null)));
                     }
-                }
-                catch (Exception ex)
-                {
-
+                    catch (Exception ex)
+                    {
+                        LogErrorDetailAsync(ex);
+                    }
                 }
             }));
 

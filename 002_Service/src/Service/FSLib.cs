@@ -117,15 +117,8 @@ namespace Service
                 throw new ArgumentNullException("array");
             foreach (var (entryName, _) in result)
                 files.Add(new DirectoryEntry(Config.nameFromPath(coreClient.Model.VFS.GetMountNormalizedPath(entryName))));
-            // An empty listing is reported as a missing directory, with no entries returned.
-            switch (files.Count)
-            {
-                case 0:
-                    paths = null;
-                    return Errno.ENOENT;
-                default:
-                    return 0;
-            }
+            // An empty listing is an empty directory: no entries, and no error.
+            return 0;
         }
 
         public override Errno OnOpenHandle(string path, OpenedPathInfo fi)

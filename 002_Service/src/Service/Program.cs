@@ -49,13 +49,14 @@ namespace Service {
 
                         var runSc = runSC;
                         // Swaps the .dll path of the entry assembly for the .exe host beside it,
-                        // since sc.exe needs an executable as the binary path.
+                        // since sc.exe needs an executable as the binary path; quoted within it,
+                        // so that a folder with spaces is not read as a shorter path.
                         var execPath = Assembly.GetExecutingAssembly().Location.Replace(".dll", ".exe");
 
                         // The && chain stops at the first sc.exe call that exits non-zero, so a
                         // failed create skips the failure and start steps. The failure actions
                         // restart the service after 1000 ms on each of the first three failures.
-                        res = runSc.Invoke(string.Format("create \"{0}\" binpath=\"{1}\" start=auto", "AlbeVex Service", execPath))
+                        res = runSc.Invoke(string.Format("create \"{0}\" binpath=\"\\\"{1}\\\"\" start=auto", "AlbeVex Service", execPath))
                             && runSC.Invoke(string.Format("failure \"{0}\" reset=0 actions=restart/1000/restart/1000/restart/1000", "AlbeVex Service"))
                             && runSC.Invoke(string.Format("start  \"{0}\"", "AlbeVex Service"));
                     } else {
@@ -86,13 +87,13 @@ namespace Service {
                 Console.WriteLine("Res: {0}", res ? "true" : "false");
                 // Keeps the console output readable for two seconds before the process exits.
                 Thread.Sleep(2000);
+                // A failed sc.exe step exits with 1, as does an exception caught below.
+                return res ? 0 : 1;
             } catch (Exception e) {
                 CoreState.logEvent.Invoke(EventType.NewError(e.Message, e.StackTrace));
                 Console.WriteLine("Error: {0}\n{1}", e.Message, e.StackTrace);
             }
-            // The exit code is always 0, even when an sc.exe step fails or an exception is caught;
-            // the outcome is only printed as "Res" or "Error".
-            return 0;
+            return 1;
         }
 
         public static IHostBuilder createHostBuilder(string[] args) =>
