@@ -142,6 +142,20 @@ public class TwoDevicesTests(ServerFixture server)
 
         a.Write($"/My Devices/{name}/docs/a.txt", 2, "XYZ");
         Assert.Equal("abXYZf", File.ReadAllText(Path.Combine(docs, "a.txt"))[..6]);
+        // B logs what its transfer wrote and read once the channel closes.
+        var events = Server.ServerApp.StoreOf(server.App).Events;
+        Assert.True(System.Threading.SpinWait.SpinUntil(() => events.Any(e => e.Item2 is EventType.StreamRequested { Item4: { Item1: 3L, Item2: 0L } }), 20000));
+
+        // A file that shrinks under an open stream: the range past its end still comes back, and the stream goes on serving.
+        var vfs = a.Core.Model.VFS;
+        var stream = Device.Run(vfs.OpenFile(vfs.GetMountPathFromNormalizedPath($"/My Devices/{name}/docs/a.txt")));
+        File.WriteAllText(Path.Combine(docs, "a.txt"), "ab");
+        var buffer = new byte[100];
+        Assert.Equal(100, Device.Run(stream.ReadAsync(buffer, 0, 100)));
+        Assert.Equal("ab", System.Text.Encoding.UTF8.GetString(buffer, 0, 2));
+        stream.Position = 200;
+        Assert.Equal(10, Device.Run(stream.ReadAsync(buffer, 0, 10)));
+        stream.Close();
         a.Write($"/My Devices/{name}/readonly/r.txt", 0, "gone");
         Assert.Equal("keep", File.ReadAllText(Path.Combine(readOnly, "r.txt")));
         Assert.ThrowsAny<Exception>(() => a.Read($"/My Devices/{name}/private/p.txt", 0, 4));

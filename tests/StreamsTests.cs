@@ -90,6 +90,8 @@ public class StreamsTests
         Assert.Equal(Bytes(10, 20), Read(s, 10, 20));
         Assert.Equal(Bytes(5000, 5000), Read(s, 5000, 5000));
         Assert.Equal(new[] { (0L, 4096), (5000L, 5000) }, source.Reads);
+        Write(s, 10, new byte[] { 7, 7 });
+        Assert.Equal(new byte[] { 7, 7, 12 }, Read(s, 10, 3));
         Write(s, 10000, new byte[] { 1, 2 });
         Assert.Equal(10002, source.Buffer.Length);
     }

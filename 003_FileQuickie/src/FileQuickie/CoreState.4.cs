@@ -198,21 +198,28 @@ namespace FileQuickie
             }
         }
 
-        internal sealed class SendChunk : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>
+        internal sealed class SendChunk : Microsoft.FSharp.Core.FSharpFunc<int, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>>
         {
             public Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send;
             public Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead;
             public byte[] tBuf;
+            public global::FileQuickie.Streams.IStream readFileStream;
+            public long position;
 
-            internal SendChunk(Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, byte[] tBuf)
+            internal SendChunk(Microsoft.FSharp.Core.FSharpFunc<byte[], Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> send, Microsoft.FSharp.Core.FSharpRef<long> totalBytesRead, byte[] tBuf, global::FileQuickie.Streams.IStream readFileStream, long position)
             {
                 this.send = send;
                 this.totalBytesRead = totalBytesRead;
                 this.tBuf = tBuf;
+                this.readFileStream = readFileStream;
+                this.position = position;
             }
 
-            public override Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> Invoke(Microsoft.FSharp.Core.Unit _arg15)
+            public override Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> Invoke(int read)
             {
+                // A short read sends only the bytes read; past the end of the file the rest of the range goes as zeros
+                if (read > 0) System.Array.Resize(ref tBuf, 8 + read);
+                else readFileStream.Position = position + (tBuf.Length - 8);
                 Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> sending = send.Invoke(tBuf);
                 Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> afterSend = new CoreState.CountSentBytes(totalBytesRead, tBuf);
                 return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Microsoft.FSharp.Core.Unit>(new CoreState.SendBind(sending, afterSend));
@@ -221,10 +228,10 @@ namespace FileQuickie
 
         internal sealed class ReadBind : Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Control.AsyncActivation<Microsoft.FSharp.Core.Unit>, Microsoft.FSharp.Control.AsyncReturn>
         {
-            public Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> computation;
-            public Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> binder;
+            public Microsoft.FSharp.Control.FSharpAsync<int> computation;
+            public Microsoft.FSharp.Core.FSharpFunc<int, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> binder;
 
-            internal ReadBind(Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> computation, Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> binder)
+            internal ReadBind(Microsoft.FSharp.Control.FSharpAsync<int> computation, Microsoft.FSharp.Core.FSharpFunc<int, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> binder)
             {
                 this.computation = computation;
                 this.binder = binder;
@@ -232,7 +239,7 @@ namespace FileQuickie
 
             public override Microsoft.FSharp.Control.AsyncReturn Invoke(Microsoft.FSharp.Control.AsyncActivation<Microsoft.FSharp.Core.Unit> ctxt)
             {
-                return Microsoft.FSharp.Control.AsyncPrimitives.Bind<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Core.Unit>(ctxt, computation, binder);
+                return Microsoft.FSharp.Control.AsyncPrimitives.Bind<Microsoft.FSharp.Core.Unit, int>(ctxt, computation, binder);
             }
         }
 
@@ -263,8 +270,8 @@ namespace FileQuickie
                 {
                     tBuf[index] = (byte)(position >> (index * 8) & 255L);
                 }
-                Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit> reading = Microsoft.FSharp.Control.FSharpAsync.Ignore<int>(readFileStream.ReadAsync(tBuf, 8, tBuf.Length - 8));
-                Microsoft.FSharp.Core.FSharpFunc<Microsoft.FSharp.Core.Unit, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> afterRead = new CoreState.SendChunk(send, totalBytesRead, tBuf);
+                Microsoft.FSharp.Control.FSharpAsync<int> reading = readFileStream.ReadAsync(tBuf, 8, tBuf.Length - 8);
+                Microsoft.FSharp.Core.FSharpFunc<int, Microsoft.FSharp.Control.FSharpAsync<Microsoft.FSharp.Core.Unit>> afterRead = new CoreState.SendChunk(send, totalBytesRead, tBuf, readFileStream, position);
                 return Microsoft.FSharp.Control.AsyncPrimitives.MakeAsync<Microsoft.FSharp.Core.Unit>(new CoreState.ReadBind(reading, afterRead));
             }
         }

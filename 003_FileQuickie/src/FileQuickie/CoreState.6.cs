@@ -258,7 +258,7 @@ namespace FileQuickie
 
       public override FSharpAsync<Unit> Invoke(Streams.IStream writeFileStream) {
         // Prevent disk IO contention with a FIFO write queue
-        var writeProcessor = FSharpMailboxProcessor<byte[]>.Start(new nn(dataChannel, totalBytesRead, writeFileStream), null);
+        var writeProcessor = FSharpMailboxProcessor<byte[]>.Start(new nn(dataChannel, totalBytesWritten, writeFileStream), null);
 
         // The mailbox is disposed before the write stream. Chunks still queued when the transfer
         // ends may therefore be dropped rather than written.

@@ -304,17 +304,17 @@ public static partial class CoreTypes {
             CoreTypes.DownloadType dFile1 = CoreTypes.DownloadType.Binary;
             // Only one handler is subscribed per read: binary replies for Binary transfers, text
             // replies otherwise. A reply arriving on the other event is not seen by this read.
+            Lazy<FSharpHandler<byte[]>> binHandler = null;
+            Lazy<FSharpHandler<string>> strHandler = null;
             if (object.Equals(dFile, dFile1)) {
                 // The handler is built lazily and the lazy is stored back into its own factory, so
                 // the handler can reach itself later and unsubscribe once the read is done.
-                Lazy<FSharpHandler<byte[]>> binHandler = null;
                 CoreTypes.acj binHandlerFactory = new CoreTypes.acj(this.@this, fSharpTypeFunc, binHandler);
                 binHandler = LazyExtensions.Create<FSharpHandler<byte[]>>(binHandlerFactory);
                 binHandlerFactory.handler = binHandler;
                 FSharpHandler<byte[]> value = binHandler.Value;
                 this.@this.onBinMessageEvent.Publish.AddHandler(value);
             } else {
-                Lazy<FSharpHandler<string>> strHandler = null;
                 CoreTypes.acm strHandlerFactory = new CoreTypes.acm(this.@this, this.buffer, this.offset, this.lockedPosition, this.count, item, fSharpRef, strHandler);
                 strHandler = LazyExtensions.Create<FSharpHandler<string>>(strHandlerFactory);
                 strHandlerFactory.handler = strHandler;
@@ -327,7 +327,13 @@ public static partial class CoreTypes {
             ReadRequest readRequest = new ReadRequest(this.lockedPosition, this.count);
             // Read requests are sent as text with a leading "!" followed by the JSON of position
             // and count, encoded with the shared extra coders.
-            dataChannel.Send(string.Concat("!", Encode.Auto.toString<ReadRequest>(4, readRequest, null, FSharpOption<ExtraCoders>.Some(Config.extra), null)));
+            try {
+                dataChannel.Send(string.Concat("!", Encode.Auto.toString<ReadRequest>(4, readRequest, null, FSharpOption<ExtraCoders>.Some(Config.extra), null)));
+            } catch {
+                // No reply will come to a request that was never sent: its handler goes with it.
+                (binHandler != null ? new CoreTypes.ach(this.@this, binHandler) : (FSharpFunc<Unit, Unit>)new CoreTypes.ack(this.@this, strHandler)).Invoke(null);
+                throw;
+            }
             return null;
         }
     }

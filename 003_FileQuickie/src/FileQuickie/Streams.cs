@@ -603,6 +603,8 @@ namespace FileQuickie
             public override FSharpAsync<Unit> WriteAsync(byte[] buffer, int offset, int count) =>
                 TaskAsync(async () =>
                 {
+                    // The read-ahead window may hold the bytes written over: the next small read refills it.
+                    bufCount = -1;
                     stream.Position = position;
                     await RunAsync(stream.WriteAsync(buffer, offset, count));
                     position = stream.Position;
