@@ -86,8 +86,9 @@ public class ServiceTests(ServiceFixture f) : IClassFixture<ServiceFixture>
         Sh("printf new > b.txt && ls && stat b.txt && mv b.txt c.txt");
         Assert.Equal("new", OnDisk("c.txt"));
         Assert.False(File.Exists(Path.Combine(f.Files, "b.txt")));
-        Assert.Contains("c.txt\n", Sh("ls"));
-        Assert.DoesNotContain("b.txt", Sh("ls"));
+        var listing = Sh("ls");
+        Assert.Contains("c.txt\n", listing);
+        Assert.DoesNotContain("b.txt", listing);
         Assert.Contains("No such file or directory", Sh("cat b.txt"));
         Assert.Equal("new", Sh("cat c.txt"));
         Assert.Contains("No such file or directory", Sh("cat missing.txt"));

@@ -331,7 +331,8 @@ public static partial class CoreTypes {
                 dataChannel.Send(string.Concat("!", Encode.Auto.toString<ReadRequest>(4, readRequest, null, FSharpOption<ExtraCoders>.Some(Config.extra), null)));
             } catch {
                 // No reply will come to a request that was never sent: its handler goes with it.
-                (binHandler != null ? new CoreTypes.ach(this.@this, binHandler) : (FSharpFunc<Unit, Unit>)new CoreTypes.ack(this.@this, strHandler)).Invoke(null);
+                if (binHandler != null) new CoreTypes.ach(this.@this, binHandler).Invoke(null);
+                else new CoreTypes.ack(this.@this, strHandler).Invoke(null);
                 throw;
             }
             return null;
